@@ -73,7 +73,8 @@ public enum SunstoneBotTacticalMode
     ClearCorner,
     Plant,
     Defuse,
-    Lurk
+    Lurk,
+    Rush
 }
 
 public enum SunstoneImpactSurface

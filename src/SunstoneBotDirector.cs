@@ -299,7 +299,7 @@ public static class SunstoneBotTactics
             {
                 order = BuildDirectOrder(memoryPosition + Jitter(seed + 31, heardContact ? 1.2f : 2.4f), memoryPosition,
                     bot.investigateSpeed, 1.05f, 0.4f, heardContact, true,
-                    heardContact ? SunstoneBotTacticalMode.Rotate : SunstoneBotTacticalMode.Investigate,
+                    heardContact ? SunstoneBotTacticalMode.Rotate : SunstoneBotTacticalMode.InvestigateNoise,
                     heardContact ? "rotate-contact" : "check-noise");
                 return true;
             }
@@ -342,7 +342,7 @@ public static class SunstoneBotTactics
         int personalityBand = Mathf.Abs(seed / 17) % 5;
         Vector3[] route;
         string label;
-        SunstoneBotTacticalMode mode = carrier ? SunstoneBotTacticalMode.Execute : SunstoneBotTacticalMode.Rush;
+        SunstoneBotTacticalMode mode = carrier ? SunstoneBotTacticalMode.ExecuteSite : SunstoneBotTacticalMode.Rush;
         if (siteA)
         {
             if (carrier)

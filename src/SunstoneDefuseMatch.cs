@@ -919,14 +919,3 @@ public sealed class SunstoneDefuseMatch : MonoBehaviour
         return tex;
     }
 }
-
-public enum SunstoneBombState
-{
-    Carried,
-    Dropped,
-    Planting,
-    Planted,
-    Defusing,
-    Defused,
-    Exploded
-}

@@ -1,0 +1,64 @@
+using StandIn;
+using UnityEngine;
+using Xunit;
+
+public class StartTests
+{
+    [Fact]
+    public void MainMenuShowsTitleButtonsAndProfileCard()
+    {
+        Game.Start("Assault");
+        Assert.True(Game.Shows("SUNSTONE STRIKE"));
+        foreach (string button in new[] { "ИГРАТЬ", "МУЛЬТИПЛЕЕР", "НАСТРОЙКИ", "ВЫХОД" }) Assert.True(Game.Shows(button), button);
+        Assert.True(Game.Shows("Оператор"));
+        Assert.True(Game.Shows("Матчей: 0"));
+    }
+
+    [Fact]
+    public void PlayStartsRoundOneBuyPhaseWithTheShopOpen()
+    {
+        Game.Start("Assault");
+        Game.Click("ИГРАТЬ");
+        EngineHost.Step();
+        SunstoneRoundManager rounds = Object.FindAnyObjectByType<SunstoneRoundManager>();
+        Assert.Equal(1, rounds.RoundIndex);
+        Assert.Equal(SunstoneRoundState.Buy, rounds.State);
+        Assert.True(Game.Shows("BUY MENU"));
+    }
+
+    [Fact]
+    public void PauseMainMenuButtonRebuildsTheScene()
+    {
+        Game.Start("Assault");
+        SunstoneRoundManager rounds = Game.PlayLive();
+        Assert.Equal(SunstoneRoundState.Live, rounds.State);
+        EngineHost.Press(KeyCode.Escape);
+        Assert.True(Game.Shows("ПАУЗА"));
+        Game.Click("В ГЛАВНОЕ МЕНЮ");
+        EngineHost.Step();
+        Assert.True(rounds == null);
+        Assert.True(Game.Shows("ИГРАТЬ"));
+        Assert.Equal(0, Object.FindAnyObjectByType<SunstoneRoundManager>().RoundIndex);
+    }
+
+    [Fact]
+    public void ExitButtonQuits()
+    {
+        Game.Start("Assault");
+        Game.Click("ВЫХОД");
+        Assert.True(EngineHost.QuitRequested);
+    }
+
+    [Fact]
+    public void DefuseAndShowcaseScenesStart()
+    {
+        Game.Start("Defuse");
+        Assert.NotNull(Object.FindAnyObjectByType<SunstoneDefuseMatch>());
+        Assert.Equal(8, Object.FindObjectsByType<SunstoneBotAgent>(FindObjectsSortMode.None).Length);
+
+        Game.Start("Showcase");
+        Assert.Null(Object.FindAnyObjectByType<SunstonePlayerHealth>());
+        Assert.Equal(12, Object.FindObjectsByType<DamageableTarget>(FindObjectsSortMode.None).Length);
+        Assert.True(SunstoneNavMesh.Ready);
+    }
+}
