@@ -94,7 +94,16 @@ namespace StandIn
             Engine.Frame(seconds, e);
             for (int i = Input.touches.Count - 1; i >= 0; i--)
             {
-                if (Input.touches[i].phase == TouchPhase.Ended || Input.touches[i].phase == TouchPhase.Canceled) Input.touches.RemoveAt(i);
+                UnityEngine.Touch touch = Input.touches[i];
+                if (touch.phase == TouchPhase.Ended || touch.phase == TouchPhase.Canceled)
+                {
+                    Input.touches.RemoveAt(i);
+                    continue;
+                }
+                // A finger the host does not move again stays where it is.
+                touch.phase = TouchPhase.Stationary;
+                touch.deltaPosition = Vector2.zero;
+                Input.touches[i] = touch;
             }
         }
 

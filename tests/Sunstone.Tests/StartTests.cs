@@ -56,9 +56,23 @@ public class StartTests
         Assert.NotNull(Object.FindAnyObjectByType<SunstoneDefuseMatch>());
         Assert.Equal(8, Object.FindObjectsByType<SunstoneBotAgent>(FindObjectsSortMode.None).Length);
 
+    }
+
+    [Fact]
+    public void ShowcaseBotsFireAndFall()
+    {
         Game.Start("Showcase");
         Assert.Null(Object.FindAnyObjectByType<SunstonePlayerHealth>());
-        Assert.Equal(12, Object.FindObjectsByType<DamageableTarget>(FindObjectsSortMode.None).Length);
-        Assert.True(SunstoneNavMesh.Ready);
+        DamageableTarget[] bots = Object.FindObjectsByType<DamageableTarget>(FindObjectsSortMode.None);
+        Assert.Equal(12, bots.Length);
+        SunstoneBotBattleShowcase showcase = Object.FindAnyObjectByType<SunstoneBotBattleShowcase>();
+        bool someoneFell = false;
+        for (int i = 0; i < 20 && !someoneFell; i++)
+        {
+            EngineHost.Run(0.5f);
+            someoneFell = System.Array.Exists(bots, b => !b.IsAlive);
+        }
+        Assert.True(showcase.ShotCount > 0);
+        Assert.True(someoneFell);
     }
 }
