@@ -325,6 +325,8 @@ public sealed class SunstoneCircleSyncRunner : MonoBehaviour
 
     private IEnumerator FetchLeaderboardRoutine(string day)
     {
+        // The score posted just before is queued; the top is fetched once it has been sent.
+        while (busy || queue.Count > 0) yield return null;
         using (UnityWebRequest request = MakeRequest("GET", "/v1/leaderboard/daily?day=" + day, null))
         {
             yield return request.SendWebRequest();
