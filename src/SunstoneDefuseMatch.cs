@@ -59,8 +59,8 @@ public sealed class SunstoneDefuseMatch : MonoBehaviour
     public float BombTimer01 => Mathf.Clamp01(bombTimer / BombSeconds);
     public float BombSecondsRemaining => Mathf.Max(0f, bombTimer);
     /// <summary>
-    /// Shows whichever action is further along. Plant progress is set to PlantSeconds at plant time
-    /// and reset only at round start, so this reads 1 for the rest of a planted round.
+    /// Shows whichever action is further along. Plant progress is cleared once the bomb is planted,
+    /// so a defuse that follows shows its own progress.
     /// </summary>
     public float ActionProgress01 => Mathf.Clamp01(Mathf.Max(plantProgress / PlantSeconds, defuseProgress / DefuseSeconds));
     public Vector3 SiteAPosition => SiteA;
@@ -553,7 +553,7 @@ public sealed class SunstoneDefuseMatch : MonoBehaviour
         droppedBombPosition = site + Vector3.up * 0.08f;
         bombCarrier = null;
         botCarrier = null;
-        plantProgress = PlantSeconds;
+        plantProgress = 0f;
         defuseProgress = 0f;
         bombTimer = BombSeconds;
         StatusText = "BOMB PLANTED " + siteName;

@@ -129,6 +129,7 @@ namespace StandIn
         {
             KeyDown(key);
             if (key == KeyCode.Mouse0) pendingEvent = MouseEvent(EventType.MouseDown);
+            if (key == KeyCode.Backspace) pendingEvent = new Event { type = EventType.KeyDown, mousePosition = Input.GuiMousePosition, characters = "\b" };
             Step();
             KeyUp(key);
             if (key == KeyCode.Mouse0) pendingEvent = MouseEvent(EventType.MouseUp);
