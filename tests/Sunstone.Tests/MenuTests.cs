@@ -75,6 +75,43 @@ public class MenuTests
     }
 
     [Fact]
+    public void DefuseSidesSwapBotsPlantAndThePlayerDefuses()
+    {
+        Game.Start("Defuse");
+        SunstoneRoundManager rounds = Object.FindAnyObjectByType<SunstoneRoundManager>();
+        rounds.maxRounds = 2;
+        Game.PlayLive();
+        SunstoneDefuseMatch defuse = Object.FindAnyObjectByType<SunstoneDefuseMatch>();
+        SunstoneCombatant[] Team(SunstoneTeamId team) =>
+            Object.FindObjectsByType<SunstoneCombatant>(FindObjectsSortMode.None).Where(c => !c.playerControlled && c.team == team && c.IsAlive).ToArray();
+        foreach (SunstoneCombatant defender in Team(SunstoneTeamId.Defenders))
+        {
+            defender.GetComponent<DamageableTarget>().ApplyDamage(1000, defender.transform.position, Vector3.up, Player().gameObject);
+        }
+        EngineHost.Step();
+        Assert.Equal(1, rounds.RoundWins);
+
+        EngineHost.Run(5.1f + 3.1f);
+        Assert.Equal(SunstoneTeamId.Defenders, defuse.PlayerTeam);
+        foreach (SunstoneEnemyShooter shooter in Object.FindObjectsByType<SunstoneEnemyShooter>(FindObjectsSortMode.None)) shooter.enabled = false;
+        Vector3 site = new Vector3(defuse.SiteAPosition.x, 0f, defuse.SiteAPosition.z);
+        foreach (SunstoneCombatant attacker in Team(SunstoneTeamId.Attackers)) attacker.transform.position = site;
+        for (int i = 0; i < 600 && !defuse.BombIsPlanted; i++) EngineHost.Step();
+        Assert.True(defuse.BombIsPlanted);
+
+        foreach (SunstoneCombatant attacker in Team(SunstoneTeamId.Attackers)) attacker.transform.position = new Vector3(-40f, 0f, -50f);
+        Teleport(defuse.DroppedBombPosition + Vector3.right);
+        EngineHost.KeyDown(KeyCode.E);
+        EngineHost.Run(2.5f);
+        Assert.Equal(SunstoneBombState.Defusing, defuse.BombState);
+        Assert.InRange(defuse.ActionProgress01, 0.3f, 0.7f);
+        EngineHost.Run(2.7f);
+        EngineHost.KeyUp(KeyCode.E);
+        Assert.Equal(2, rounds.RoundWins);
+        Assert.Contains("BOMB DEFUSED", rounds.RoundBanner);
+    }
+
+    [Fact]
     public void HudsShowScoreAmmoHealthCashAndRound()
     {
         Game.Start("Assault");
