@@ -167,8 +167,9 @@ public static class SunstoneBootstrap
         GameObject bot = Empty(name, null, position);
         bot.transform.localRotation = rotation;
         CapsuleCollider body = bot.AddComponent<CapsuleCollider>();
-        body.center = new Vector3(0f, 0.85f, 0f);
-        body.height = 1.7f;
+        // The body ends at the neck, so the head sphere above it takes head-height shots.
+        body.center = new Vector3(0f, 0.75f, 0f);
+        body.height = 1.5f;
         body.radius = 0.32f;
 
         GameObject head = Empty("Head", bot.transform, new Vector3(0f, 1.68f, 0f));
@@ -290,8 +291,8 @@ public static class SunstoneBootstrap
             float z = i < 6 ? -24f : 24f;
             GameObject bot = Empty(string.Format("Bot {0:00}", i + 1), null, new Vector3(x, 0f, z));
             CapsuleCollider body = bot.AddComponent<CapsuleCollider>();
-            body.center = new Vector3(0f, 0.85f, 0f);
-            body.height = 1.7f;
+            body.center = new Vector3(0f, 0.75f, 0f);
+            body.height = 1.5f;
             body.radius = 0.32f;
             Empty("Head", bot.transform, new Vector3(0f, 1.68f, 0f)).AddComponent<SphereCollider>().radius = 0.17f;
             bot.AddComponent<DamageableTarget>().targetName = bot.name;

@@ -402,7 +402,7 @@ public sealed class SunstoneBuyMenu : MonoBehaviour
                     ShowNotice("RPG added to slot 3");
                     SunstoneAudio.Play2D("buy", 0.58f, 1f);
                 }
-            });
+            }, SunstoneMatchInventory.RpgOwned);
         y += 44f * scale;
 
         DrawGearButton(new Rect(rect.x + 14f * scale, y, rect.width - 28f * scale, 34f * scale),
@@ -429,9 +429,10 @@ public sealed class SunstoneBuyMenu : MonoBehaviour
 
     /// <summary>
     /// Shared button for the gear panel. A null action is tolerated, and the same enable, restore
-    /// and failure-notice handling is used as on the weapon cards.
+    /// and failure-notice handling is used as on the weapon cards. An owned item is disabled
+    /// without the failure notice.
     /// </summary>
-    private void DrawGearButton(Rect rect, string text, bool enabled, Action action)
+    private void DrawGearButton(Rect rect, string text, bool enabled, Action action, bool owned = false)
     {
         GUI.enabled = enabled;
         if (GUI.Button(rect, text, enabled ? buttonStyle : disabledButtonStyle) && action != null)
@@ -439,7 +440,7 @@ public sealed class SunstoneBuyMenu : MonoBehaviour
             action();
         }
         GUI.enabled = true;
-        if (!enabled && Event.current.type == EventType.MouseUp && rect.Contains(Event.current.mousePosition))
+        if (!enabled && !owned && Event.current.type == EventType.MouseUp && rect.Contains(Event.current.mousePosition))
         {
             ShowNotice("Not enough currency");
             SunstoneAudio.Play2D("buy_fail", 0.5f, 1f);

@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>
@@ -41,6 +42,8 @@ public sealed class SunstoneExplosiveBarrel : MonoBehaviour
     {
         detonated = true;
         Collider[] hits = Physics.OverlapSphere(transform.position, radius);
+        // A target with several colliders in range (body and head) is damaged once.
+        HashSet<Object> damaged = new HashSet<Object>();
         foreach (Collider col in hits)
         {
             // Distance is measured to each collider's transform, not its closest point. A large
@@ -52,14 +55,14 @@ public sealed class SunstoneExplosiveBarrel : MonoBehaviour
             int applied = Mathf.RoundToInt(damage * strength);
 
             DamageableTarget target = col.GetComponentInParent<DamageableTarget>();
-            if (target != null)
+            if (target != null && damaged.Add(target))
             {
                 Vector3 direction = (col.transform.position - transform.position).normalized;
                 target.ApplyDamage(applied, col.transform.position, direction, gameObject);
             }
 
             SunstonePlayerHealth player = col.GetComponentInParent<SunstonePlayerHealth>();
-            if (player != null)
+            if (player != null && damaged.Add(player))
             {
                 player.ApplyDamage(applied, transform.position, gameObject);
             }

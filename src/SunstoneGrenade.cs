@@ -84,6 +84,13 @@ public sealed class SunstoneGrenade : MonoBehaviour
             if (owner == null || !hit.collider.transform.IsChildOf(owner.transform))
             {
                 transform.position = hit.point + hit.normal * 0.05f;
+                // A grenade that meets the surface slower than 1 m/s has come to rest: it stays
+                // put without another bounce or click.
+                if (Vector3.Dot(velocity, hit.normal) > -1f)
+                {
+                    velocity = Vector3.zero;
+                    return;
+                }
                 // Retained speed falls from 46% on the first bounce to 28% from the fourth bounce
                 // on.
                 velocity = Vector3.Reflect(velocity, hit.normal) *

@@ -18,6 +18,7 @@ public abstract class SunstoneVehicleSeat : MonoBehaviour
     public static float CurrentPromptTime;
     public static string CurrentNotice;
     public static float NoticeTime;
+    private static int noticeTickFrame = -1;
     public static SunstoneVehicleSeat Current { get; private set; }
     /// <summary>
     /// Seats in range call this every frame; the prompt counts as live only while those refreshes
@@ -89,8 +90,13 @@ public abstract class SunstoneVehicleSeat : MonoBehaviour
     protected virtual void Update()
     {
         // The notice timer must tick independent of distance/occupancy — otherwise it
-        // never counts down when the vehicle is left and the notice sticks forever.
-        NoticeTime = Mathf.Max(0f, NoticeTime - Time.deltaTime);
+        // never counts down when the vehicle is left and the notice sticks forever. The timer is
+        // shared, so only the first seat to update in a frame counts it down.
+        if (noticeTickFrame != Time.frameCount)
+        {
+            noticeTickFrame = Time.frameCount;
+            NoticeTime = Mathf.Max(0f, NoticeTime - Time.deltaTime);
+        }
 
         if (Occupied)
         {

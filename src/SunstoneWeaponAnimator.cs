@@ -26,7 +26,7 @@ public sealed class SunstoneWeaponAnimator : MonoBehaviour
     private Vector2 sway;
     private float bobTimer;
     private float reloadBlend;
-    private int lastWeaponIndex;
+    private string lastWeaponName;
     private float switchTimer;
     private const float SwitchDuration = 0.26f;
     private Light flashLight;
@@ -39,7 +39,7 @@ public sealed class SunstoneWeaponAnimator : MonoBehaviour
         body = GetComponentInParent<CharacterController>();
         basePosition = transform.localPosition;
         baseRotation = transform.localRotation;
-        lastWeaponIndex = weapon != null ? weapon.CurrentWeaponIndex : 0;
+        lastWeaponName = weapon != null ? weapon.CurrentWeaponName : null;
         CreateMuzzleFlash();
     }
 
@@ -144,11 +144,11 @@ public sealed class SunstoneWeaponAnimator : MonoBehaviour
         Vector3 reloadOffset = new Vector3(0.015f, -0.13f, -0.05f) * reloadBlend;
         Vector3 reloadEuler = new Vector3(26f, 0f, 18f) * reloadBlend;
 
-        // A switch is noticed by watching the weapon index, so SetLoadout changes also play the
+        // A switch is noticed by watching the selected weapon, so SetLoadout changes also play the
         // dip and the click.
-        if (weapon != null && weapon.CurrentWeaponIndex != lastWeaponIndex)
+        if (weapon != null && weapon.CurrentWeaponName != lastWeaponName)
         {
-            lastWeaponIndex = weapon.CurrentWeaponIndex;
+            lastWeaponName = weapon.CurrentWeaponName;
             switchTimer = SwitchDuration;
             SunstoneAudio.Play2D("click", 0.35f, 1f);
         }

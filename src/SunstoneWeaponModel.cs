@@ -17,10 +17,10 @@ public sealed class SunstoneWeaponModel : MonoBehaviour
     Material wood;
     Material accent;
     /// <summary>
-    /// Both start at -1 so the first Update check differs and forces a build. Rebuild and
+    /// Both start unset so the first Update check differs and forces a build. Rebuild and
     /// ApplyActiveSkin then set them to the values they built for.
     /// </summary>
-    int builtForIndex = -1;
+    string builtForWeapon;
     int builtForSkinVersion = -1;
     readonly Dictionary<Material, Color> skinBaseColors = new Dictionary<Material, Color>();
 
@@ -67,10 +67,10 @@ public sealed class SunstoneWeaponModel : MonoBehaviour
 
     void Update()
     {
-        // This rebuilds when the weapon index or the global skin version changes. A skin change
+        // This rebuilds when the selected weapon or the global skin version changes. A skin change
         // alone still rebuilds the whole model.
         if (weapon != null &&
-            (weapon.CurrentWeaponIndex != builtForIndex || SunstoneWeaponSkinState.Version != builtForSkinVersion))
+            (weapon.CurrentWeaponName != builtForWeapon || SunstoneWeaponSkinState.Version != builtForSkinVersion))
         {
             Rebuild();
         }
@@ -91,9 +91,9 @@ public sealed class SunstoneWeaponModel : MonoBehaviour
             return;
         }
 
-        // Records the index before building, so a failed or partial build is not retried every
+        // Records the weapon before building, so a failed or partial build is not retried every
         // frame.
-        builtForIndex = weapon.CurrentWeaponIndex;
+        builtForWeapon = weapon.CurrentWeaponName;
         // Cached base colours belong to materials that are about to be destroyed, so the cache is
         // cleared with them.
         skinBaseColors.Clear();

@@ -6,21 +6,11 @@ using Xunit;
 /// <summary>Walking, shooting, taking fire, pickups and the objective, on the Assault scene in a live round.</summary>
 public class FieldTests
 {
-    private static SunstonePlayerHealth Player() => Object.FindAnyObjectByType<SunstonePlayerHealth>();
+    private static SunstonePlayerHealth Player() => Game.Player();
 
-    private static void Teleport(Vector3 position, Vector3 facing)
-    {
-        SunstonePlayerHealth player = Player();
-        CharacterController controller = player.GetComponent<CharacterController>();
-        controller.enabled = false;
-        player.transform.SetPositionAndRotation(position, Quaternion.LookRotation(facing));
-        controller.enabled = true;
-    }
+    private static void Teleport(Vector3 position, Vector3 facing) => Game.Teleport(position, facing);
 
-    private static void StopBots()
-    {
-        foreach (SunstoneEnemyShooter shooter in Object.FindObjectsByType<SunstoneEnemyShooter>(FindObjectsSortMode.None)) shooter.enabled = false;
-    }
+    private static void StopBots() => Game.StopBots();
 
     [Fact]
     public void HoldingWWalksOnTheGround()

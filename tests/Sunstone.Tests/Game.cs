@@ -31,6 +31,41 @@ internal static class Game
         EngineHost.Click(control.rect.center.x, control.rect.center.y);
     }
 
+    public static SunstonePlayerHealth Player() => UnityEngine.Object.FindAnyObjectByType<SunstonePlayerHealth>();
+
+    public static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindAnyObjectByType<T>();
+
+    public static T[] FindAll<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None);
+
+    public static DamageableTarget Bot(string name) => FindAll<DamageableTarget>().First(t => t.name == name);
+
+    /// <summary>Moves the player as the game does, with the controller switched off for the move.</summary>
+    public static void Teleport(Vector3 position, Vector3 facing)
+    {
+        CharacterController controller = Player().GetComponent<CharacterController>();
+        controller.enabled = false;
+        Player().transform.SetPositionAndRotation(position, Quaternion.LookRotation(facing));
+        controller.enabled = true;
+    }
+
+    /// <summary>Keeps the bots from shooting and moving, so a test's own fight is not decided by them.</summary>
+    public static void StopBots()
+    {
+        foreach (SunstoneEnemyShooter shooter in FindAll<SunstoneEnemyShooter>()) shooter.enabled = false;
+        foreach (SunstoneBotAgent agent in FindAll<SunstoneBotAgent>()) agent.enabled = false;
+        foreach (SunstoneTargetPatrol patrol in FindAll<SunstoneTargetPatrol>()) patrol.enabled = false;
+        foreach (UnityEngine.AI.NavMeshAgent agent in FindAll<UnityEngine.AI.NavMeshAgent>()) agent.enabled = false;
+    }
+
+    /// <summary>Holds a key or mouse button for the given seconds.</summary>
+    public static void Hold(KeyCode key, float seconds)
+    {
+        EngineHost.KeyDown(key);
+        EngineHost.Run(seconds);
+        EngineHost.KeyUp(key);
+        EngineHost.Step();
+    }
+
     /// <summary>From the main menu through the buy phase into the live round.</summary>
     public static SunstoneRoundManager PlayLive()
     {

@@ -84,13 +84,10 @@ public class MatchTests
         Assert.Contains("КОМАНДА ПРОТИВНИКА УНИЧТОЖЕНА", rounds.RoundBanner);
         EngineHost.Run(5.1f + 3.1f);
 
-        foreach (SunstoneEnemyShooter shooter in Object.FindObjectsByType<SunstoneEnemyShooter>(FindObjectsSortMode.None)) shooter.enabled = false;
+        Game.StopBots();
         rounds.roundTimeLimit = 150f;
         Match().ResetRoundClock(150f);
-        CharacterController controller = Player().GetComponent<CharacterController>();
-        controller.enabled = false;
-        Player().transform.position = new Vector3(0f, 0f, 6f);
-        controller.enabled = true;
+        Game.Teleport(new Vector3(0f, 0f, 6f), Vector3.forward);
         int cash = rounds.Cash;
         int score = Match().Score;
         EngineHost.KeyDown(KeyCode.E);
@@ -108,7 +105,7 @@ public class MatchTests
         rounds.roundTimeLimit = 3f;
         EngineHost.Run(5.1f + 3.1f);
 
-        foreach (SunstoneEnemyShooter shooter in Object.FindObjectsByType<SunstoneEnemyShooter>(FindObjectsSortMode.None)) shooter.enabled = false;
+        Game.StopBots();
         EngineHost.Run(3.2f);
         Assert.Equal(2, rounds.RoundLosses);
         Assert.Contains("ВРЕМЯ ВЫШЛО", rounds.RoundBanner);

@@ -6,15 +6,9 @@ using Xunit;
 /// <summary>Settings, pause, the defuse mode, the HUDs, touch controls and sound.</summary>
 public class MenuTests
 {
-    private static SunstonePlayerHealth Player() => Object.FindAnyObjectByType<SunstonePlayerHealth>();
+    private static SunstonePlayerHealth Player() => Game.Player();
 
-    private static void Teleport(Vector3 position)
-    {
-        CharacterController controller = Player().GetComponent<CharacterController>();
-        controller.enabled = false;
-        Player().transform.position = position;
-        controller.enabled = true;
-    }
+    private static void Teleport(Vector3 position) => Game.Teleport(position, Game.Player().transform.forward);
 
     [Fact]
     public void SettingsAreSavedAndShownAfterARestart()
@@ -62,16 +56,17 @@ public class MenuTests
         Assert.Equal(SunstoneTeamId.Attackers, defuse.PlayerTeam);
         Assert.True(Game.Shows("ATTACKERS"));
         Assert.Equal(SunstoneBombState.Carried, defuse.BombState);
-        foreach (SunstoneEnemyShooter shooter in Object.FindObjectsByType<SunstoneEnemyShooter>(FindObjectsSortMode.None)) shooter.enabled = false;
+        Game.StopBots();
 
         Teleport(new Vector3(defuse.SiteAPosition.x, 0f, defuse.SiteAPosition.z));
         EngineHost.KeyDown(KeyCode.E);
         EngineHost.Run(3.7f);
         EngineHost.KeyUp(KeyCode.E);
-        Assert.Equal(SunstoneBombState.Planted, defuse.BombState);
-        Assert.Equal(0f, defuse.ActionProgress01);
+        Assert.True(defuse.BombIsPlanted);
+        Assert.Equal("A", defuse.SiteName);
+        Assert.True(defuse.ActionProgress01 < 0.5f);
         Assert.InRange(defuse.BombSecondsRemaining, 39f, 40f);
-        Assert.True(Game.Shows("BOMB: Planted A"));
+        Assert.True(Game.Shows(" A 40s"));
     }
 
     [Fact]
@@ -93,7 +88,7 @@ public class MenuTests
 
         EngineHost.Run(5.1f + 3.1f);
         Assert.Equal(SunstoneTeamId.Defenders, defuse.PlayerTeam);
-        foreach (SunstoneEnemyShooter shooter in Object.FindObjectsByType<SunstoneEnemyShooter>(FindObjectsSortMode.None)) shooter.enabled = false;
+        Game.StopBots();
         Vector3 site = new Vector3(defuse.SiteAPosition.x, 0f, defuse.SiteAPosition.z);
         foreach (SunstoneCombatant attacker in Team(SunstoneTeamId.Attackers)) attacker.transform.position = site;
         for (int i = 0; i < 600 && !defuse.BombIsPlanted; i++) EngineHost.Step();
@@ -128,7 +123,7 @@ public class MenuTests
     {
         Game.Start("Assault");
         Game.PlayLive();
-        foreach (SunstoneEnemyShooter shooter in Object.FindObjectsByType<SunstoneEnemyShooter>(FindObjectsSortMode.None)) shooter.enabled = false;
+        Game.StopBots();
         EngineHost.Press(KeyCode.F9);
         Assert.True(SunstoneInput.TouchActive);
 

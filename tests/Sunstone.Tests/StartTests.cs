@@ -10,8 +10,8 @@ public class StartTests
         Game.Start("Assault");
         Assert.True(Game.Shows("SUNSTONE STRIKE"));
         foreach (string button in new[] { "ИГРАТЬ", "МУЛЬТИПЛЕЕР", "НАСТРОЙКИ", "ВЫХОД" }) Assert.True(Game.Shows(button), button);
-        Assert.True(Game.Shows("Оператор"));
-        Assert.True(Game.Shows("Матчей: 0"));
+        Assert.True(Game.Shows(CircleAccount.Service.DisplayName + "      " + CircleAccount.Service.Circles + " ◎      Уровень "));
+        Assert.True(Game.Shows("Матчей: " + CircleAccount.Service.MatchesPlayed));
     }
 
     [Fact]
