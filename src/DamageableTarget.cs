@@ -178,11 +178,12 @@ public sealed class DamageableTarget : MonoBehaviour
         IsAlive = false;
         // Reported before loot and visuals, while lastDamageSource still holds the killing hit.
         matchManager?.RegisterTargetDefeated(this);
-        SunstoneLootDrop.SpawnFromTarget(this, lastDamageSource);
         foreach (Collider car in colliders)
         {
             car.enabled = false;
         }
+        // The body's colliders are off first, so the loot is grounded on the floor, not on the body.
+        SunstoneLootDrop.SpawnFromTarget(this, lastDamageSource);
         if (disabledMaterial != null)
         {
             SetSingleMaterial(disabledMaterial);

@@ -35,8 +35,11 @@ public class ShopAndGunTests
         Assert.Equal(800, rounds.Cash);
 
         rounds.AddCash(5000);
+        int clicks = EngineHost.PlayedSounds.Count(s => s == "click");
         ClickExact("BUY");
         Assert.Equal("Kestrel SMG", Weapon().CurrentWeaponName);
+        EngineHost.Step();
+        Assert.True(EngineHost.PlayedSounds.Count(s => s == "click") > clicks);
         Assert.Equal(4300, rounds.Cash);
         int xp = CircleAccount.Service.GetWeaponXp("Kestrel SMG");
         Game.Click("+XP $950");
@@ -158,8 +161,10 @@ public class ShopAndGunTests
         Game.StopBots();
         SunstoneGrenadeThrower thrower = Game.Find<SunstoneGrenadeThrower>();
         DamageableTarget bot = FaceBot("Enemy 01", 12f);
+        int clicks = EngineHost.PlayedSounds.Count(s => s == "click");
         EngineHost.Press(KeyCode.G);
         EngineHost.Run(3f);
+        Assert.InRange(EngineHost.PlayedSounds.Count(s => s == "click") - clicks, 1, 8);
         Assert.Equal(1, thrower.fragCount);
         Assert.True(bot.CurrentHealth < bot.maxHealth);
 
