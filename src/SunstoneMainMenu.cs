@@ -148,7 +148,7 @@ public sealed class SunstoneMainMenu : MonoBehaviour
         && (SunstoneInput.TouchActive || Cursor.lockState != CursorLockMode.Locked)
         && !SunstoneGameState.UiOpen && rounds != null && !rounds.MatchFinished;
 
-    void StartGame()
+    public void StartGame()
     {
         // Settings are saved and applied before the UI flag is cleared and the cursor locked, so
         // the match starts with the chosen sensitivity, FOV and difficulty.
