@@ -69,7 +69,6 @@ namespace UnityEngine.AI
 
     public struct OffMeshLinkData
     {
-        public Vector3 startPos { get; internal set; }
         public Vector3 endPos { get; internal set; }
     }
 

@@ -195,8 +195,6 @@ namespace UnityEngine
         internal static void CancelInvoke(MonoBehaviour target, string method) =>
             invokes.RemoveAll(i => i.target == (Object)target && (method == null || i.method == method));
 
-        internal static bool IsInvoking(MonoBehaviour target, string method) =>
-            invokes.Any(i => ReferenceEquals(i.target, target) && i.method == method);
 
         private static IEnumerable<Behaviour> Running() =>
             gameObjects.ToArray()

@@ -162,7 +162,6 @@ namespace UnityEngine
 
         public static void Label(Rect position, string text) => Record(position, text);
         public static void Label(Rect position, string text, GUIStyle style) => Record(position, text);
-        public static void Box(Rect position, string text) => Record(position, text);
 
         public static void DrawTexture(Rect position, Texture image) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }

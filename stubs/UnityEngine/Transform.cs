@@ -43,7 +43,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => localPositionValue; set { localPositionValue = value; Moved(); } }
         public Quaternion localRotation { get => localRotationValue; set { localRotationValue = value.normalized; Moved(); } }
         public Vector3 localScale { get => localScaleValue; set { localScaleValue = value; Moved(); } }
-        public Vector3 localEulerAngles { get => localRotationValue.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -147,14 +146,6 @@ namespace UnityEngine
         public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(new Vector3(xAngle, yAngle, zAngle), Space.Self);
         public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo) => Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo);
 
-        public void LookAt(Vector3 worldPosition)
-        {
-            Vector3 direction = worldPosition - position;
-            if (direction.sqrMagnitude > 1E-10f) rotation = Quaternion.LookRotation(direction);
-        }
-
-        public void LookAt(Transform target) => LookAt(target.position);
-
         public Vector3 TransformPoint(Vector3 point)
         {
             Vector3 local = localRotationValue * Vector3.Scale(localScaleValue, point) + localPositionValue;
@@ -170,6 +161,5 @@ namespace UnityEngine
 
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-        public Vector3 TransformVector(Vector3 vector) => TransformPoint(vector) - TransformPoint(Vector3.zero);
     }
 }
