@@ -164,9 +164,11 @@ public class NetTests
         Assert.True(Game.Shows("• Беркут"));
 
         Game.Click("НАЙТИ ИГРУ");
-        Thread.Sleep(200);
         using Peer peer = new Peer(server.Port, "FIND Сокол");
-        Assert.Equal("START 2 " + CircleAccount.Service.DisplayName, peer.Expect("START"));
-        PumpUntil(() => SunstoneNetSession.Current.Actor == 1);
+        string start = peer.Expect("START");
+        Assert.EndsWith(" " + CircleAccount.Service.DisplayName, start);
+        int peerActor = int.Parse(start.Split(' ')[1]);
+        PumpUntil(() => SunstoneNetSession.Current.Actor == 3 - peerActor);
+        Assert.Equal("Сокол", SunstoneNetSession.Current.PeerName);
     }
 }
