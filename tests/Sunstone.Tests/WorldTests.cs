@@ -114,7 +114,8 @@ public class WorldTests
         director.minDelay = director.maxDelay = 5f;
         Game.PlayLive();
         Game.StopBots();
-        Game.Teleport(new Vector3(0f, 0f, 14f), Vector3.forward);
+        // Beside the robot's spawn, clear of the frozen bots, so nothing stands in its way.
+        Game.Teleport(new Vector3(-6f, 0f, 20f), Vector3.forward);
         EngineHost.Run(1f);
         Assert.NotNull(Game.Find<SunstoneEnemyKamikazeAI>());
         for (int i = 0; i < 480 && Game.Find<SunstoneEnemyKamikazeAI>() != null; i++) EngineHost.Step();
