@@ -20,7 +20,6 @@ namespace UnityEngine
             public MonoBehaviour target;
             public string method;
             public float time;
-            public float repeat;
             public int frame;
         }
 
@@ -187,13 +186,13 @@ namespace UnityEngine
             component.destroyed = true;
         }
 
-        internal static void ScheduleInvoke(MonoBehaviour target, string method, float delay, float repeat)
+        internal static void ScheduleInvoke(MonoBehaviour target, string method, float delay)
         {
-            invokes.Add(new InvokeEntry { target = target, method = method, time = Time.time + delay, repeat = repeat, frame = Time.frameCount });
+            invokes.Add(new InvokeEntry { target = target, method = method, time = Time.time + delay, frame = Time.frameCount });
         }
 
         internal static void CancelInvoke(MonoBehaviour target, string method) =>
-            invokes.RemoveAll(i => i.target == (Object)target && (method == null || i.method == method));
+            invokes.RemoveAll(i => i.target == (Object)target && i.method == method);
 
 
         private static IEnumerable<Behaviour> Running() =>
@@ -263,9 +262,8 @@ namespace UnityEngine
                     invokes.Remove(entry);
                     continue;
                 }
-                if (entry.repeat > 0f) entry.time += entry.repeat;
-                else invokes.Remove(entry);
-                if (!entry.target.isActiveAndEnabled && entry.repeat <= 0f && !entry.target.gameObject.activeInHierarchy) continue;
+                invokes.Remove(entry);
+                if (!entry.target.gameObject.activeInHierarchy) continue;
                 MethodInfo method = Message(entry.target.GetType(), entry.method);
                 if (method == null) continue;
                 try

@@ -275,9 +275,8 @@ namespace UnityEngine
             coroutines.Clear();
         }
 
-        public void Invoke(string methodName, float time) => Engine.ScheduleInvoke(this, methodName, time, -1f);
+        public void Invoke(string methodName, float time) => Engine.ScheduleInvoke(this, methodName, time);
         public void CancelInvoke(string methodName) => Engine.CancelInvoke(this, methodName);
-        public void CancelInvoke() => Engine.CancelInvoke(this, null);
     }
 
     public class ScriptableObject : Object
