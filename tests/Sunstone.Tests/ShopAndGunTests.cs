@@ -168,7 +168,7 @@ public class ShopAndGunTests
         Assert.Equal(1, thrower.fragCount);
         Assert.True(bot.CurrentHealth < bot.maxHealth);
 
-        DamageableTarget watcher = FaceBot("Enemy 02", 12f);
+        DamageableTarget watcher = FaceBot("Enemy 05", 12f);
         SunstoneEnemyShooter eyes = watcher.GetComponent<SunstoneEnemyShooter>();
         eyes.damage = 0;
         eyes.enabled = true;
