@@ -13,6 +13,7 @@ namespace UnityEngine
         private static readonly List<(Object target, float time)> destroyQueue = new List<(Object, float)>();
         private static readonly List<InvokeEntry> invokes = new List<InvokeEntry>();
         private static readonly Dictionary<(Type, string), MethodInfo> messageCache = new Dictionary<(Type, string), MethodInfo>();
+        private static readonly Dictionary<Type, int> executionOrders = new Dictionary<Type, int>();
         private static int addCounter;
 
         private sealed class InvokeEntry
@@ -42,8 +43,16 @@ namespace UnityEngine
             return found;
         }
 
-        internal static int ExecutionOrder(Type type) =>
-            type.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
+        /// <summary>Read once per type: the frame sorts every behaviour by it.</summary>
+        internal static int ExecutionOrder(Type type)
+        {
+            if (!executionOrders.TryGetValue(type, out int order))
+            {
+                order = type.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
+                executionOrders[type] = order;
+            }
+            return order;
+        }
 
         /// <summary>Finds a parameterless message (or one taking an argument type) on the type or its bases.</summary>
         internal static MethodInfo Message(Type type, string name, Type argument = null)
@@ -195,7 +204,7 @@ namespace UnityEngine
             invokes.RemoveAll(i => i.target == (Object)target && i.method == method);
 
 
-        private static IEnumerable<Behaviour> Running() =>
+        private static List<Behaviour> Running() =>
             gameObjects.ToArray()
                 .Where(g => !g.destroyed && g.activeInHierarchy)
                 .SelectMany(g => g.components.OfType<Behaviour>())
@@ -227,7 +236,7 @@ namespace UnityEngine
             Time.Advance(deltaTime);
             Physics.Step(deltaTime);
             RunStarts();
-            List<Behaviour> running = Running().ToList();
+            List<Behaviour> running = Running();
             foreach (Behaviour b in running)
             {
                 if (b.isActiveAndEnabled) Send(b, "Update");
@@ -246,6 +255,7 @@ namespace UnityEngine
                 }
             }
             RunInvokes();
+            // Recomputed: objects switched on during the frame draw this frame, as in Unity.
             GUI.RunPasses(Running().Where(b => Message(b.GetType(), "OnGUI") != null).ToList(), inputEvent);
             RunDestroys();
             SceneManagement.SceneManager.RunPendingLoad();

@@ -8,10 +8,6 @@ public class FieldTests
 {
     private static SunstonePlayerHealth Player() => Game.Player();
 
-    private static void Teleport(Vector3 position, Vector3 facing) => Game.Teleport(position, facing);
-
-    private static void StopBots() => Game.StopBots();
-
     [Fact]
     public void HoldingWWalksOnTheGround()
     {
@@ -32,7 +28,7 @@ public class FieldTests
     {
         Game.Start("Assault");
         Game.PlayLive();
-        Teleport(new Vector3(0f, 0f, 10f), Vector3.forward);
+        Game.Teleport(new Vector3(0f, 0f, 10f), Vector3.forward);
         EngineHost.Run(8f);
         Assert.True(Player().Health < 100);
         Assert.True(Game.Shows("HP " + Player().Health.ToString("000")));
@@ -43,10 +39,10 @@ public class FieldTests
     {
         Game.Start("Assault");
         Game.PlayLive();
-        StopBots();
+        Game.StopBots();
         DamageableTarget bot = Object.FindObjectsByType<DamageableTarget>(FindObjectsSortMode.None).First(t => t.name == "Enemy 01");
         Vector3 at = bot.transform.position - Vector3.forward * 6f;
-        Teleport(at, bot.transform.position - at);
+        Game.Teleport(at, bot.transform.position - at);
         SunstoneMatchManager match = Object.FindAnyObjectByType<SunstoneMatchManager>();
         EngineHost.KeyDown(KeyCode.Mouse0);
         EngineHost.Run(0.5f);
@@ -61,11 +57,11 @@ public class FieldTests
     {
         Game.Start("Assault");
         Game.PlayLive();
-        StopBots();
+        Game.StopBots();
         Player().ApplyDamage(50, Vector3.zero, null);
         int hurt = Player().Health;
         SunstonePickup pickup = Object.FindObjectsByType<SunstonePickup>(FindObjectsSortMode.None).First(p => p.type == SunstonePickupType.Health);
-        Teleport(pickup.transform.position - Vector3.forward * 4f + Vector3.down * 0.5f, Vector3.forward);
+        Game.Teleport(pickup.transform.position - Vector3.forward * 4f + Vector3.down * 0.5f, Vector3.forward);
         EngineHost.KeyDown(KeyCode.W);
         EngineHost.Run(1.5f);
         EngineHost.KeyUp(KeyCode.W);
@@ -77,8 +73,8 @@ public class FieldTests
     {
         Game.Start("Assault");
         Game.PlayLive();
-        StopBots();
-        Teleport(new Vector3(0f, 0f, 6f), Vector3.forward);
+        Game.StopBots();
+        Game.Teleport(new Vector3(0f, 0f, 6f), Vector3.forward);
         EngineHost.Step();
         EngineHost.KeyDown(KeyCode.E);
         EngineHost.Run(2f);

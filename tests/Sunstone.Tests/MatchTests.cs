@@ -8,7 +8,7 @@ public class MatchTests
 {
     private static SunstoneRoundManager Rounds() => Object.FindAnyObjectByType<SunstoneRoundManager>();
     private static SunstoneMatchManager Match() => Object.FindAnyObjectByType<SunstoneMatchManager>();
-    private static SunstonePlayerHealth Player() => Object.FindAnyObjectByType<SunstonePlayerHealth>();
+    private static SunstonePlayerHealth Player() => Game.Player();
     private static DamageableTarget[] Bots() => Object.FindObjectsByType<DamageableTarget>(FindObjectsSortMode.None);
 
     private static void Kill(DamageableTarget bot, bool headshot)
