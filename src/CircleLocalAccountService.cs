@@ -151,7 +151,9 @@ public sealed class CircleLocalAccountService : ICircleAccountService
     {
         state.circles = Mathf.Max(0, circles);
         state.playerXp = Mathf.Max(0, playerXp);
-        if (!string.IsNullOrWhiteSpace(displayName)) state.displayName = displayName;
+        // The server's name is taken only while the local name is still the default, so a rename
+        // made here is not undone by a name the server learned earlier.
+        if (!string.IsNullOrWhiteSpace(displayName) && state.displayName == DefaultName) state.displayName = displayName;
         Commit();
     }
 

@@ -168,8 +168,8 @@ public sealed class SunstoneMelee : MonoBehaviour
             // Captured before ApplyDamage so kill XP is given only when this hit ends a live
             // target.
             bool wasAlive = target.IsAlive;
-            target.ApplyDamage(damage, hit.point, hit.normal, gameObject);
             matchManager?.RegisterHit(target, false);
+            target.ApplyDamage(damage, hit.point, hit.normal, gameObject);
             SunstoneAudio.Play2D("hit", 0.6f);
             string weaponName = pendingIsKnife ? "Нож" : pendingIsKick ? "Удар ногой" : "Кулаки";
             CircleAccount.Service.AddWeaponXp(weaponName, 2);
@@ -474,8 +474,8 @@ public sealed class SunstoneProjectile : MonoBehaviour
                     // Captured before damage so XP for the kill is given only to the blast that
                     // ended a live target.
                     bool wasAlive = target.IsAlive;
-                    target.ApplyDamage(amount, point, normal, owner);
                     matchManager?.RegisterHit(target, false);
+                    target.ApplyDamage(amount, point, normal, owner);
                     if (!string.IsNullOrEmpty(sourceWeaponName))
                     {
                         CircleAccount.Service.AddWeaponXp(sourceWeaponName, 2);

@@ -269,8 +269,8 @@ public sealed class SunstoneWeapon : MonoBehaviour
                 // actually kills, not on later hits to a corpse.
                 bool wasAlive = target.IsAlive;
                 int computedDamage = Mathf.RoundToInt(profile.damage * SunstoneProgression.DamageMultiplier(profile.weaponName) * (hitbox != null ? hitbox.damageMultiplier : 1f));
-                target.ApplyDamage(computedDamage, hit.point, hit.normal, gameObject);
                 matchManager?.RegisterHit(target, crit);
+                target.ApplyDamage(computedDamage, hit.point, hit.normal, gameObject);
                 SunstoneAudio.Play2D(crit ? "headshot" : "hit", 0.55f, 1f);
                 CircleAccount.Service.AddWeaponXp(profile.weaponName, 2);
                 if (wasAlive && !target.IsAlive)

@@ -74,4 +74,34 @@ public class AccountServerTests
             server.StopAsync().Wait();
         }
     }
+
+    [Fact]
+    public void AFreshAccountTakesTheServersNameButARenameMadeHereStays()
+    {
+        int port = FreePort();
+        string baseUrl = "http://127.0.0.1:" + port;
+        Game.Start("Assault");
+        CircleApiConfig config = ScriptableObject.CreateInstance<CircleApiConfig>();
+        config.baseUrl = baseUrl;
+        WebApplication server = CircleServer.Build(new[] { "--urls", baseUrl });
+        server.StartAsync().Wait();
+        try
+        {
+            string userId = new CircleLocalAccountService().UserId;
+            Http.PostAsync(baseUrl + "/v1/scores", new StringContent(
+                "{\"userId\":\"" + userId + "\",\"playerName\":\"Сокол\",\"score\":300,\"day\":\"" + DateTime.Now.ToString("yyyy-MM-dd") + "\"}", Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+            CircleApiAccountService fresh = new CircleApiAccountService(config);
+            PumpUntil(() => fresh.SyncStatus == "синхронизировано");
+            Assert.Equal("Сокол", fresh.DisplayName);
+
+            fresh.DisplayName = "Беркут";
+            CircleApiAccountService restarted = new CircleApiAccountService(config);
+            PumpUntil(() => restarted.SyncStatus == "синхронизировано");
+            Assert.Equal("Беркут", restarted.DisplayName);
+        }
+        finally
+        {
+            server.StopAsync().Wait();
+        }
+    }
 }

@@ -38,11 +38,14 @@ public class MenuTests
     {
         Game.Start("Assault");
         Game.PlayLive();
+        int ammo = Game.Find<SunstoneWeapon>().CurrentAmmo;
         EngineHost.Press(KeyCode.Escape);
         Game.Click("НАСТРОЙКИ");
         Assert.True(Game.Shows("СОХРАНИТЬ"));
         Game.Click("СОХРАНИТЬ");
         Game.Click("ПРОДОЛЖИТЬ");
+        EngineHost.Step();
+        Assert.Equal(ammo, Game.Find<SunstoneWeapon>().CurrentAmmo);
         Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
         Assert.False(Game.Shows("ПАУЗА"));
     }

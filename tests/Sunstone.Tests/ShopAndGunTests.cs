@@ -111,6 +111,21 @@ public class ShopAndGunTests
     }
 
     [Fact]
+    public void AKillingHeadshotPaysTheHeadshotBonusAndIsMarkedInTheFeed()
+    {
+        Game.Start("Assault");
+        SunstoneRoundManager rounds = Game.PlayLive();
+        Game.StopBots();
+        DamageableTarget bot = FaceBot("Enemy 01", 8f);
+        bot.ApplyDamage(bot.CurrentHealth - 1, bot.transform.position, Vector3.up, null);
+        int cash = rounds.Cash;
+        EngineHost.Press(KeyCode.Mouse0);
+        Assert.False(bot.IsAlive);
+        Assert.Equal(cash + 400, rounds.Cash);
+        Assert.True(Game.Shows("☠ "));
+    }
+
+    [Fact]
     public void TheRpgFiresAProjectileWhoseBlastHurtsBots()
     {
         Game.Start("Assault");
