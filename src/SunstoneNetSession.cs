@@ -11,7 +11,8 @@ using UnityEngine.SceneManagement;
 /// <summary>
 /// A two-player match through the match server. Lines from the server are read on a background
 /// thread and handled on the main thread. Side 1 runs the rounds and tells side 2, which follows
-/// with the outcome turned round; each side shows the other as "Remote Player", sends its
+/// with the outcome and its reason turned round; each side shows the other as a body named after
+/// the peer, sends its
 /// position, its deaths, chat lines, seats and shells, and sends damage done to the remote body
 /// instead of applying it. Nothing here exists in single-player play.
 /// </summary>
@@ -127,7 +128,7 @@ public sealed class SunstoneNetSession : MonoBehaviour
                 if (Actor == 2) rounds?.NetGoLive();
                 break;
             case "OUTCOME":
-                if (Actor == 2) rounds?.NetEndRound(words[1] != "1", string.Join(" ", words, 2, words.Length - 2));
+                if (Actor == 2) rounds?.NetEndRound(words[1] != "1", TurnReason(string.Join(" ", words, 2, words.Length - 2)));
                 break;
             case "MATCHEND":
                 if (Actor == 2) rounds?.NetFinishMatch(words[1] != "1");
@@ -191,7 +192,12 @@ public sealed class SunstoneNetSession : MonoBehaviour
             seats[i].OccupancyChanged += occupied => Send($"SEAT {index} {(occupied ? 1 : 0)}");
         }
         if (matchManager != null) matchManager.PlayerDied += OnLocalDeath;
-        if (chat != null) chat.MessageSent += OnChat;
+        if (chat != null)
+        {
+            chat.MessageSent += OnChat;
+            // There is no bot ally in a duel to answer.
+            chat.suppressBotReplies = true;
+        }
         if (rounds != null)
         {
             rounds.RoundStarted += OnRoundStarted;
@@ -213,7 +219,7 @@ public sealed class SunstoneNetSession : MonoBehaviour
 
     private void BuildRemoteBody()
     {
-        GameObject body = new GameObject("Remote Player");
+        GameObject body = new GameObject(PeerName);
         body.SetActive(false);
         CapsuleCollider capsule = body.AddComponent<CapsuleCollider>();
         capsule.center = new Vector3(0f, 0.9f, 0f);
@@ -260,7 +266,29 @@ public sealed class SunstoneNetSession : MonoBehaviour
 
     private void OnRoundLive() => Send("LIVE");
 
-    private void OnRoundOutcome(bool won, string reason) => Send($"OUTCOME {(won ? 1 : 0)} {reason.Replace('\n', ' ')}");
+    private void OnRoundOutcome(bool won, string reason)
+    {
+        // A death that ends the round gets here before OnLocalDeath (the round manager subscribed to
+        // PlayerDied first), so DIED is sent first and the other side's kill counts while its round
+        // is still live; the later DIED finds the body already down there.
+        if (playerHealth != null && !playerHealth.IsAlive) Send("DIED");
+        Send($"OUTCOME {(won ? 1 : 0)} {reason.Replace('\n', ' ')}");
+    }
+
+    /// <summary>
+    /// Side 1's reason as side 2 reads it: a kill and a death change places, and a time-out that side
+    /// 1 lost is only a time-out. A captured core reads the same on both sides.
+    /// </summary>
+    private static string TurnReason(string reason)
+    {
+        switch (reason)
+        {
+            case "КОМАНДА ПРОТИВНИКА УНИЧТОЖЕНА": return "ВЫ ПОГИБЛИ — РАУНД ПРОИГРАН";
+            case "ВЫ ПОГИБЛИ — РАУНД ПРОИГРАН": return "КОМАНДА ПРОТИВНИКА УНИЧТОЖЕНА";
+            case "ВРЕМЯ ВЫШЛО — РАУНД ПРОИГРАН": return "ВРЕМЯ ВЫШЛО";
+            default: return reason;
+        }
+    }
 
     private void OnMatchEnded() => Send($"MATCHEND {(rounds.PlayerWonMatch ? 1 : 0)}");
 
@@ -268,7 +296,8 @@ public sealed class SunstoneNetSession : MonoBehaviour
     private void Left()
     {
         bool inMatch = Actor != 0;
-        Status = inMatch ? "соперник вышел" : "соединение закрыто";
+        // A server's error stays on the status line: the server closes right after it.
+        if (inMatch || !Status.StartsWith("ошибка")) Status = inMatch ? "соперник вышел" : "соединение закрыто";
         Close();
         if (inMatch)
         {

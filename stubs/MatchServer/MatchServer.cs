@@ -76,10 +76,11 @@ public sealed class MatchServer : IDisposable
                 client.Close();
                 return;
             }
-            await player.paired.Task;
             string line;
+            // Read while waiting too, so a player who closes before pairing is dropped by Leave.
             while ((line = await reader.ReadLineAsync()) != null)
             {
+                await player.paired.Task;
                 player.peer.Send(line);
             }
         }

@@ -98,8 +98,7 @@ public class NetTests
         peer.Expect("POS");
 
         peer.Send("POS 10 0 -4 180");
-        PumpUntil(() => GameObject.Find("Remote Player").transform.position.z == -4f);
-        Assert.Equal("Сокол", GameObject.Find("Remote Player").GetComponent<DamageableTarget>().targetName);
+        PumpUntil(() => GameObject.Find("Сокол").transform.position.z == -4f);
         peer.Send("HIT 25 0");
         PumpUntil(() => Game.Player().Health == 75);
 
@@ -113,6 +112,15 @@ public class NetTests
         Assert.StartsWith("OUTCOME 1", peer.Expect("OUTCOME"));
         Assert.Equal(1, rounds.RoundWins);
         Assert.True(rounds.Cash >= cash + 300);
+        Assert.True(Game.Shows("▶  Сокол"));
+
+        // The player's own death ends round 2: DIED goes out before OUTCOME, so the other side's
+        // round is still live when its kill arrives.
+        peer.Expect("ROUND 2");
+        peer.Expect("LIVE");
+        peer.Send("HIT 500 0");
+        peer.Expect("DIED");
+        Assert.StartsWith("OUTCOME 0", peer.Expect("OUTCOME"));
     }
 
     [Fact]
@@ -125,17 +133,29 @@ public class NetTests
         var codeLabel = EngineHost.Drawn.First(d => d.text == "ВОЙТИ ПО КОДУ");
         var field = EngineHost.Drawn.Last(d => d.rect.y == codeLabel.rect.y && d.rect.x < codeLabel.rect.x && d.text == "");
         EngineHost.Click(field.rect.center.x, field.rect.center.y);
+        EngineHost.Type("x");
+        Game.Click("ВОЙТИ ПО КОДУ");
+        PumpUntil(() => Game.Shows("ошибка: unknown code x"));
+        EngineHost.Run(0.5f);
+        Assert.True(Game.Shows("ошибка: unknown code x"));
+        EngineHost.Click(field.rect.center.x, field.rect.center.y);
+        EngineHost.Press(KeyCode.Backspace);
         EngineHost.Type(code);
         Game.Click("ВОЙТИ ПО КОДУ");
         Assert.Equal("START 1 " + CircleAccount.Service.DisplayName, peer.Expect("START"));
         SunstoneRoundManager rounds = Game.Find<SunstoneRoundManager>();
         PumpUntil(() => rounds.remoteControlled && rounds.RoundIndex == 1);
+        Assert.True(Game.Find<SunstoneChat>().suppressBotReplies);
 
         peer.Send("ROUND 1");
         peer.Send("LIVE");
         PumpUntil(() => rounds.State == SunstoneRoundState.Live);
-        peer.Send("OUTCOME 1 КОМАНДА ПРОТИВНИКА УНИЧТОЖЕНА");
-        PumpUntil(() => rounds.RoundLosses == 1);
+        int cash = rounds.Cash;
+        peer.Send("DIED");
+        peer.Send("OUTCOME 0 ВЫ ПОГИБЛИ — РАУНД ПРОИГРАН");
+        PumpUntil(() => rounds.RoundWins == 1);
+        Assert.Equal(cash + 300 + 1500, rounds.Cash);
+        Assert.EndsWith("\nКОМАНДА ПРОТИВНИКА УНИЧТОЖЕНА", rounds.RoundBanner);
         peer.Send("ROUND 2");
         PumpUntil(() => rounds.RoundIndex == 2 && rounds.State == SunstoneRoundState.Buy);
 
@@ -163,6 +183,9 @@ public class NetTests
         Assert.Contains("Беркут", CircleAccount.Service.Friends);
         Assert.True(Game.Shows("• Беркут"));
 
+        // A searcher who quits before pairing is dropped, not paired with the next one.
+        new Peer(server.Port, "FIND Гость").Dispose();
+        Thread.Sleep(300);
         Game.Click("НАЙТИ ИГРУ");
         using Peer peer = new Peer(server.Port, "FIND Сокол");
         string start = peer.Expect("START");
