@@ -16,8 +16,6 @@ public sealed class SunstoneMultiplayerPanel : MonoBehaviour
     private GUIStyle titleStyle, labelStyle, buttonStyle;
     private Texture2D panelTex, buttonTex, accentTex;
 
-    public bool IsOpen => open;
-
     private void Awake()
     {
         SunstoneMatchServerConfig config = Resources.Load<SunstoneMatchServerConfig>("MatchServerConfig");

@@ -21,7 +21,6 @@ public sealed class SunstoneNetSession : MonoBehaviour
     public static SunstoneNetSession Current { get; private set; }
 
     public string Status { get; private set; } = "";
-    public string Code { get; private set; } = "";
     /// <summary>1 for the side that searched or hosted first, 2 for the other; 0 before START.</summary>
     public int Actor { get; private set; }
     public string PeerName { get; private set; } = "";
@@ -109,7 +108,6 @@ public sealed class SunstoneNetSession : MonoBehaviour
         switch (words[0])
         {
             case "CODE":
-                Code = rest;
                 Status = "код дуэли: " + rest;
                 break;
             case "ERROR":

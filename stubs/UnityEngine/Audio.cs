@@ -14,7 +14,6 @@ namespace UnityEngine
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public float length => frequency > 0 ? (float)samples / frequency : 0f;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };
@@ -28,8 +27,6 @@ namespace UnityEngine
 
     public sealed class AudioSource : Behaviour
     {
-        private float playedAt = float.NegativeInfinity;
-
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
@@ -44,16 +41,7 @@ namespace UnityEngine
         public bool loop { get; set; }
         public AudioRolloffMode rolloffMode { get; set; }
 
-        /// <summary>Playing for the clip's length after Play.</summary>
-        public bool isPlaying => clip != null && (loop || Time.time - playedAt < clip.length / Mathf.Max(0.01f, Mathf.Abs(pitch)));
-
-        public void Play()
-        {
-            playedAt = Time.time;
-            AudioListener.Played(clip);
-        }
-
-        public void Stop() { playedAt = float.NegativeInfinity; }
+        public void Play() => AudioListener.Played(clip);
     }
 
     public sealed class AudioListener : Behaviour

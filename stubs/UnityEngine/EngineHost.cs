@@ -49,9 +49,6 @@ namespace StandIn
             RunInitializers(RuntimeInitializeLoadType.AfterSceneLoad);
         }
 
-        /// <summary>Loads a scene by name at once, as the game's own LoadScene does at the end of a frame.</summary>
-        public static void LoadScene(string scene) => SceneManager.LoadNow(scene);
-
         private static void RunInitializers(RuntimeInitializeLoadType when)
         {
             foreach (Assembly assembly in GameAssemblies())
@@ -121,7 +118,7 @@ namespace StandIn
 
         public static void KeyUp(KeyCode key)
         {
-            if (Input.held.Remove(key)) Input.up.Add(key);
+            Input.held.Remove(key);
         }
 
         /// <summary>Key (or mouse button) down for one frame, then up for the next.</summary>

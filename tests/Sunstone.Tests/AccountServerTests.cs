@@ -1,13 +1,10 @@
 using System;
-using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using Microsoft.AspNetCore.Builder;
-using StandIn;
 using UnityEngine;
 using Xunit;
 
@@ -24,18 +21,6 @@ public class AccountServerTests
         return port;
     }
 
-    /// <summary>Runs frames until the condition holds (the requests take wall time).</summary>
-    private static void PumpUntil(Func<bool> condition)
-    {
-        Stopwatch watch = Stopwatch.StartNew();
-        while (!condition() && watch.Elapsed < TimeSpan.FromSeconds(20))
-        {
-            EngineHost.Step();
-            Thread.Sleep(2);
-        }
-        Assert.True(condition());
-    }
-
     private static string Get(string url) => Http.GetStringAsync(url).Result;
 
     [Fact]
@@ -47,7 +32,7 @@ public class AccountServerTests
         CircleApiConfig config = ScriptableObject.CreateInstance<CircleApiConfig>();
         config.baseUrl = baseUrl;
         CircleApiAccountService account = new CircleApiAccountService(config);
-        PumpUntil(() => account.SyncStatus.StartsWith("оффлайн"));
+        Game.PumpUntil(() => account.SyncStatus.StartsWith("оффлайн"));
 
         account.AddCircles(100, "match");
         Assert.True(account.TrySpendCircles(30, "seat"));
@@ -59,13 +44,13 @@ public class AccountServerTests
         try
         {
             string accountUrl = baseUrl + "/v1/accounts/" + account.UserId;
-            PumpUntil(() => Get(accountUrl).Contains("\"circles\":70"));
+            Game.PumpUntil(() => Get(accountUrl).Contains("\"circles\":70"));
 
             string day = DateTime.Now.ToString("yyyy-MM-dd");
             Http.PostAsync(baseUrl + "/v1/scores", new StringContent(
                 "{\"userId\":\"other\",\"playerName\":\"Сокол\",\"score\":900,\"day\":\"" + day + "\"}", Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
             account.SubmitDailyScore(640);
-            PumpUntil(() => account.GetDailyTop(10).Count == 2);
+            Game.PumpUntil(() => account.GetDailyTop(10).Count == 2);
             Assert.Equal(new[] { "Сокол", "Оператор" }, account.GetDailyTop(10).Select(e => e.playerName));
             Assert.Contains("\"displayName\":\"Оператор\"", Get(accountUrl));
         }
@@ -91,12 +76,12 @@ public class AccountServerTests
             Http.PostAsync(baseUrl + "/v1/scores", new StringContent(
                 "{\"userId\":\"" + userId + "\",\"playerName\":\"Сокол\",\"score\":300,\"day\":\"" + DateTime.Now.ToString("yyyy-MM-dd") + "\"}", Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
             CircleApiAccountService fresh = new CircleApiAccountService(config);
-            PumpUntil(() => fresh.SyncStatus == "синхронизировано");
+            Game.PumpUntil(() => fresh.SyncStatus == "синхронизировано");
             Assert.Equal("Сокол", fresh.DisplayName);
 
             fresh.DisplayName = "Беркут";
             CircleApiAccountService restarted = new CircleApiAccountService(config);
-            PumpUntil(() => restarted.SyncStatus == "синхронизировано");
+            Game.PumpUntil(() => restarted.SyncStatus == "синхронизировано");
             Assert.Equal("Беркут", restarted.DisplayName);
         }
         finally

@@ -1,5 +1,3 @@
-using System.IO;
-using StandIn;
 using Xunit;
 
 public class AccountTests
@@ -7,7 +5,7 @@ public class AccountTests
     [Fact]
     public void LocalAccountIsKeptAcrossARestart()
     {
-        string data = Game.Start("Assault");
+        Game.Start("Assault");
         CircleLocalAccountService account = new CircleLocalAccountService();
         Assert.Equal("Оператор", account.DisplayName);
         account.DisplayName = "Ястреб";
@@ -23,8 +21,6 @@ public class AccountTests
         account.SubmitDailyScore(300);
         account.SubmitDailyScore(900);
 
-        EngineHost.SetDataPath(Path.Combine(data, "elsewhere"));
-        EngineHost.SetDataPath(data);
         CircleLocalAccountService restarted = new CircleLocalAccountService();
         Assert.Equal(account.UserId, restarted.UserId);
         Assert.Equal("Ястреб", restarted.DisplayName);

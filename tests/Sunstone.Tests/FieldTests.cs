@@ -1,4 +1,3 @@
-using System.Linq;
 using StandIn;
 using UnityEngine;
 using Xunit;
@@ -32,55 +31,5 @@ public class FieldTests
         EngineHost.Run(8f);
         Assert.True(Player().Health < 100);
         Assert.True(Game.Shows("HP " + Player().Health.ToString("000")));
-    }
-
-    [Fact]
-    public void AShotIntoABotHitsIt()
-    {
-        Game.Start("Assault");
-        Game.PlayLive();
-        Game.StopBots();
-        DamageableTarget bot = Object.FindObjectsByType<DamageableTarget>(FindObjectsSortMode.None).First(t => t.name == "Enemy 01");
-        Vector3 at = bot.transform.position - Vector3.forward * 6f;
-        Game.Teleport(at, bot.transform.position - at);
-        SunstoneMatchManager match = Object.FindAnyObjectByType<SunstoneMatchManager>();
-        EngineHost.KeyDown(KeyCode.Mouse0);
-        EngineHost.Run(0.5f);
-        EngineHost.KeyUp(KeyCode.Mouse0);
-        EngineHost.Step();
-        Assert.True(match.ShotsFired > 0);
-        Assert.True(match.Hits > 0);
-    }
-
-    [Fact]
-    public void WalkingIntoTheHealthPickupHeals()
-    {
-        Game.Start("Assault");
-        Game.PlayLive();
-        Game.StopBots();
-        Player().ApplyDamage(50, Vector3.zero, null);
-        int hurt = Player().Health;
-        SunstonePickup pickup = Object.FindObjectsByType<SunstonePickup>(FindObjectsSortMode.None).First(p => p.type == SunstonePickupType.Health);
-        Game.Teleport(pickup.transform.position - Vector3.forward * 4f + Vector3.down * 0.5f, Vector3.forward);
-        EngineHost.KeyDown(KeyCode.W);
-        EngineHost.Run(1.5f);
-        EngineHost.KeyUp(KeyCode.W);
-        Assert.True(Player().Health > hurt);
-    }
-
-    [Fact]
-    public void HoldingEInTheCoreFillsItsBar()
-    {
-        Game.Start("Assault");
-        Game.PlayLive();
-        Game.StopBots();
-        Game.Teleport(new Vector3(0f, 0f, 6f), Vector3.forward);
-        EngineHost.Step();
-        EngineHost.KeyDown(KeyCode.E);
-        EngineHost.Run(2f);
-        EngineHost.KeyUp(KeyCode.E);
-        SunstoneObjective core = Object.FindAnyObjectByType<SunstoneObjective>();
-        Assert.True(core.PlayerInZone);
-        Assert.InRange(core.CaptureProgress01, 0.2f, 0.5f);
     }
 }

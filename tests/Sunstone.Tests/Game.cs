@@ -1,6 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using StandIn;
 using UnityEngine;
 using Xunit;
@@ -64,6 +66,18 @@ internal static class Game
         EngineHost.Run(seconds);
         EngineHost.KeyUp(key);
         EngineHost.Step();
+    }
+
+    /// <summary>Runs frames until the condition holds (the servers answer in wall time).</summary>
+    public static void PumpUntil(Func<bool> condition)
+    {
+        Stopwatch watch = Stopwatch.StartNew();
+        while (!condition() && watch.Elapsed < TimeSpan.FromSeconds(20))
+        {
+            EngineHost.Step();
+            Thread.Sleep(1);
+        }
+        Assert.True(condition());
     }
 
     /// <summary>From the main menu through the buy phase into the live round.</summary>

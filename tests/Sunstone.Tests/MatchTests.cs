@@ -31,6 +31,7 @@ public class MatchTests
         Game.Click("ИГРАТЬ");
         SunstoneRoundManager rounds = Rounds();
         Assert.Equal(4f, rounds.StateTimer, 1);
+        Assert.True(Game.Shows("BUY MENU"));
         EngineHost.Run(3.9f);
         Assert.Equal(SunstoneRoundState.Buy, rounds.State);
         EngineHost.Run(0.2f);

@@ -60,17 +60,6 @@ public class NetTests
         public void Dispose() => client.Close();
     }
 
-    private static void PumpUntil(Func<bool> condition)
-    {
-        Stopwatch watch = Stopwatch.StartNew();
-        while (!condition() && watch.Elapsed < TimeSpan.FromSeconds(15))
-        {
-            EngineHost.Step();
-            Thread.Sleep(1);
-        }
-        Assert.True(condition());
-    }
-
     private static MatchServer StartServer()
     {
         MatchServer server = new MatchServer(0);
@@ -85,9 +74,8 @@ public class NetTests
         Game.Start("Assault");
         using MatchServer server = StartServer();
         Game.Click("СОЗДАТЬ ДУЭЛЬ");
-        PumpUntil(() => SunstoneNetSession.Current.Code.Length == 6);
-        string code = SunstoneNetSession.Current.Code;
-        Assert.True(Game.Shows("код дуэли: " + code));
+        Game.PumpUntil(() => Game.Shows("код дуэли: "));
+        string code = EngineHost.Drawn.First(d => d.text.Contains("код дуэли: ")).text.Split(' ').Last();
 
         using Peer peer = new Peer(server.Port, "JOIN " + code + " Сокол");
         Assert.Equal("START 2 " + CircleAccount.Service.DisplayName, peer.Expect("START"));
@@ -98,9 +86,9 @@ public class NetTests
         peer.Expect("POS");
 
         peer.Send("POS 10 0 -4 180");
-        PumpUntil(() => GameObject.Find("Сокол").transform.position.z == -4f);
+        Game.PumpUntil(() => GameObject.Find("Сокол").transform.position.z == -4f);
         peer.Send("HIT 25 0");
-        PumpUntil(() => Game.Player().Health == 75);
+        Game.PumpUntil(() => Game.Player().Health == 75);
 
         Game.Teleport(new Vector3(10f, 0f, -10f), Vector3.forward);
         EngineHost.Press(KeyCode.Mouse0);
@@ -135,7 +123,7 @@ public class NetTests
         EngineHost.Click(field.rect.center.x, field.rect.center.y);
         EngineHost.Type("x");
         Game.Click("ВОЙТИ ПО КОДУ");
-        PumpUntil(() => Game.Shows("ошибка: unknown code x"));
+        Game.PumpUntil(() => Game.Shows("ошибка: unknown code x"));
         EngineHost.Run(0.5f);
         Assert.True(Game.Shows("ошибка: unknown code x"));
         EngineHost.Click(field.rect.center.x, field.rect.center.y);
@@ -144,26 +132,26 @@ public class NetTests
         Game.Click("ВОЙТИ ПО КОДУ");
         Assert.Equal("START 1 " + CircleAccount.Service.DisplayName, peer.Expect("START"));
         SunstoneRoundManager rounds = Game.Find<SunstoneRoundManager>();
-        PumpUntil(() => rounds.remoteControlled && rounds.RoundIndex == 1);
+        Game.PumpUntil(() => rounds.remoteControlled && rounds.RoundIndex == 1);
         Assert.True(Game.Find<SunstoneChat>().suppressBotReplies);
 
         peer.Send("ROUND 1");
         peer.Send("LIVE");
-        PumpUntil(() => rounds.State == SunstoneRoundState.Live);
+        Game.PumpUntil(() => rounds.State == SunstoneRoundState.Live);
         int cash = rounds.Cash;
         peer.Send("DIED");
         peer.Send("OUTCOME 0 ВЫ ПОГИБЛИ — РАУНД ПРОИГРАН");
-        PumpUntil(() => rounds.RoundWins == 1);
+        Game.PumpUntil(() => rounds.RoundWins == 1);
         Assert.Equal(cash + 300 + 1500, rounds.Cash);
         Assert.EndsWith("\nКОМАНДА ПРОТИВНИКА УНИЧТОЖЕНА", rounds.RoundBanner);
         peer.Send("ROUND 2");
-        PumpUntil(() => rounds.RoundIndex == 2 && rounds.State == SunstoneRoundState.Buy);
+        Game.PumpUntil(() => rounds.RoundIndex == 2 && rounds.State == SunstoneRoundState.Buy);
 
         peer.Send("CHAT привет");
-        PumpUntil(() => Game.Shows("привет"));
+        Game.PumpUntil(() => Game.Shows("привет"));
 
         peer.Dispose();
-        PumpUntil(() => rounds == null);
+        Game.PumpUntil(() => rounds == null);
         EngineHost.Step();
         Assert.True(Game.Shows("ИГРАТЬ"));
         Assert.False(Game.Find<SunstoneRoundManager>().remoteControlled);
@@ -191,7 +179,7 @@ public class NetTests
         string start = peer.Expect("START");
         Assert.EndsWith(" " + CircleAccount.Service.DisplayName, start);
         int peerActor = int.Parse(start.Split(' ')[1]);
-        PumpUntil(() => SunstoneNetSession.Current.Actor == 3 - peerActor);
+        Game.PumpUntil(() => SunstoneNetSession.Current.Actor == 3 - peerActor);
         Assert.Equal("Сокол", SunstoneNetSession.Current.PeerName);
     }
 }

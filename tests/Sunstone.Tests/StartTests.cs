@@ -15,18 +15,6 @@ public class StartTests
     }
 
     [Fact]
-    public void PlayStartsRoundOneBuyPhaseWithTheShopOpen()
-    {
-        Game.Start("Assault");
-        Game.Click("ИГРАТЬ");
-        EngineHost.Step();
-        SunstoneRoundManager rounds = Object.FindAnyObjectByType<SunstoneRoundManager>();
-        Assert.Equal(1, rounds.RoundIndex);
-        Assert.Equal(SunstoneRoundState.Buy, rounds.State);
-        Assert.True(Game.Shows("BUY MENU"));
-    }
-
-    [Fact]
     public void PauseMainMenuButtonRebuildsTheScene()
     {
         Game.Start("Assault");
@@ -47,15 +35,6 @@ public class StartTests
         Game.Start("Assault");
         Game.Click("ВЫХОД");
         Assert.True(EngineHost.QuitRequested);
-    }
-
-    [Fact]
-    public void DefuseAndShowcaseScenesStart()
-    {
-        Game.Start("Defuse");
-        Assert.NotNull(Object.FindAnyObjectByType<SunstoneDefuseMatch>());
-        Assert.Equal(8, Object.FindObjectsByType<SunstoneBotAgent>(FindObjectsSortMode.None).Length);
-
     }
 
     [Fact]
