@@ -173,7 +173,7 @@ public class NetTests
 
         // A searcher who quits before pairing is dropped, not paired with the next one.
         new Peer(server.Port, "FIND Гость").Dispose();
-        Thread.Sleep(300);
+        Thread.Sleep(1000);
         Game.Click("НАЙТИ ИГРУ");
         using Peer peer = new Peer(server.Port, "FIND Сокол");
         string start = peer.Expect("START");

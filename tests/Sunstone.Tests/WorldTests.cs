@@ -84,6 +84,10 @@ public class WorldTests
         Game.Hold(KeyCode.Mouse0, 0.3f);
         Assert.True(wall.GetComponent<Collider>().enabled);
         Assert.Contains(Object.FindObjectsByType<Transform>(FindObjectsSortMode.None), t => t.name.Contains("Debris") || t.name.Contains("Chip"));
+        // Two magazines: chips knocked off the wall fly into the line of fire and take some shots.
+        Game.Hold(KeyCode.Mouse0, 3f);
+        EngineHost.Press(KeyCode.R);
+        EngineHost.Run(2.5f);
         Game.Hold(KeyCode.Mouse0, 3f);
         Assert.False(wall.GetComponent<Collider>().enabled);
     }
