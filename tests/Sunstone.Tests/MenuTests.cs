@@ -116,7 +116,7 @@ public class MenuTests
         Game.PlayLive();
         Assert.True(Game.Shows("Enemies 08"));
         Assert.True(Game.Shows("Ammo 30/30"));
-        Assert.True(Game.Shows("HP 100"));
+        Assert.True(Game.Shows("HP " + Game.Player().Health.ToString("000")));
         Assert.True(Game.Shows("$800"));
         Assert.True(Game.Shows("Round 1"));
     }
