@@ -116,7 +116,9 @@ public class ShopAndGunTests
         Game.Start("Assault");
         SunstoneRoundManager rounds = Game.PlayLive();
         Game.StopBots();
-        DamageableTarget bot = FaceBot("Enemy 01", 8f);
+        DamageableTarget bot = Game.Bot("Enemy 01");
+        // The eye (1.62 m above the feet) level with the head sphere, 8 m south of it.
+        Game.Teleport(bot.GetComponentInChildren<SunstoneHitbox>().transform.position - new Vector3(0f, 1.62f, 8f), Vector3.forward);
         bot.ApplyDamage(bot.CurrentHealth - 1, bot.transform.position, Vector3.up, null);
         int cash = rounds.Cash;
         EngineHost.Press(KeyCode.Mouse0);
