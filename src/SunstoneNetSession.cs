@@ -12,9 +12,8 @@ using UnityEngine.SceneManagement;
 /// A two-player match through the match server. Lines from the server are read on a background
 /// thread and handled on the main thread. Side 1 runs the rounds and tells side 2, which follows
 /// with the outcome and its reason turned round; each side shows the other as a body named after
-/// the peer, sends its
-/// position, its deaths, chat lines, seats and shells, and sends damage done to the remote body
-/// instead of applying it. Nothing here exists in single-player play.
+/// the peer, sends its position, its deaths, chat lines, seats and shells, and sends damage done to
+/// the remote body instead of applying it. Nothing here exists in single-player play.
 /// </summary>
 public sealed class SunstoneNetSession : MonoBehaviour
 {

@@ -23,14 +23,26 @@ public class AccountServerTests
 
     private static string Get(string url) => Http.GetStringAsync(url).Result;
 
+    /// <summary>Starts the game and returns an account config that points at a free port on this machine.</summary>
+    private static CircleApiConfig StartWithServerAddress()
+    {
+        Game.Start("Assault");
+        CircleApiConfig config = ScriptableObject.CreateInstance<CircleApiConfig>();
+        config.baseUrl = "http://127.0.0.1:" + FreePort();
+        return config;
+    }
+
+    /// <summary>Posts today's score straight to the server, as another copy of the game would.</summary>
+    private static void PostScore(string baseUrl, string userId, string playerName, int score) =>
+        Http.PostAsync(baseUrl + "/v1/scores", new StringContent(
+            "{\"userId\":\"" + userId + "\",\"playerName\":\"" + playerName + "\",\"score\":" + score + ",\"day\":\"" + DateTime.Now.ToString("yyyy-MM-dd") + "\"}",
+            Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+
     [Fact]
     public void ChangesMadeOfflineReachTheServerAndTheDailyTopComesFromIt()
     {
-        int port = FreePort();
-        string baseUrl = "http://127.0.0.1:" + port;
-        Game.Start("Assault");
-        CircleApiConfig config = ScriptableObject.CreateInstance<CircleApiConfig>();
-        config.baseUrl = baseUrl;
+        CircleApiConfig config = StartWithServerAddress();
+        string baseUrl = config.baseUrl;
         CircleApiAccountService account = new CircleApiAccountService(config);
         Game.PumpUntil(() => account.SyncStatus.StartsWith("оффлайн"));
 
@@ -46,9 +58,7 @@ public class AccountServerTests
             string accountUrl = baseUrl + "/v1/accounts/" + account.UserId;
             Game.PumpUntil(() => Get(accountUrl).Contains("\"circles\":70"));
 
-            string day = DateTime.Now.ToString("yyyy-MM-dd");
-            Http.PostAsync(baseUrl + "/v1/scores", new StringContent(
-                "{\"userId\":\"other\",\"playerName\":\"Сокол\",\"score\":900,\"day\":\"" + day + "\"}", Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+            PostScore(baseUrl, "other", "Сокол", 900);
             account.SubmitDailyScore(640);
             Game.PumpUntil(() => account.GetDailyTop(10).Count == 2);
             Assert.Equal(new[] { "Сокол", "Оператор" }, account.GetDailyTop(10).Select(e => e.playerName));
@@ -63,18 +73,12 @@ public class AccountServerTests
     [Fact]
     public void AFreshAccountTakesTheServersNameButARenameMadeHereStays()
     {
-        int port = FreePort();
-        string baseUrl = "http://127.0.0.1:" + port;
-        Game.Start("Assault");
-        CircleApiConfig config = ScriptableObject.CreateInstance<CircleApiConfig>();
-        config.baseUrl = baseUrl;
-        WebApplication server = CircleServer.Build(new[] { "--urls", baseUrl });
+        CircleApiConfig config = StartWithServerAddress();
+        WebApplication server = CircleServer.Build(new[] { "--urls", config.baseUrl });
         server.StartAsync().Wait();
         try
         {
-            string userId = new CircleLocalAccountService().UserId;
-            Http.PostAsync(baseUrl + "/v1/scores", new StringContent(
-                "{\"userId\":\"" + userId + "\",\"playerName\":\"Сокол\",\"score\":300,\"day\":\"" + DateTime.Now.ToString("yyyy-MM-dd") + "\"}", Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+            PostScore(config.baseUrl, new CircleLocalAccountService().UserId, "Сокол", 300);
             CircleApiAccountService fresh = new CircleApiAccountService(config);
             Game.PumpUntil(() => fresh.SyncStatus == "синхронизировано");
             Assert.Equal("Сокол", fresh.DisplayName);
