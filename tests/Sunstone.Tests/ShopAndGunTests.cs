@@ -14,12 +14,14 @@ public class ShopAndGunTests
 
     private static SunstoneWeapon Weapon() => Game.Find<SunstoneWeapon>();
 
-    /// <summary>Stands the player a few metres from a bot, facing its head.</summary>
+    /// <summary>
+    /// Stands the player a few metres south of a bot, facing its head: the eye (1.62 m above the
+    /// feet) level with the head sphere, whatever height the bot stands at.
+    /// </summary>
     private static DamageableTarget FaceBot(string name, float distance)
     {
         DamageableTarget bot = Game.Bot(name);
-        Vector3 at = bot.transform.position - Vector3.forward * distance;
-        Game.Teleport(at, bot.transform.position - at);
+        Game.Teleport(bot.GetComponentInChildren<SunstoneHitbox>().transform.position - new Vector3(0f, 1.62f, distance), Vector3.forward);
         EngineHost.Step();
         return bot;
     }
@@ -116,9 +118,7 @@ public class ShopAndGunTests
         Game.Start("Assault");
         SunstoneRoundManager rounds = Game.PlayLive();
         Game.StopBots();
-        DamageableTarget bot = Game.Bot("Enemy 01");
-        // The eye (1.62 m above the feet) level with the head sphere, 8 m south of it.
-        Game.Teleport(bot.GetComponentInChildren<SunstoneHitbox>().transform.position - new Vector3(0f, 1.62f, 8f), Vector3.forward);
+        DamageableTarget bot = FaceBot("Enemy 01", 8f);
         bot.ApplyDamage(bot.CurrentHealth - 1, bot.transform.position, Vector3.up, null);
         int cash = rounds.Cash;
         EngineHost.Press(KeyCode.Mouse0);
