@@ -172,10 +172,12 @@ public sealed class CircleApiAccountService : ICircleAccountService
     /// <summary>
     /// Backslashes are doubled before quotes are escaped. In the other order, the backslash added
     /// in front of each quote would be doubled again and the quote would close the JSON string.
-    /// Null becomes an empty string.
+    /// Control characters, which JSON strings cannot hold, become \u escapes. Null becomes an
+    /// empty string.
     /// </summary>
     private static string Escape(string value) =>
-        (value ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"");
+        System.Text.RegularExpressions.Regex.Replace((value ?? "").Replace("\\", "\\\\").Replace("\"", "\\\""),
+            "[\\x00-\\x1f]", match => "\\u" + ((int)match.Value[0]).ToString("x4"));
 }
 
 /// <summary>

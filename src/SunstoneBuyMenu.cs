@@ -105,12 +105,17 @@ public sealed class SunstoneBuyMenu : MonoBehaviour
 
     /// <summary>
     /// Unsubscribing stops the round manager from calling into this object after it is destroyed.
+    /// The menu's own textures go with it.
     /// </summary>
     private void OnDestroy()
     {
         if (rounds != null)
         {
             rounds.RoundStarted -= OnRoundStarted;
+        }
+        foreach (Texture2D texture in new[] { panelTexture, cardTexture, selectedTexture, darkTexture, fillTexture, nextTexture, dangerTexture })
+        {
+            Destroy(texture);
         }
     }
 
@@ -380,7 +385,7 @@ public sealed class SunstoneBuyMenu : MonoBehaviour
             {
                 if (rounds.TrySpendCash(ArmorCashPrice))
                 {
-                    playerHealth?.AddArmor(999);
+                    playerHealth?.AddArmor(75);
                     ShowNotice("Armor bought");
                     SunstoneAudio.Play2D("buy", 0.58f, 1f);
                 }

@@ -78,10 +78,15 @@ public sealed class SunstoneBuyPreviewRenderer : MonoBehaviour
         var texture = new RenderTexture(320, 190, 16, RenderTextureFormat.ARGB32) { antiAliasing = 4, name = "WeaponPreview_" + weaponName };
         cam.targetTexture = texture;
 
-        var light = new GameObject("Key Light"); light.transform.SetParent(root.transform, false);
-        light.transform.localRotation = Quaternion.Euler(36f, -34f, 0f);
-        var l = light.AddComponent<Light>(); l.type = LightType.Directional; l.intensity = 2.2f;
-        l.color = new Color(1f, 0.92f, 0.82f); l.cullingMask = unchecked((int)0x80000000);
+        // A directional light reaches every model on the preview layer, so only the first preview
+        // has one; it lights each preview alike.
+        if (index == 0)
+        {
+            var light = new GameObject("Key Light"); light.transform.SetParent(root.transform, false);
+            light.transform.localRotation = Quaternion.Euler(36f, -34f, 0f);
+            var l = light.AddComponent<Light>(); l.type = LightType.Directional; l.intensity = 2.2f;
+            l.color = new Color(1f, 0.92f, 0.82f); l.cullingMask = unchecked((int)0x80000000);
+        }
 
         var model = BuildModel(weaponName, pivot.transform);
         // The layer is set after the model is built so every instantiated child also ends up on

@@ -97,6 +97,11 @@ public sealed class SunstoneDefuseMatch : MonoBehaviour
             rounds.RoundWentLive -= OnRoundWentLive;
             rounds.RoundOutcome -= OnRoundOutcome;
         }
+
+        foreach (Texture2D texture in new[] { panelTexture, barTexture, fillTexture, dangerTexture })
+        {
+            Destroy(texture);
+        }
     }
 
     private void Update()
@@ -451,8 +456,8 @@ public sealed class SunstoneDefuseMatch : MonoBehaviour
         }
         else
         {
-            // Picks the defender with the smallest squared 3D distance to the bomb, though the
-            // range check below uses flat distance. The player is included as a candidate here.
+            // Picks the defender bot with the smallest squared 3D distance to the bomb, though the
+            // range check below uses flat distance. The player defuses only by holding E above.
             botDefuser = FindNearestAlive(SunstoneTeamId.Defenders, droppedBombPosition);
             if (botDefuser != null && Vector3.Distance(botDefuser.transform.position.WithY(0f), droppedBombPosition.WithY(0f)) <= 2.8f)
             {
@@ -715,7 +720,7 @@ public sealed class SunstoneDefuseMatch : MonoBehaviour
         for (int i = 0; i < combatants.Count; i++)
         {
             SunstoneCombatant combatant = combatants[i];
-            if (combatant == null || combatant.team != team || !combatant.IsAlive)
+            if (combatant == null || combatant.team != team || !combatant.IsAlive || combatant.playerControlled)
             {
                 continue;
             }

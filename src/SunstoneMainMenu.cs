@@ -11,6 +11,11 @@ public sealed class SunstoneMainMenu : MonoBehaviour
     bool settingsOpen;
     bool matchStarted;
     bool touchMode;
+    /// <summary>
+    /// The cursor stays free in touch mode, so there the pause is held by this flag: the ESC
+    /// button sets it and ПРОДОЛЖИТЬ clears it.
+    /// </summary>
+    bool touchPaused;
 
     string playerName = "Оператор";
     float sensitivity = 2.2f;
@@ -137,15 +142,19 @@ public sealed class SunstoneMainMenu : MonoBehaviour
         {
             SunstonePlayerController.LockCursor(false);
         }
+        if (SunstoneInput.TouchActive && SunstoneInput.GetKeyDown(KeyCode.Escape))
+        {
+            touchPaused = true;
+        }
     }
 
     /// <summary>
     /// Pause draws only after the main menu is closed and a match has begun, outside the buy phase,
-    /// while the cursor is free (or touch is on), while no other UI claims input, and while the
-    /// match is not finished. Resuming with a locked cursor therefore hides it with no extra flag.
+    /// while the cursor is free (in touch mode, while paused), while no other UI claims input, and
+    /// while the match is not finished. Resuming with a locked cursor therefore hides it.
     /// </summary>
     bool PauseVisible => !mainOpen && matchStarted && !SunstoneGameState.BuyPhase
-        && (SunstoneInput.TouchActive || Cursor.lockState != CursorLockMode.Locked)
+        && (SunstoneInput.TouchActive ? touchPaused : Cursor.lockState != CursorLockMode.Locked)
         && !SunstoneGameState.UiOpen && rounds != null && !rounds.MatchFinished;
 
     public void StartGame()
@@ -280,6 +289,7 @@ public sealed class SunstoneMainMenu : MonoBehaviour
 
         if (MenuButton(new Rect(bx, by, btnW, btnH), "ПРОДОЛЖИТЬ"))
         {
+            touchPaused = false;
             SunstonePlayerController.LockCursor(true);
         }
         by += btnH + gap;
@@ -403,8 +413,16 @@ public sealed class SunstoneMainMenu : MonoBehaviour
             touchMode = !touchMode;
             ApplySettings();
             SunstoneAudio.Play2D("click", 0.4f, 1f);
-            // Touch mode frees the cursor, and mouse mode locks it again right away.
-            SunstonePlayerController.LockCursor(!touchMode);
+            // Touch mode frees the cursor, and mouse mode locks it again right away. In the pause
+            // the cursor stays free and the touch pause is held, so the panel stays open.
+            if (mainOpen)
+            {
+                SunstonePlayerController.LockCursor(!touchMode);
+            }
+            else
+            {
+                touchPaused = true;
+            }
         }
         rowY += rowGap;
 

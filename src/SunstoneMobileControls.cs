@@ -387,8 +387,8 @@ public sealed class SunstoneMobileControls : MonoBehaviour
 
         var r = joystickRadius;
         // When idle, the pad is drawn at a fixed lower-left spot; while dragging, it is centred
-        // where the finger first touched.
-        var baseCenter = joystickFinger >= 0 ? joystickOrigin : new Vector2(r + 40f, Screen.height - r - 40f);
+        // where the finger first touched. Both are in screen space, as DrawCircle expects.
+        var baseCenter = joystickFinger >= 0 ? joystickOrigin : new Vector2(r + 40f, r + 40f);
         // The knob offset uses the same clamp as UpdateFinger, so it matches the movement actually
         // applied.
         var knobPos = baseCenter + (joystickFinger >= 0

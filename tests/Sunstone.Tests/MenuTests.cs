@@ -97,8 +97,21 @@ public class MenuTests
         for (int i = 0; i < 600 && !defuse.BombIsPlanted; i++) EngineHost.Step();
         Assert.True(defuse.BombIsPlanted);
 
-        foreach (SunstoneCombatant attacker in Team(SunstoneTeamId.Attackers)) attacker.transform.position = new Vector3(-40f, 0f, -50f);
+        // With every attacker down the planted bomb still counts. Standing by it defuses nothing
+        // without E, and a teammate in sight does not take the player for a target.
+        foreach (SunstoneCombatant attacker in Team(SunstoneTeamId.Attackers))
+        {
+            attacker.GetComponent<DamageableTarget>().ApplyDamage(1000, attacker.transform.position, Vector3.up, Player().gameObject);
+        }
+        SunstoneCombatant[] mates = Team(SunstoneTeamId.Defenders);
+        foreach (SunstoneCombatant mate in mates) mate.transform.position = new Vector3(-40f, 0f, -50f);
         Teleport(defuse.DroppedBombPosition + Vector3.right);
+        mates[0].transform.SetPositionAndRotation(Player().transform.position - Vector3.forward * 12f, Quaternion.identity);
+        SunstoneEnemyShooter eyes = mates[0].GetComponent<SunstoneEnemyShooter>();
+        eyes.enabled = true;
+        EngineHost.Run(1f);
+        Assert.Equal(SunstoneBombState.Planted, defuse.BombState);
+        Assert.False(eyes.PlayerVisible);
         EngineHost.KeyDown(KeyCode.E);
         EngineHost.Run(2.5f);
         Assert.Equal(SunstoneBombState.Defusing, defuse.BombState);
@@ -129,6 +142,16 @@ public class MenuTests
         Game.StopBots();
         EngineHost.Press(KeyCode.F9);
         Assert.True(SunstoneInput.TouchActive);
+        Assert.False(Game.Shows("ПАУЗА"));
+        var menu = EngineHost.Drawn.First(d => d.text == "ESC");
+        EngineHost.Touch(2, menu.rect.center.x, menu.rect.center.y, TouchPhase.Began);
+        EngineHost.Step();
+        EngineHost.Touch(2, menu.rect.center.x, menu.rect.center.y, TouchPhase.Ended);
+        EngineHost.Step();
+        Assert.True(Game.Shows("ПАУЗА"));
+        Game.Click("ПРОДОЛЖИТЬ");
+        EngineHost.Step();
+        Assert.False(Game.Shows("ПАУЗА"));
 
         Vector3 start = Player().transform.position;
         for (int i = 0; i < 40; i++)

@@ -51,7 +51,7 @@ public class ShopAndGunTests
         Assert.Equal("Graphite", SunstoneWeaponSkinState.SkinName(SunstoneWeaponSkinState.GetSkin("Kestrel SMG")));
         Game.Click("Armor +75");
         Assert.Equal(2700, rounds.Cash);
-        Assert.Equal(Game.Player().maxArmor, Game.Player().Armor);
+        Assert.Equal(75, Game.Player().Armor);
 
         CircleAccount.Service.AddCircles(130, "test");
         int circles = CircleAccount.Service.Circles;
