@@ -260,7 +260,8 @@ public sealed class SunstoneBotAgent : MonoBehaviour
         // Links are crossed by hand in UpdateOffMeshTraversal; with auto traversal on, the agent
         // would cross them itself and the hop arc would never run.
         agent.autoTraverseOffMeshLink = false;
-        agent.updatePosition = true;
+        // Left off during a scripted hop, which turns it back on when the hop lands.
+        agent.updatePosition = !traversingLink;
         // Rotation is driven by FaceToward so the bot can aim away from the direction it walks.
         agent.updateRotation = false;
         agent.radius = 0.56f;

@@ -193,6 +193,17 @@ public sealed class SunstoneEnemyShooter : MonoBehaviour
         }
         SunstonePlayerHealth health = FindAnyObjectByType<SunstonePlayerHealth>();
         if (health == null) return;
+        // The player is a fallback only where the scan's team rule allows it: a bot on a team
+        // leaves a player of its own team, or a neutral one, alone.
+        SunstoneCombatant playerCombatant = health.GetComponent<SunstoneCombatant>();
+        if (selfCombatant != null && selfCombatant.team != SunstoneTeamId.Neutral && playerCombatant != null
+            && (playerCombatant.team == selfCombatant.team || playerCombatant.team == SunstoneTeamId.Neutral))
+        {
+            player = null;
+            playerHealth = null;
+            CurrentTargetTransform = null;
+            return;
+        }
         playerHealth = health;
         player = health.transform;
         CurrentTargetTransform = player;
@@ -410,10 +421,11 @@ public sealed class SunstoneEnemyShooter : MonoBehaviour
         line.SetPosition(1, end);
         line.startWidth = 0.018f;
         line.endWidth = 0.006f;
-        // Without a set material every tracer creates a new Material.
+        // Without a set material every tracer creates a new Material, which goes with the tracer.
         line.material = tracerMaterial != null ? tracerMaterial : new Material(Shader.Find("Sprites/Default"));
         line.startColor = new Color(1f, 0.36f, 0.16f, 0.95f);
         line.endColor = new Color(1f, 0.9f, 0.4f, 0.2f);
         Destroy(tracer, 0.08f);
+        if (tracerMaterial == null) Destroy(line.sharedMaterial, 0.08f);
     }
 }

@@ -235,6 +235,7 @@ public sealed class SunstoneEnemyKamikazeAI : MonoBehaviour
         // flat cannot be zero here, because the trigger check above has already returned for any
         // distance up to 2.6.
         Quaternion rot = Quaternion.LookRotation(flat.normalized, Vector3.up);
+        Quaternion unturned = transform.rotation;
         transform.rotation = Quaternion.Slerp(transform.rotation, rot, Time.deltaTime * 4f);
 
         Vector3 move = transform.forward * speed * Time.deltaTime;
@@ -244,11 +245,12 @@ public sealed class SunstoneEnemyKamikazeAI : MonoBehaviour
         if (Physics.Raycast(target + Vector3.up * 1.5f, Vector3.down, out downHit, 5f, ~0, QueryTriggerInteraction.Ignore))
             target.y = downHit.point.y + 0.05f;
 
-        // When blocked, the robot turns 70 degrees a second in place and does not move, so it
-        // slowly slides around obstacles.
+        // When blocked, the turn toward the player is undone and the robot turns 70 degrees a
+        // second in place and does not move, so it slowly slides around obstacles.
         if (Physics.Raycast(transform.position + Vector3.up * 0.35f, move.normalized,
             move.magnitude + 0.5f, ~0, QueryTriggerInteraction.Ignore))
         {
+            transform.rotation = unturned;
             transform.Rotate(Vector3.up, 70f * Time.deltaTime, Space.World);
             return;
         }

@@ -117,12 +117,14 @@ public sealed class SunstoneLootPickup : MonoBehaviour
     public int amount=28;
     private float spawnTime;
     private Vector3 restPosition;
+    private Material material;
 
     /// <summary>
     /// restPosition is captured in Awake, which AddComponent runs before Spawn's later lines, so it
-    /// is the already-grounded position.
+    /// is the already-grounded position. The item's own material is kept so it goes with the item.
     /// </summary>
-    private void Awake() { spawnTime=Time.time; restPosition=transform.position; }
+    private void Awake() { spawnTime=Time.time; restPosition=transform.position; material=GetComponent<Renderer>().sharedMaterial; }
+    private void OnDestroy() { Destroy(material); }
     private void Update()
     {
         // Position is reset every frame so the item stays fixed while it spins at 32 degrees per

@@ -72,11 +72,11 @@ public sealed class SunstoneMountedGun : SunstoneVehicleSeat
         Vector3 origin = aim.position;
         Vector3 dir = aim.forward;
         // Random pitch and yaw offsets of up to spreadDegrees each, so the cone is square rather
-        // than round.
-        dir = Quaternion.Euler(
+        // than round. They turn about the aim's own axes, whichever way the mount points.
+        dir = Quaternion.LookRotation(dir) * Quaternion.Euler(
             Random.Range(-spreadDegrees, spreadDegrees),
             Random.Range(-spreadDegrees, spreadDegrees),
-            0f) * dir;
+            0f) * Vector3.forward;
 
         Vector3 tracerEnd = origin + dir * range;
         RaycastHit hit;
@@ -122,6 +122,8 @@ public sealed class SunstoneMountedGun : SunstoneVehicleSeat
         lr.startColor = new Color(1f, 0.9f, 0.4f, 1f);
         lr.endColor = new Color(1f, 0.5f, 0.1f, 0.4f);
         // The tracer lasts about 0.06 seconds. At 11 shots a second, at most one exists at a time.
+        // A material made for this tracer alone goes with it.
         Destroy(tracer, 0.06f);
+        if (tracerMaterial == null) Destroy(lr.sharedMaterial, 0.06f);
     }
 }

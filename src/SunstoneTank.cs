@@ -99,8 +99,9 @@ public sealed class SunstoneTank : SunstoneVehicleSeat
             target.y = transform.position.y;
         }
 
-        // Reversing ignores obstacles, so a tank that has driven into a wall can always back away.
-        if (!HitsObstacle(move) || moveZ < 0f)
+        // The obstacle ray follows the move, so backing away from a wall ahead is free while a wall
+        // behind still stops the reverse.
+        if (!HitsObstacle(move))
             transform.position = target;
 
         ClampToGround(false);
@@ -290,10 +291,11 @@ public sealed class SunstoneTank : SunstoneVehicleSeat
     {
         Transform aim = AimReference;
         Vector3 origin = aim.position + aim.forward * 1.2f;
-        Vector3 dir = Quaternion.Euler(
+        // The offsets turn about the aim's own axes, so the cone stays round whichever way it points.
+        Vector3 dir = Quaternion.LookRotation(aim.forward) * Quaternion.Euler(
             Random.Range(-1.3f, 1.3f),
             Random.Range(-1.3f, 1.3f),
-            0f) * aim.forward;
+            0f) * Vector3.forward;
 
         // With no hit, the tracer ends 120 units from the aim point, not from the fire origin 1.2
         // units ahead.
@@ -321,5 +323,7 @@ public sealed class SunstoneTank : SunstoneVehicleSeat
         lr.startColor = new Color(1f, 0.85f, 0.3f, 1f);
         lr.endColor = new Color(1f, 0.4f, 0.1f, 0.35f);
         Destroy(tracer, 0.06f);
+        // A material made for this tracer alone goes with it.
+        if (tracerMaterial == null) Destroy(lr.sharedMaterial, 0.06f);
     }
 }

@@ -19,6 +19,7 @@ public abstract class SunstoneVehicleSeat : MonoBehaviour
     public static string CurrentNotice;
     public static float NoticeTime;
     private static int noticeTickFrame = -1;
+    private static int exitFrame = -1;
     public static SunstoneVehicleSeat Current { get; private set; }
     /// <summary>
     /// Seats in range call this every frame; the prompt counts as live only while those refreshes
@@ -76,7 +77,8 @@ public abstract class SunstoneVehicleSeat : MonoBehaviour
     }
 
     /// <summary>
-    /// Unsubscribes so the round manager does not keep calling ForceExit on a destroyed seat.
+    /// Unsubscribes so the round manager does not keep calling ForceExit on a destroyed seat. A
+    /// seat destroyed with the player in it lets him out first.
     /// </summary>
     protected virtual void OnDestroy()
     {
@@ -85,6 +87,7 @@ public abstract class SunstoneVehicleSeat : MonoBehaviour
             rounds.RoundStarted -= ForceExit;
             rounds.MatchEnded -= ForceExit;
         }
+        Exit();
     }
 
     protected virtual void Update()
@@ -133,7 +136,8 @@ public abstract class SunstoneVehicleSeat : MonoBehaviour
             string crashLabel = circleCostPerRound > 0 ? string.Format(" — {0} ◎/раунд", circleCostPerRound) : "";
             SetPrompt("[F] " + vehicleName + crashLabel);
 
-            if (SunstoneInput.GetKeyDown(KeyCode.F))
+            // The press that got the player out of another seat this frame boards nothing.
+            if (SunstoneInput.GetKeyDown(KeyCode.F) && exitFrame != Time.frameCount)
             {
                 TryEnter();
             }
@@ -197,6 +201,7 @@ public abstract class SunstoneVehicleSeat : MonoBehaviour
         }
 
         Current = null;
+        exitFrame = Time.frameCount;
         SunstoneGameState.InVehicle = false;
         if (playerCamera != null)
         {

@@ -1,3 +1,4 @@
+using System.Linq;
 using StandIn;
 using UnityEngine;
 using Xunit;
@@ -28,8 +29,17 @@ public class FieldTests
         Game.Start("Assault");
         Game.PlayLive();
         Game.Teleport(new Vector3(0f, 0f, 10f), Vector3.forward);
+        LineRenderer tracer = null;
+        for (int i = 0; i < 480 && tracer == null; i++)
+        {
+            EngineHost.Step();
+            tracer = Game.FindAll<LineRenderer>().FirstOrDefault(l => l.name == "Enemy Tracer");
+        }
+        Material material = tracer.sharedMaterial;
         EngineHost.Run(8f);
         Assert.True(Player().Health < 100);
         Assert.True(Game.Shows("HP " + Player().Health.ToString("000")));
+        // The tracer's own material went with it.
+        Assert.True(material == null);
     }
 }
