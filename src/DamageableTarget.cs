@@ -106,12 +106,13 @@ public sealed class DamageableTarget : MonoBehaviour
 
     public void ForceDown()
     {
+        // Also cancels a pending respawn, so a forced-down target stays down until ResetNow.
         if (!IsAlive)
         {
+            StopAllCoroutines();
             return;
         }
 
-        // Also cancels a pending respawn, so a forced-down target stays down until ResetNow.
         StopAllCoroutines();
         flashRoutine = null;
         IsAlive = false;
@@ -169,7 +170,11 @@ public sealed class DamageableTarget : MonoBehaviour
         {
             SetSingleMaterial(hitMaterial);
             yield return new WaitForSeconds(0.07f);
-            RestoreMaterials();
+            // A defeated target keeps its disabled material.
+            if (IsAlive || disabledMaterial == null)
+            {
+                RestoreMaterials();
+            }
         }
     }
 

@@ -514,7 +514,8 @@ public static class SunstoneAudio {
         return s;
     }
 
-    // Gentle cubic saturation for a warmer, less harsh peak.
-    static float SoftClip(float x) { return Mathf.Clamp(x - x * x * x / 3f, -1f, 1f); }
+    // Gentle cubic saturation for a warmer, less harsh peak. The input is held to -1..1 first,
+    // where the curve still rises, so loud peaks flatten at ±2/3 instead of folding over.
+    static float SoftClip(float x) { x = Mathf.Clamp(x, -1f, 1f); return x - x * x * x / 3f; }
 
 }

@@ -210,6 +210,7 @@ public sealed class SunstoneMelee : MonoBehaviour
         material.SetColor("_EmissionColor", material.color * 1.6f);
         spark.GetComponent<Renderer>().material = material;
         Object.Destroy(spark, 0.2f);
+        Object.Destroy(material, 0.2f);
     }
 
     void UpdateSwing()
@@ -219,8 +220,9 @@ public sealed class SunstoneMelee : MonoBehaviour
         float t = Mathf.Clamp01(swingTimer / swingDuration);
         float arc = Mathf.Sin(t * Mathf.PI);
 
-        // Whichever melee object is used: knife model or fist model.
-        Transform active = KnifeEquipped || (knifeModel != null && knifeModel.gameObject.activeSelf) ? knifeModel : fistModel;
+        // Whichever melee object is used: the fist for a punch, else the knife model while it is
+        // out, else the fist model.
+        Transform active = swingKind != 2 && (KnifeEquipped || (knifeModel != null && knifeModel.gameObject.activeSelf)) ? knifeModel : fistModel;
         if (active == null) return;
 
         switch (swingKind)
@@ -525,6 +527,7 @@ public sealed class SunstoneProjectile : MonoBehaviour
             }
         }
         SpawnExplosionVisual(point);
+        Destroy(GetComponent<Renderer>().sharedMaterial);
         Destroy(gameObject);
     }
 
@@ -550,6 +553,7 @@ public sealed class SunstoneProjectile : MonoBehaviour
         flash.intensity = 6f;
         visual.AddComponent<SunstoneExplosionScaler>();
         Destroy(visual, 0.45f);
+        Destroy(material, 0.45f);
         Destroy(lightObject, 0.30f);
     }
 }

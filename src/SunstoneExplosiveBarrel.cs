@@ -16,10 +16,12 @@ public sealed class SunstoneExplosiveBarrel : MonoBehaviour
     public Material blastMaterial;
     private bool detonated;
     private Renderer[] renderers;
+    private int startHealth;
 
     private void Awake()
     {
         renderers = GetComponentsInChildren<Renderer>();
+        startHealth = health;
     }
 
     public void ApplyDamage(int amount, Vector3 point, Vector3 normal, GameObject source)
@@ -42,7 +44,8 @@ public sealed class SunstoneExplosiveBarrel : MonoBehaviour
     {
         detonated = true;
         Collider[] hits = Physics.OverlapSphere(transform.position, radius);
-        // A target with several colliders in range (body and head) is damaged once.
+        // A target with several colliders in range (body and head) is damaged, and a body pushed,
+        // once.
         HashSet<Object> damaged = new HashSet<Object>();
         foreach (Collider col in hits)
         {
@@ -68,7 +71,7 @@ public sealed class SunstoneExplosiveBarrel : MonoBehaviour
             }
 
             Rigidbody rb = col.attachedRigidbody;
-            if (rb != null)
+            if (rb != null && damaged.Add(rb))
             {
                 rb.AddExplosionForce(damage * 4f, transform.position, radius, upwardKick, ForceMode.Impulse);
             }
@@ -86,10 +89,10 @@ public sealed class SunstoneExplosiveBarrel : MonoBehaviour
             rend.sharedMaterial = spentMaterial != null ? spentMaterial : rend.sharedMaterial;
         }
 
-        // After 6 s the drum rearms with 55 health, its colliders re-enabled and the armed
-        // material restored.
+        // After 6 s the drum rearms with its starting health, its colliders re-enabled and the
+        // armed material restored.
         yield return new WaitForSeconds(6f);
-        health = 55;
+        health = startHealth;
         detonated = false;
         foreach (Collider col in GetComponentsInChildren<Collider>())
         {

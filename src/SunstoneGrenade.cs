@@ -122,6 +122,7 @@ public sealed class SunstoneGrenade : MonoBehaviour
                 break;
         }
 
+        Destroy(GetComponent<Renderer>().sharedMaterial);
         Destroy(gameObject);
     }
 
@@ -262,6 +263,7 @@ public sealed class SunstoneGrenade : MonoBehaviour
         flash.GetComponent<Renderer>().material = material;
         flash.AddComponent<SunstoneExplosionScaler>();
         Destroy(flash, 0.28f);
+        Destroy(material, 0.28f);
     }
 }
 
@@ -271,6 +273,8 @@ public sealed class SunstoneSmokeVolume : MonoBehaviour
     public float lifetime = 15f;
     private float age;
     private Material material;
+    private readonly System.Collections.Generic.List<Material> puffMaterials =
+        new System.Collections.Generic.List<Material>();
     /// <summary>
     /// This is the registry read by BlocksLine. OnEnable adds to it and OnDestroy removes from it.
     /// </summary>
@@ -315,6 +319,7 @@ public sealed class SunstoneSmokeVolume : MonoBehaviour
             c.a *= Random.Range(0.55f, 0.85f);
             puffMaterial.color = c;
             puff.GetComponent<Renderer>().material = puffMaterial;
+            script.puffMaterials.Add(puffMaterial);
         }
     }
 
@@ -339,6 +344,11 @@ public sealed class SunstoneSmokeVolume : MonoBehaviour
     private void OnDestroy()
     {
         Active.Remove(this);
+        Destroy(material);
+        foreach (Material puffMaterial in puffMaterials)
+        {
+            Destroy(puffMaterial);
+        }
     }
 
     private void Update()
@@ -356,6 +366,13 @@ public sealed class SunstoneSmokeVolume : MonoBehaviour
             // Alpha holds at 0.58 until 72% of lifetime, then fades to 0. With 15 s the fade runs
             // from 10.8 s to 15 s.
             c.a = Mathf.Lerp(0.58f, 0f, Mathf.Clamp01((normalized - 0.72f) / 0.28f));
+            // Each puff keeps its share of the cloud's alpha, so the puffs fade with it.
+            foreach (Material puffMaterial in puffMaterials)
+            {
+                Color p = puffMaterial.color;
+                p.a *= c.a / Mathf.Max(0.001f, material.color.a);
+                puffMaterial.color = p;
+            }
             material.color = c;
         }
 

@@ -32,14 +32,16 @@ public static class SunstoneImpactFx
     /// <summary>
     /// The 0.019 lift along the normal keeps the quad off the surface to avoid z-fighting. When the
     /// normal is within about 20 degrees of vertical (dot above 0.94), forward replaces up as
-    /// LookRotation's up hint, since a parallel hint gives an unstable roll.
+    /// LookRotation's up hint, since a parallel hint gives an unstable roll. The quad shows its -Z
+    /// face, so it looks into the surface to face the shooter.
     /// </summary>
-    private static void SpawnDecal(Vector3 point,Vector3 normal,SunstoneImpactSurface kind) { GameObject decal=GameObject.CreatePrimitive(PrimitiveType.Quad); decal.name="Bullet Impact Decal"; decal.transform.position=point+normal*0.019f; Vector3 axis=Mathf.Abs(Vector3.Dot(normal,Vector3.up))>0.94f?Vector3.forward:Vector3.up; decal.transform.rotation=Quaternion.LookRotation(normal,axis)*Quaternion.Euler(0,0,Random.Range(0f,360f)); float size=kind==SunstoneImpactSurface.Flesh?Random.Range(0.045f,0.085f):Random.Range(0.028f,0.075f); float squash=Random.Range(0.65f,1.2f); decal.transform.localScale=new Vector3(size*squash,size,size); Object.Destroy(decal.GetComponent<Collider>()); decal.GetComponent<Renderer>().sharedMaterial=DecalMaterial(kind); Object.Destroy(decal,kind==SunstoneImpactSurface.Flesh?4f:12f); }
+    private static void SpawnDecal(Vector3 point,Vector3 normal,SunstoneImpactSurface kind) { GameObject decal=GameObject.CreatePrimitive(PrimitiveType.Quad); decal.name="Bullet Impact Decal"; decal.transform.position=point+normal*0.019f; Vector3 axis=Mathf.Abs(Vector3.Dot(normal,Vector3.up))>0.94f?Vector3.forward:Vector3.up; decal.transform.rotation=Quaternion.LookRotation(-normal,axis)*Quaternion.Euler(0,0,Random.Range(0f,360f)); float size=kind==SunstoneImpactSurface.Flesh?Random.Range(0.045f,0.085f):Random.Range(0.028f,0.075f); float squash=Random.Range(0.65f,1.2f); decal.transform.localScale=new Vector3(size*squash,size,size); Object.Destroy(decal.GetComponent<Collider>()); decal.GetComponent<Renderer>().sharedMaterial=DecalMaterial(kind); Object.Destroy(decal,kind==SunstoneImpactSurface.Flesh?4f:12f); }
     /// <summary>
     /// Crossing the normal with a random direction gives a spread along the surface. A direction
-    /// nearly parallel to the normal yields a near-zero cross, so right is used instead.
+    /// nearly parallel to the normal yields a near-zero cross, so right is used instead. Each
+    /// mote's fader takes its own copy of the tinted material, which then goes.
     /// </summary>
-    private static void SpawnDust(Vector3 point,Vector3 normal,SunstoneImpactSurface kind) { int count=kind==SunstoneImpactSurface.Sand?8:5; Color tint=DustTint(kind); for(int i=0;i<count;i++){ Vector3 tangent=Vector3.Cross(normal,Random.onUnitSphere).normalized; if(tangent.sqrMagnitude<0.001f)tangent=Vector3.right; Vector3 v=normal*Random.Range(0.12f,0.38f)+tangent*Random.Range(-0.28f,0.28f)+Vector3.up*Random.Range(0.02f,0.18f); GameObject puff=GameObject.CreatePrimitive(PrimitiveType.Sphere); puff.name="Impact Dust Mote"; puff.transform.position=point+normal*0.035f+Random.insideUnitSphere*0.025f; puff.transform.localScale=Vector3.one*Random.Range(0.025f,0.065f); Object.Destroy(puff.GetComponent<Collider>()); puff.GetComponent<Renderer>().material=ParticleMaterial(tint,0.35f); SunstoneFxFader fader=puff.AddComponent<SunstoneFxFader>(); fader.velocity=v; fader.lifetime=Random.Range(0.22f,0.44f); fader.grow=Random.Range(0.08f,0.18f);} }
+    private static void SpawnDust(Vector3 point,Vector3 normal,SunstoneImpactSurface kind) { int count=kind==SunstoneImpactSurface.Sand?8:5; Color tint=DustTint(kind); Material dust=ParticleMaterial(tint,0.35f); for(int i=0;i<count;i++){ Vector3 tangent=Vector3.Cross(normal,Random.onUnitSphere).normalized; if(tangent.sqrMagnitude<0.001f)tangent=Vector3.right; Vector3 v=normal*Random.Range(0.12f,0.38f)+tangent*Random.Range(-0.28f,0.28f)+Vector3.up*Random.Range(0.02f,0.18f); GameObject puff=GameObject.CreatePrimitive(PrimitiveType.Sphere); puff.name="Impact Dust Mote"; puff.transform.position=point+normal*0.035f+Random.insideUnitSphere*0.025f; puff.transform.localScale=Vector3.one*Random.Range(0.025f,0.065f); Object.Destroy(puff.GetComponent<Collider>()); puff.GetComponent<Renderer>().material=dust; SunstoneFxFader fader=puff.AddComponent<SunstoneFxFader>(); fader.velocity=v; fader.lifetime=Random.Range(0.22f,0.44f); fader.grow=Random.Range(0.08f,0.18f);} Object.Destroy(dust); }
     private static void SpawnBloodMist(Vector3 point,Vector3 normal) { for(int i=0;i<5;i++){GameObject puff=GameObject.CreatePrimitive(PrimitiveType.Sphere);puff.name="Hit Blood Mist";puff.transform.position=point+normal*0.035f+Random.insideUnitSphere*0.02f;puff.transform.localScale=Vector3.one*Random.Range(0.022f,0.052f);Object.Destroy(puff.GetComponent<Collider>());puff.GetComponent<Renderer>().material=BloodMistMaterial();SunstoneFxFader fader=puff.AddComponent<SunstoneFxFader>();fader.velocity=normal*Random.Range(0.05f,0.18f)+Random.insideUnitSphere*0.16f;fader.lifetime=Random.Range(0.18f,0.32f);fader.grow=Random.Range(0.05f,0.12f);} }
 
     /// <summary>
@@ -120,9 +122,10 @@ public sealed class SunstoneFxFader : MonoBehaviour
     private Color baseColor;
     /// <summary>
     /// Renderer.material makes a per-object copy, so fading one puff leaves the shared material
-    /// untouched.
+    /// untouched. The copy goes with the puff.
     /// </summary>
     private void Awake(){Renderer r=GetComponent<Renderer>();material=r!=null?r.material:null;baseColor=material!=null&&material.HasProperty("_Color")?material.color:Color.white;}
+    private void OnDestroy(){if(material!=null)Destroy(material);}
     /// <summary>
     /// Max(0.01, lifetime) guards the division when lifetime is zero. The object is still destroyed
     /// on the first frame where age reaches lifetime.

@@ -57,6 +57,7 @@ public sealed class SunstoneWeapon : MonoBehaviour
     private int currentWeaponIndex;
     private int[] magazineAmmo;
     private int[] reserveAmmo;
+    private Coroutine reloadRoutine;
 
     private void Awake()
     {
@@ -102,8 +103,8 @@ public sealed class SunstoneWeapon : MonoBehaviour
         // Clamps after EnsureLoadout, so loadout is never empty here and an out-of-range select
         // index lands on the first or last slot.
         currentWeaponIndex = Mathf.Clamp(selectIndex, 0, loadout.Length - 1);
-        // Clears the flag only; a reload coroutine already running still finishes and refills
-        // whatever weapon is then selected.
+        // A reload already running stops, as on a weapon switch.
+        if (reloadRoutine != null) StopCoroutine(reloadRoutine);
         IsReloading = false;
     }
 
@@ -112,7 +113,7 @@ public sealed class SunstoneWeapon : MonoBehaviour
         // Refuses when the magazine is already full or no reserve is left, so a reload is never
         // started that would move zero rounds.
         if (!IsReloading && CurrentAmmo < ActiveProfile.magazineSize && CurrentReserve > 0)
-            StartCoroutine(ReloadRoutine());
+            reloadRoutine = StartCoroutine(ReloadRoutine());
     }
 
     public void RestockAmmo()
@@ -142,9 +143,8 @@ public sealed class SunstoneWeapon : MonoBehaviour
         IsReloading = true;
         SunstoneAudio.Play2D("reload", 0.7f, 1f);
         yield return new WaitForSeconds(ActiveProfile.reloadTime);
-        // Reads the profile after the wait, so switching weapons mid-reload refills the newly
-        // selected weapon. Example: magazine 24 holding 5 with 10 in reserve moves min(19, 10) =
-        // 10 rounds.
+        // A weapon switch stops this routine, so the weapon refilled is the one that started the
+        // reload. Example: magazine 24 holding 5 with 10 in reserve moves min(19, 10) = 10 rounds.
         int amount = Mathf.Min(ActiveProfile.magazineSize - magazineAmmo[currentWeaponIndex], reserveAmmo[currentWeaponIndex]);
         magazineAmmo[currentWeaponIndex] += amount;
         reserveAmmo[currentWeaponIndex] -= amount;
@@ -316,6 +316,7 @@ public sealed class SunstoneWeapon : MonoBehaviour
         EnsureLoadout();
         if (index < 0 || index >= loadout.Length || index == currentWeaponIndex) return;
         currentWeaponIndex = index;
+        if (reloadRoutine != null) StopCoroutine(reloadRoutine);
         IsReloading = false;
         // Switching adds a 0.16 s delay before the new weapon can fire.
         nextFireTime = Time.time + 0.16f;
@@ -334,10 +335,10 @@ public sealed class SunstoneWeapon : MonoBehaviour
     {
         if (spreadDegrees <= 0.001f) return direction;
         // Yaw and pitch are picked on their own, so the spread forms a square cone rather than a
-        // round one.
+        // round one. They turn about the direction's own axes, whichever way it points.
         float yaw = Random.Range(-spreadDegrees, spreadDegrees);
         float pitch = Random.Range(-spreadDegrees, spreadDegrees);
-        return Quaternion.Euler(pitch, yaw, 0f) * direction;
+        return Quaternion.LookRotation(direction) * Quaternion.Euler(pitch, yaw, 0f) * Vector3.forward;
     }
 
     private void EnsureLoadout()
@@ -368,11 +369,13 @@ public sealed class SunstoneWeapon : MonoBehaviour
         line.SetPosition(1, end);
         line.startWidth = 0.024f;
         line.endWidth = 0.004f;
-        // Without an assigned material, every tracer creates its own new Sprites/Default material.
+        // Without an assigned material, every tracer creates its own new Sprites/Default material,
+        // which goes with the tracer.
         line.material = tracerMaterial != null ? tracerMaterial : new Material(Shader.Find("Sprites/Default"));
         line.startColor = new Color(1f, 0.83f, 0.28f, 1f);
         line.endColor = new Color(0.1f, 0.92f, 1f, 0.45f);
         Destroy(go, 0.055f);
+        if (tracerMaterial == null) Destroy(line.sharedMaterial, 0.055f);
     }
 
     private void SpawnImpact(Vector3 point, Vector3 normal, Collider surface)

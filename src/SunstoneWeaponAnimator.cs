@@ -31,6 +31,8 @@ public sealed class SunstoneWeaponAnimator : MonoBehaviour
     private const float SwitchDuration = 0.26f;
     private Light flashLight;
     private GameObject flashSphere;
+    private Material flashMaterial;
+    private float flashSize;
     private float flashTime;
 
     private void Awake()
@@ -41,6 +43,11 @@ public sealed class SunstoneWeaponAnimator : MonoBehaviour
         baseRotation = transform.localRotation;
         lastWeaponName = weapon != null ? weapon.CurrentWeaponName : null;
         CreateMuzzleFlash();
+    }
+
+    private void OnDestroy()
+    {
+        Destroy(flashMaterial);
     }
 
     private void CreateMuzzleFlash()
@@ -63,11 +70,12 @@ public sealed class SunstoneWeaponAnimator : MonoBehaviour
         flashSphere.transform.SetParent(parent, false);
         flashSphere.transform.localPosition = new Vector3(0f, 0f, 0.065f);
         flashSphere.transform.localRotation = Quaternion.identity;
-        flashSphere.transform.localScale = Vector3.one * (flashTexture != null ? 0.34f : 0.12f);
+        flashSize = flashTexture != null ? 0.34f : 0.12f;
+        flashSphere.transform.localScale = Vector3.one * flashSize;
         // The collider is removed so the flash never blocks raycasts or bumps into things.
         Object.Destroy(flashSphere.GetComponent<Collider>());
         Shader shader = flashTexture != null ? Shader.Find("Unlit/Transparent") : Shader.Find("Standard");
-        Material mat = new Material(shader != null ? shader : Shader.Find("Standard"));
+        Material mat = flashMaterial = new Material(shader != null ? shader : Shader.Find("Standard"));
         mat.color = new Color(1f, 0.84f, 0.42f, 0.92f);
         if (flashTexture != null) mat.mainTexture = flashTexture;
         else { mat.EnableKeyword("_EMISSION"); mat.SetColor("_EmissionColor", new Color(1f, 0.7f, 0.25f) * 4f); }
@@ -93,9 +101,9 @@ public sealed class SunstoneWeaponAnimator : MonoBehaviour
         if (flashSphere != null)
         {
             flashSphere.transform.localRotation = Quaternion.Euler(0f, 0f, Random.Range(0f, 360f));
-            // This overrides the texture-based 0.34 scale set at creation, so textured and sphere
-            // flashes both end up 0.09–0.15 in size.
-            flashSphere.transform.localScale = Vector3.one * Random.Range(0.09f, 0.15f);
+            // Varies the size set at creation by ±25%, so a sphere flash is 0.09–0.15 and a
+            // textured one 0.255–0.425.
+            flashSphere.transform.localScale = Vector3.one * flashSize * Random.Range(0.75f, 1.25f);
             SunstoneImpactFx.SpawnMuzzleSmoke(flashSphere.transform.position, flashSphere.transform.forward);
         }
     }

@@ -23,6 +23,7 @@ public sealed class SunstoneWeaponModel : MonoBehaviour
     string builtForWeapon;
     int builtForSkinVersion = -1;
     readonly Dictionary<Material, Color> skinBaseColors = new Dictionary<Material, Color>();
+    readonly List<Material> buildMaterials = new List<Material>();
 
     void Start()
     {
@@ -94,9 +95,18 @@ public sealed class SunstoneWeaponModel : MonoBehaviour
         // Records the weapon before building, so a failed or partial build is not retried every
         // frame.
         builtForWeapon = weapon.CurrentWeaponName;
-        // Cached base colours belong to materials that are about to be destroyed, so the cache is
-        // cleared with them.
+        // Cached base colours belong to the parts' own material copies, which are destroyed here
+        // with the cache, as are the materials made for this build alone.
+        foreach (Material material in skinBaseColors.Keys)
+        {
+            Destroy(material);
+        }
         skinBaseColors.Clear();
+        foreach (Material material in buildMaterials)
+        {
+            Destroy(material);
+        }
+        buildMaterials.Clear();
         // Children are removed from the last index down while indexing by position.
         for (int i = modelRoot.childCount - 1; i >= 0; i--)
         {
@@ -285,13 +295,17 @@ public sealed class SunstoneWeaponModel : MonoBehaviour
             return new Bounds(Vector3.zero, Vector3.one * 0.01f);
         }
 
-        // Centres are converted into the model root's space so they can be compared with
-        // targetCenter.
-        Bounds bounds = new Bounds(modelRoot.InverseTransformPoint(renderers[0].bounds.center), renderers[0].bounds.size);
+        // Centres and sizes are converted into the model root's space so they can be compared
+        // with targetCenter. The root is turned square to the world while measuring, so the
+        // world-aligned boxes line up with its own axes whatever way the camera looks.
+        Quaternion rootRotation = modelRoot.rotation;
+        modelRoot.rotation = Quaternion.identity;
+        Bounds bounds = new Bounds(modelRoot.InverseTransformPoint(renderers[0].bounds.center), modelRoot.InverseTransformVector(renderers[0].bounds.size));
         for (int i = 1; i < renderers.Length; i++)
         {
-            bounds.Encapsulate(new Bounds(modelRoot.InverseTransformPoint(renderers[i].bounds.center), renderers[i].bounds.size));
+            bounds.Encapsulate(new Bounds(modelRoot.InverseTransformPoint(renderers[i].bounds.center), modelRoot.InverseTransformVector(renderers[i].bounds.size)));
         }
+        modelRoot.rotation = rootRotation;
         return bounds;
     }
 
@@ -361,7 +375,9 @@ public sealed class SunstoneWeaponModel : MonoBehaviour
         Cylinder("Tube Rear", new Vector3(0f, 0f, -0.32f), 0.055f, 0.12f, darkMetal.color);
         Cylinder("Warhead", new Vector3(0f, 0f, 0.55f), 0.065f, 0.16f, new Color(0.45f, 0.35f, 0.20f));
         GameObject tip = GameObject.CreatePrimitive(PrimitiveType.Sphere);
-        Shape(tip, "Warhead Tip", new Vector3(0f, 0f, 0.66f), new Vector3(0.09f, 0.09f, 0.14f), Make(new Color(0.5f, 0.38f, 0.20f), 0.3f, 0.4f));
+        Material tipMaterial = Make(new Color(0.5f, 0.38f, 0.20f), 0.3f, 0.4f);
+        buildMaterials.Add(tipMaterial);
+        Shape(tip, "Warhead Tip", new Vector3(0f, 0f, 0.66f), new Vector3(0.09f, 0.09f, 0.14f), tipMaterial);
         Part("Grip Front", new Vector3(0f, -0.08f, 0.12f), new Vector3(0.035f, 0.09f, 0.045f), wood, -12f);
         Part("Grip Rear", new Vector3(0f, -0.08f, -0.04f), new Vector3(0.035f, 0.09f, 0.045f), wood, -16f);
         Part("Sight", new Vector3(0f, 0.07f, 0.05f), new Vector3(0.012f, 0.05f, 0.03f), darkMetal);
@@ -398,8 +414,11 @@ public sealed class SunstoneWeaponModel : MonoBehaviour
 
     void Cylinder(string name, Vector3 position, float radius, float length, Color color, bool alongZ = true)
     {
-        // Each call creates a new material instead of sharing one of the cached ones.
-        Cylinder(name, position, radius, length, Make(color, 0.3f, 0.4f), alongZ);
+        // Each call creates a new material instead of sharing one of the cached ones; it goes at
+        // the next rebuild.
+        Material material = Make(color, 0.3f, 0.4f);
+        buildMaterials.Add(material);
+        Cylinder(name, position, radius, length, material, alongZ);
     }
 
     void Shape(GameObject part, string name, Vector3 position, Vector3 scale, Material material)

@@ -166,7 +166,7 @@ namespace UnityEngine
             set { materialList = (Material[])value.Clone(); ownsMaterial = false; }
         }
 
-        /// <summary>The getter gives the renderer its own copy.</summary>
+        /// <summary>The getter gives the renderer its own copy; a material assigned here is not yet its own.</summary>
         public Material material
         {
             get
@@ -176,7 +176,7 @@ namespace UnityEngine
                 ownsMaterial = true;
                 return materialList[0];
             }
-            set { materialList = new[] { value }; ownsMaterial = true; }
+            set { materialList = new[] { value }; ownsMaterial = false; }
         }
 
         public Material[] materials
@@ -190,7 +190,7 @@ namespace UnityEngine
                 }
                 return (Material[])materialList.Clone();
             }
-            set { materialList = (Material[])value.Clone(); ownsMaterial = true; }
+            set { materialList = (Material[])value.Clone(); ownsMaterial = false; }
         }
 
         public Bounds bounds

@@ -83,13 +83,38 @@ public class WorldTests
         Face(Flat(wall.transform.position) - Vector3.forward * 6f, wall.transform.position);
         Game.Hold(KeyCode.Mouse0, 0.3f);
         Assert.True(wall.GetComponent<Collider>().enabled);
-        Assert.Contains(Object.FindObjectsByType<Transform>(FindObjectsSortMode.None), t => t.name.Contains("Debris") || t.name.Contains("Chip"));
+        Transform[] all = Object.FindObjectsByType<Transform>(FindObjectsSortMode.None);
+        Assert.Contains(all, t => t.name.Contains("Debris") || t.name.Contains("Chip"));
+        // A quad shows its -Z face, so a mark the shooter can see looks away from him.
+        Transform[] decals = all.Where(t => t.name == "Bullet Impact Decal").ToArray();
+        Assert.NotEmpty(decals);
+        Assert.All(decals, d => Assert.True(Vector3.Dot(d.forward, Vector3.forward) > 0f));
+        Material[] puffs = Game.FindAll<SunstoneFxFader>().Select(f => f.GetComponent<Renderer>().sharedMaterial).ToArray();
+        Assert.NotEmpty(puffs);
         // Two magazines: chips knocked off the wall fly into the line of fire and take some shots.
         Game.Hold(KeyCode.Mouse0, 3f);
         EngineHost.Press(KeyCode.R);
         EngineHost.Run(2.5f);
+        Assert.All(puffs, m => Assert.True(m == null));
         Game.Hold(KeyCode.Mouse0, 3f);
         Assert.False(wall.GetComponent<Collider>().enabled);
+    }
+
+    [Fact]
+    public void AFallenTargetKeepsItsDisabledMaterialAndForceDownCancelsItsRespawn()
+    {
+        Game.Start("Assault");
+        GameObject dummy = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        dummy.transform.position = new Vector3(30f, 0.5f, -50f);
+        DamageableTarget target = dummy.AddComponent<DamageableTarget>();
+        target.hitMaterial = new Material(Shader.Find("Standard"));
+        target.disabledMaterial = new Material(Shader.Find("Standard"));
+        target.ApplyDamage(1000, dummy.transform.position, Vector3.up, null);
+        EngineHost.Run(0.5f);
+        Assert.Same(target.disabledMaterial, dummy.GetComponent<Renderer>().sharedMaterial);
+        target.ForceDown();
+        EngineHost.Run(target.respawnDelay + 0.5f);
+        Assert.False(target.IsAlive);
     }
 
     [Fact]
@@ -116,10 +141,11 @@ public class WorldTests
         Game.Start("Assault");
         SunstoneEnemyKamikazeDirector director = Game.Find<SunstoneEnemyKamikazeDirector>();
         director.minDelay = director.maxDelay = 5f;
+        // Barrier 2 (x 10 to 14, z 4) stands between the robot's spawn and the player.
+        director.spawnPoint = new Vector3(12f, 0f, 10f);
         Game.PlayLive();
         Game.StopBots();
-        // Beside the robot's spawn, clear of the frozen bots, so nothing stands in its way.
-        Game.Teleport(new Vector3(-6f, 0f, 20f), Vector3.forward);
+        Game.Teleport(new Vector3(12f, 0f, -2f), Vector3.forward);
         EngineHost.Run(1f);
         Assert.NotNull(Game.Find<SunstoneEnemyKamikazeAI>());
         for (int i = 0; i < 480 && Game.Find<SunstoneEnemyKamikazeAI>() != null; i++) EngineHost.Step();
@@ -152,6 +178,9 @@ public class WorldTests
         Vector3 start = tank.transform.position;
         Game.Hold(KeyCode.W, 1f);
         Assert.True(Vector3.Distance(start, tank.transform.position) > 3f);
+        // Backing into the south wall stops short of it.
+        Game.Hold(KeyCode.S, 7f);
+        Assert.InRange(tank.transform.position.z, -66f, -60f);
         Quaternion turret = tank.turret.rotation;
         EngineHost.MoveMouse(10f, 0f);
         EngineHost.Step();
@@ -171,6 +200,13 @@ public class WorldTests
         EngineHost.Press(KeyCode.F);
         Assert.True(SunstoneGameState.InVehicle);
         Assert.Equal(circles - 300, CircleAccount.Service.Circles);
+
+        // Getting out beside the mounted gun does not board it with the same press.
+        CircleAccount.Service.AddCircles(50, "test");
+        tank.transform.SetPositionAndRotation(new Vector3(-4.8f, tank.transform.position.y, -26.5f), Quaternion.identity);
+        EngineHost.Step();
+        EngineHost.Press(KeyCode.F);
+        Assert.False(SunstoneGameState.InVehicle);
     }
 
     [Fact]
@@ -199,6 +235,15 @@ public class WorldTests
         Game.Hold(KeyCode.Mouse0, 0.5f);
         Assert.True(EngineHost.PlayedSounds.Skip(before).Count(s => s.StartsWith("shot_lmg")) >= 3);
         EngineHost.Press(KeyCode.F);
+        Assert.False(SunstoneGameState.InVehicle);
+
+        // Back to the main menu from the seat: the rebuilt match starts on foot.
+        EngineHost.Press(KeyCode.F);
+        Assert.True(SunstoneGameState.InVehicle);
+        EngineHost.Press(KeyCode.Escape);
+        Game.Click("В ГЛАВНОЕ МЕНЮ");
+        EngineHost.Step();
+        Assert.True(Game.Shows("ИГРАТЬ"));
         Assert.False(SunstoneGameState.InVehicle);
     }
 
