@@ -156,7 +156,9 @@ public sealed class SunstoneTargetPatrol : MonoBehaviour
         }
         else
         {
-            if (Time.time >= nextDecisionTime || Reached(moveTarget, 1f))
+            // An ambush holds on the bot's own spot, so arriving there decides nothing until the
+            // hold runs out.
+            if (Time.time >= nextDecisionTime || (!holdingAmbush && Reached(moveTarget, 1f)))
             {
                 ChoosePatrolDecision();
             }
