@@ -107,14 +107,13 @@ public sealed class DamageableTarget : MonoBehaviour
     public void ForceDown()
     {
         // Also cancels a pending respawn, so a forced-down target stays down until ResetNow.
+        StopAllCoroutines();
+        flashRoutine = null;
         if (!IsAlive)
         {
-            StopAllCoroutines();
             return;
         }
 
-        StopAllCoroutines();
-        flashRoutine = null;
         IsAlive = false;
         CurrentHealth = 0;
         foreach (Collider car in colliders)

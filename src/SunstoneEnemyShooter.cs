@@ -193,11 +193,9 @@ public sealed class SunstoneEnemyShooter : MonoBehaviour
         }
         SunstonePlayerHealth health = FindAnyObjectByType<SunstonePlayerHealth>();
         if (health == null) return;
-        // The player is a fallback only where the scan's team rule allows it: a bot on a team
-        // leaves a player of its own team, or a neutral one, alone.
-        SunstoneCombatant playerCombatant = health.GetComponent<SunstoneCombatant>();
-        if (selfCombatant != null && selfCombatant.team != SunstoneTeamId.Neutral && playerCombatant != null
-            && (playerCombatant.team == selfCombatant.team || playerCombatant.team == SunstoneTeamId.Neutral))
+        // A player who is a combatant has already been weighed by the scan, team rule and all, so
+        // the fallback serves only a player outside the teams.
+        if (health.GetComponent<SunstoneCombatant>() != null)
         {
             player = null;
             playerHealth = null;

@@ -367,10 +367,11 @@ public sealed class SunstoneSmokeVolume : MonoBehaviour
             // from 10.8 s to 15 s.
             c.a = Mathf.Lerp(0.58f, 0f, Mathf.Clamp01((normalized - 0.72f) / 0.28f));
             // Each puff keeps its share of the cloud's alpha, so the puffs fade with it.
+            float fade = c.a / Mathf.Max(0.001f, material.color.a);
             foreach (Material puffMaterial in puffMaterials)
             {
                 Color p = puffMaterial.color;
-                p.a *= c.a / Mathf.Max(0.001f, material.color.a);
+                p.a *= fade;
                 puffMaterial.color = p;
             }
             material.color = c;
