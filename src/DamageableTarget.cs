@@ -116,9 +116,9 @@ public sealed class DamageableTarget : MonoBehaviour
 
         IsAlive = false;
         CurrentHealth = 0;
-        foreach (Collider car in colliders)
+        foreach (Collider col in colliders)
         {
-            car.enabled = false;
+            col.enabled = false;
         }
         if (disabledMaterial != null)
         {
@@ -157,9 +157,9 @@ public sealed class DamageableTarget : MonoBehaviour
         }
         // Colliders come back last, after the bot has been moved and grounded, so it can't be hit
         // at its old pose.
-        foreach (Collider car in colliders)
+        foreach (Collider col in colliders)
         {
-            car.enabled = true;
+            col.enabled = true;
         }
     }
 
@@ -182,9 +182,9 @@ public sealed class DamageableTarget : MonoBehaviour
         IsAlive = false;
         // Reported before loot and visuals, while lastDamageSource still holds the killing hit.
         matchManager?.RegisterTargetDefeated(this);
-        foreach (Collider car in colliders)
+        foreach (Collider col in colliders)
         {
-            car.enabled = false;
+            col.enabled = false;
         }
         // The body's colliders are off first, so the loot is grounded on the floor, not on the body.
         SunstoneLootDrop.SpawnFromTarget(this, lastDamageSource);
@@ -223,9 +223,9 @@ public sealed class DamageableTarget : MonoBehaviour
 
     private void SetSingleMaterial(Material material)
     {
-        foreach (Renderer target in renderers)
+        foreach (Renderer rend in renderers)
         {
-            target.sharedMaterial = material;
+            rend.sharedMaterial = material;
         }
     }
 

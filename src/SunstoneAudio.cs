@@ -22,7 +22,9 @@ public static class SunstoneAudio {
         { "footstep_metal", 4 }, { "explosion", 3 }, { "hit", 2 }, { "reload", 2 },
         { "bomb_beep", 2 }, { "bomb_beep_fast", 2 }
     };
-    static GameObject root; static AudioSource[] pool; static int poolIndex;
+    static GameObject root;
+    static AudioSource[] pool;
+    static int poolIndex;
 
     public static void Play(string id, Vector3 position, float volume = 1f, float pitch = 1f, float pitchJitter = 0.04f) {
         AudioSource s = NextSource();
@@ -135,17 +137,15 @@ public static class SunstoneAudio {
 
     static AudioClip GetClip(string id) {
         string variantKey = id;
-        int variants;
         // Ids with more than one take get a cache key such as "shot_rifle_v2" with a random index
         // from 0 to count-1. Each take is synthesized once from fresh random noise, so takes
         // differ from each other but stay fixed after that.
-        if (VariantCounts.TryGetValue(id, out variants) && variants > 1) {
+        if (VariantCounts.TryGetValue(id, out int variants) && variants > 1) {
             variantKey = id + "_v" + Random.Range(0, variants);
         }
-        AudioClip cached;
         // The null check also catches a clip that Unity has destroyed; that take is then
         // synthesized again and replaces the dead cache entry.
-        if (Clips.TryGetValue(variantKey, out cached) && cached != null) return cached;
+        if (Clips.TryGetValue(variantKey, out AudioClip cached) && cached != null) return cached;
         float[] s = Synthesize(id);
         // Ids that Synthesize does not know return null here. They are not cached and play
         // nothing; Shoot then leaves the voice's previous clip and settings in place.
@@ -209,7 +209,7 @@ public static class SunstoneAudio {
 
     // Layered gunshot: filtered noise crack + low thump.
     static float[] Gunshot(float duration, float noiseDecay, float thumpHz, float gain) {
-        float[] s; int n; s = NewBuffer(duration, out n);
+        float[] s = NewBuffer(duration, out int n);
         float low = 0f;
         for (int i = 0; i < n; i++) {
             float t = i / (float)SampleRate;
@@ -225,7 +225,7 @@ public static class SunstoneAudio {
 
     // RPG launch whoosh: filtered noise swell + rumble.
     static float[] RpgLaunch() {
-        float[] s; int n; s = NewBuffer(0.55f, out n);
+        float[] s = NewBuffer(0.55f, out int n);
         float low = 0f;
         for (int i = 0; i < n; i++) {
             float t = i / (float)SampleRate;
@@ -241,7 +241,7 @@ public static class SunstoneAudio {
 
     // Mortar impact thunk: low tone + filtered noise burst.
     static float[] MortarThunk() {
-        float[] s; int n; s = NewBuffer(0.30f, out n);
+        float[] s = NewBuffer(0.30f, out int n);
         for (int i = 0; i < n; i++) {
             float t = i / (float)SampleRate;
             float tone = Mathf.Sin(2f * Mathf.PI * 88f * t) * Mathf.Exp(-t * 16f);
@@ -253,7 +253,7 @@ public static class SunstoneAudio {
 
     // Explosion: deep filtered boom with rumble tail.
     static float[] Explosion() {
-        float[] s; int n; s = NewBuffer(1.1f, out n);
+        float[] s = NewBuffer(1.1f, out int n);
         float low = 0f, rumble = 0f;
         for (int i = 0; i < n; i++) {
             float t = i / (float)SampleRate;
@@ -270,7 +270,7 @@ public static class SunstoneAudio {
 
     // Reload: magazine click + rack.
     static float[] Reload() {
-        float[] s; int n; s = NewBuffer(0.36f, out n);
+        float[] s = NewBuffer(0.36f, out int n);
         for (int i = 0; i < n; i++) {
             float t = i / (float)SampleRate;
             float a = ClickBurst(t, 0.02f, 3000f);
@@ -289,7 +289,7 @@ public static class SunstoneAudio {
     }
 
     static float[] Click(float duration, float freq, float gain) {
-        float[] s; int n; s = NewBuffer(duration, out n);
+        float[] s = NewBuffer(duration, out int n);
         for (int i = 0; i < n; i++) {
             float t = i / (float)SampleRate;
             s[i] = Mathf.Sin(2f * Mathf.PI * freq * t) * Mathf.Exp(-t * 160f) * gain;
@@ -298,7 +298,7 @@ public static class SunstoneAudio {
     }
 
     static float[] Ping(float duration, float freq, float gain) {
-        float[] s; int n; s = NewBuffer(duration, out n);
+        float[] s = NewBuffer(duration, out int n);
         for (int i = 0; i < n; i++) {
             float t = i / (float)SampleRate;
             s[i] = Mathf.Sin(2f * Mathf.PI * freq * t) * Mathf.Exp(-t * 70f) * gain;
@@ -308,7 +308,7 @@ public static class SunstoneAudio {
 
     // Melee swing: high-passed noise whoosh with a swelling envelope.
     static float[] Swish(float duration, float brightness, float gain) {
-        float[] s; int n; s = NewBuffer(duration, out n);
+        float[] s = NewBuffer(duration, out int n);
         float lp = 0f, prev = 0f;
         for (int i = 0; i < n; i++) {
             float t = i / (float)SampleRate;
@@ -325,7 +325,7 @@ public static class SunstoneAudio {
 
     // Melee impact: thud for punch, metallic ring for knife.
     static float[] MeleeImpact(float duration, float freq, bool metallic) {
-        float[] s; int n; s = NewBuffer(duration, out n);
+        float[] s = NewBuffer(duration, out int n);
         for (int i = 0; i < n; i++) {
             float t = i / (float)SampleRate;
             float decay = metallic ? 26f : 42f;
@@ -340,7 +340,7 @@ public static class SunstoneAudio {
 
     // Footstep: soft low-passed noise scuff.
     static float[] Footstep() {
-        float[] s; int n; s = NewBuffer(0.10f, out n);
+        float[] s = NewBuffer(0.10f, out int n);
         float lp = 0f;
         for (int i = 0; i < n; i++) {
             float t = i / (float)SampleRate;
@@ -355,7 +355,7 @@ public static class SunstoneAudio {
     }
 
     static float[] FootstepSand() {
-        float[] s; int n; s = NewBuffer(0.16f, out n);
+        float[] s = NewBuffer(0.16f, out int n);
         float lp = 0f;
         for (int i = 0; i < n; i++) {
             float t = i / (float)SampleRate;
@@ -368,7 +368,7 @@ public static class SunstoneAudio {
     }
 
     static float[] FootstepStone() {
-        float[] s; int n; s = NewBuffer(0.13f, out n);
+        float[] s = NewBuffer(0.13f, out int n);
         float lp = 0f;
         for (int i = 0; i < n; i++) {
             float t = i / (float)SampleRate;
@@ -381,7 +381,7 @@ public static class SunstoneAudio {
     }
 
     static float[] FootstepWood() {
-        float[] s; int n; s = NewBuffer(0.15f, out n);
+        float[] s = NewBuffer(0.15f, out int n);
         for (int i = 0; i < n; i++) {
             float t = i / (float)SampleRate;
             float knock = Mathf.Sin(2f * Mathf.PI * 190f * t) * Mathf.Exp(-t * 34f);
@@ -393,7 +393,7 @@ public static class SunstoneAudio {
     }
 
     static float[] FootstepMetal() {
-        float[] s; int n; s = NewBuffer(0.18f, out n);
+        float[] s = NewBuffer(0.18f, out int n);
         for (int i = 0; i < n; i++) {
             float t = i / (float)SampleRate;
             float clang = Mathf.Sin(2f * Mathf.PI * 340f * t) * Mathf.Exp(-t * 42f);
@@ -406,7 +406,7 @@ public static class SunstoneAudio {
 
     // Player hurt: low pulse + noise.
     static float[] Hurt() {
-        float[] s; int n; s = NewBuffer(0.22f, out n);
+        float[] s = NewBuffer(0.22f, out int n);
         float lp = 0f;
         for (int i = 0; i < n; i++) {
             float t = i / (float)SampleRate;
@@ -421,7 +421,7 @@ public static class SunstoneAudio {
 
     // Bomb countdown beep: tone with a slight overtone.
     static float[] BombBeep(float duration, float freq, float gain) {
-        float[] s; int n; s = NewBuffer(duration, out n);
+        float[] s = NewBuffer(duration, out int n);
         for (int i = 0; i < n; i++) {
             float t = i / (float)SampleRate;
             // The 8 ms attack ramp keeps the beep from starting with a click. The overtone at 2.01
@@ -435,7 +435,7 @@ public static class SunstoneAudio {
 
     // Plant/defuse action: click + handling noise.
     static float[] BombAction(float duration, float freq) {
-        float[] s; int n; s = NewBuffer(duration, out n);
+        float[] s = NewBuffer(duration, out int n);
         for (int i = 0; i < n; i++) {
             float t = i / (float)SampleRate;
             float a = ClickBurst(t, 0.03f, 1800f);
@@ -499,7 +499,7 @@ public static class SunstoneAudio {
     static float[] Arpeggio(float[] notes, float noteLength, float gain) {
         // 0.12 s is added after the last note so its decay is not cut off. For example, round_win
         // runs 4*0.13+0.12 = 0.64 s.
-        float[] s; int n; s = NewBuffer(noteLength * notes.Length + 0.12f, out n);
+        float[] s = NewBuffer(noteLength * notes.Length + 0.12f, out int n);
         for (int i = 0; i < n; i++) {
             float t = i / (float)SampleRate;
             // Time in the tail maps to the last note, so it keeps ringing instead of indexing past
