@@ -139,16 +139,16 @@ public sealed class SunstoneMelee : MonoBehaviour
 
     void ApplyHitDeferred()
     {
-        Transform muzzle = fireCamera != null ? fireCamera.transform : transform;
-        if (!Physics.SphereCast(muzzle.position, hitRadius, muzzle.forward, out RaycastHit hit, reach, ~0, QueryTriggerInteraction.Ignore))
+        Transform view = fireCamera != null ? fireCamera.transform : transform;
+        if (!Physics.SphereCast(view.position, hitRadius, view.forward, out RaycastHit hit, reach, ~0, QueryTriggerInteraction.Ignore))
             return;
 
-        var channel = hit.collider.GetComponentInParent<SunstoneNetHitReceiver>();
+        var netReceiver = hit.collider.GetComponentInParent<SunstoneNetHitReceiver>();
         // Networked receivers take the raw damage with no backstab bonus, XP or push, and stop
         // further checks.
-        if (channel != null)
+        if (netReceiver != null)
         {
-            channel.ReceiveHit(pendingDamage, false, hit.point);
+            netReceiver.ReceiveHit(pendingDamage, false, hit.point);
             Impact(hit.point, hit.normal, true);
             return;
         }
@@ -160,7 +160,7 @@ public sealed class SunstoneMelee : MonoBehaviour
             int damage = pendingDamage;
             // Backstab counts when the target faces within 65° of the attacker's view, so the
             // attacker is behind it.
-            if (pendingIsKnife && Vector3.Angle(target.transform.forward, muzzle.forward) < 65f)
+            if (pendingIsKnife && Vector3.Angle(target.transform.forward, view.forward) < 65f)
             {
                 damage = Mathf.RoundToInt(damage * backstabMultiplier);
                 SunstoneAudio.Play2D("headshot", 0.7f);
@@ -178,7 +178,7 @@ public sealed class SunstoneMelee : MonoBehaviour
             if (pendingIsKick)
             {
                 // The vertical part is dropped so a kick never lifts or sinks the target.
-                Vector3 push = new Vector3(muzzle.forward.x, 0f, muzzle.forward.z).normalized * kickPushForce;
+                Vector3 push = new Vector3(view.forward.x, 0f, view.forward.z).normalized * kickPushForce;
                 // Only a quarter of kickPushForce is applied, as an instant shift; 3.2 moves the
                 // target 0.8 units horizontally.
                 target.transform.position += push * 0.25f;
@@ -398,19 +398,19 @@ public sealed class SunstoneProjectile : MonoBehaviour
         GameObject owner, string sourceWeaponName, SunstoneMatchManager matchManager, bool damagesPlayer = false,
         float scale = 0.22f, Color? color = null)
     {
-        var grenade = GameObject.CreatePrimitive(PrimitiveType.Sphere);
-        grenade.name = "Sunstone Projectile";
-        grenade.transform.position = position;
-        grenade.transform.localScale = Vector3.one * scale;
+        var projectileObject = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+        projectileObject.name = "Sunstone Projectile";
+        projectileObject.transform.position = position;
+        projectileObject.transform.localScale = Vector3.one * scale;
         // The projectile has no collider; hits are detected only by the raycast in Update.
-        Object.Destroy(grenade.GetComponent<Collider>());
-        Renderer renderer = grenade.GetComponent<Renderer>();
+        Object.Destroy(projectileObject.GetComponent<Collider>());
+        Renderer renderer = projectileObject.GetComponent<Renderer>();
         var material = new Material(Shader.Find("Standard"));
         material.color = color ?? new Color(1f, 0.55f, 0.1f);
         material.EnableKeyword("_EMISSION");
         material.SetColor("_EmissionColor", (color ?? new Color(1f, 0.55f, 0.1f)) * 2.2f);
         renderer.material = material;
-        var projectile = grenade.AddComponent<SunstoneProjectile>();
+        var projectile = projectileObject.AddComponent<SunstoneProjectile>();
         projectile.velocity = velocity;
         projectile.gravity = gravity;
         projectile.damage = damage;
@@ -456,15 +456,16 @@ public sealed class SunstoneProjectile : MonoBehaviour
     public void Explode(Vector3 point, Vector3 normal)
     {
         Collider[] colliders = Physics.OverlapSphere(point, splashRadius, ~0, QueryTriggerInteraction.Ignore);
-        var hit = new HashSet<DamageableTarget>();
+        var damaged = new HashSet<DamageableTarget>();
         var barrels = new HashSet<SunstoneExplosiveBarrel>();
         var walls = new HashSet<SunstoneDestructibleWall>();
         SunstonePlayerHealth playerHit = null;
         foreach (Collider collider in colliders)
         {
             var target = collider.GetComponentInParent<DamageableTarget>();
-            // hit.Add ensures a target with several colliders in the sphere is damaged only once.
-            if (target != null && target.IsAlive && hit.Add(target))
+            // damaged.Add ensures a target with several colliders in the sphere is damaged only
+            // once.
+            if (target != null && target.IsAlive && damaged.Add(target))
             {
                 float distance = Vector3.Distance(point, target.transform.position);
                 // Falloff reaches zero just beyond the radius and is capped at full damage near
@@ -574,7 +575,7 @@ public static class SunstoneRecoilPatterns
 {
     const int PatternLength = 30;
 
-    static readonly System.Collections.Generic.Dictionary<string, Vector2[]> Cache = new();
+    static readonly Dictionary<string, Vector2[]> Cache = new();
 
     /// <summary>Сдвиг отдачи для выстрела с номером sprayIndex в очереди.</summary>
     public static Vector2 GetOffset(string weaponName, int sprayIndex)

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -130,9 +131,9 @@ public sealed class SunstoneGrenade : MonoBehaviour
     {
         SunstoneProjectile.SpawnExplosionVisual(transform.position);
         Collider[] hits = Physics.OverlapSphere(transform.position, radius, ~0, QueryTriggerInteraction.Ignore);
-        var damaged = new System.Collections.Generic.HashSet<DamageableTarget>();
-        var walls = new System.Collections.Generic.HashSet<SunstoneDestructibleWall>();
-        var barrels = new System.Collections.Generic.HashSet<SunstoneExplosiveBarrel>();
+        var damaged = new HashSet<DamageableTarget>();
+        var walls = new HashSet<SunstoneDestructibleWall>();
+        var barrels = new HashSet<SunstoneExplosiveBarrel>();
         SunstonePlayerHealth playerHit = null;
         foreach (Collider col in hits)
         {
@@ -273,13 +274,11 @@ public sealed class SunstoneSmokeVolume : MonoBehaviour
     public float lifetime = 15f;
     private float age;
     private Material material;
-    private readonly System.Collections.Generic.List<Material> puffMaterials =
-        new System.Collections.Generic.List<Material>();
+    private readonly List<Material> puffMaterials = new List<Material>();
     /// <summary>
     /// This is the registry read by BlocksLine. OnEnable adds to it and OnDestroy removes from it.
     /// </summary>
-    private static readonly System.Collections.Generic.List<SunstoneSmokeVolume> Active =
-        new System.Collections.Generic.List<SunstoneSmokeVolume>();
+    private static readonly List<SunstoneSmokeVolume> Active = new List<SunstoneSmokeVolume>();
 
     public static void Spawn(Vector3 position, float radius, float lifetime)
     {
@@ -303,7 +302,7 @@ public sealed class SunstoneSmokeVolume : MonoBehaviour
         script.material.SetInt("_ZWrite", 0);
         script.material.DisableKeyword("_ALPHATEST_ON");
         script.material.EnableKeyword("_ALPHABLEND_ON");
-        script.material.renderQueue = 3000;
+        script.material.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent;
         smoke.GetComponent<Renderer>().material = script.material;
 
         for (int i = 0; i < 7; i++)

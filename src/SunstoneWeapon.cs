@@ -131,11 +131,11 @@ public sealed class SunstoneWeapon : MonoBehaviour
         EnsureLoadout();
         // Keeps the loadout length, at least one slot, and puts the dropped weapon in slot 0,
         // replacing what was there. With three slots it gives [dropped, old 1, old 2].
-        SunstoneWeaponProfile[] basicLoadout = new SunstoneWeaponProfile[Mathf.Max(1, loadout.Length)];
-        for (int i = 0; i < basicLoadout.Length; i++) basicLoadout[i] = loadout[Mathf.Clamp(i, 0, loadout.Length - 1)];
-        basicLoadout[0] = profile;
+        SunstoneWeaponProfile[] newLoadout = new SunstoneWeaponProfile[Mathf.Max(1, loadout.Length)];
+        for (int i = 0; i < newLoadout.Length; i++) newLoadout[i] = loadout[Mathf.Clamp(i, 0, loadout.Length - 1)];
+        newLoadout[0] = profile;
         // SetLoadout resets every slot's ammo to full, not just the new weapon's.
-        SetLoadout(basicLoadout, 0);
+        SetLoadout(newLoadout, 0);
     }
 
     private IEnumerator ReloadRoutine()

@@ -30,7 +30,7 @@ public sealed class SunstoneWeaponAnimator : MonoBehaviour
     private float switchTimer;
     private const float SwitchDuration = 0.26f;
     private Light flashLight;
-    private GameObject flashSphere;
+    private GameObject flashObject;
     private Material flashMaterial;
     private float flashSize;
     private float flashTime;
@@ -65,22 +65,22 @@ public sealed class SunstoneWeaponAnimator : MonoBehaviour
         Texture2D flashTexture = Resources.Load<Texture2D>("Sunstone/Vfx/muzzle_flash_04");
         // Uses a textured quad when the flash texture loads, otherwise a glowing sphere. The size
         // and shader change to match.
-        flashSphere = GameObject.CreatePrimitive(flashTexture != null ? PrimitiveType.Quad : PrimitiveType.Sphere);
-        flashSphere.name = "Muzzle Flash";
-        flashSphere.transform.SetParent(parent, false);
-        flashSphere.transform.localPosition = new Vector3(0f, 0f, 0.065f);
-        flashSphere.transform.localRotation = Quaternion.identity;
+        flashObject = GameObject.CreatePrimitive(flashTexture != null ? PrimitiveType.Quad : PrimitiveType.Sphere);
+        flashObject.name = "Muzzle Flash";
+        flashObject.transform.SetParent(parent, false);
+        flashObject.transform.localPosition = new Vector3(0f, 0f, 0.065f);
+        flashObject.transform.localRotation = Quaternion.identity;
         flashSize = flashTexture != null ? 0.34f : 0.12f;
-        flashSphere.transform.localScale = Vector3.one * flashSize;
+        flashObject.transform.localScale = Vector3.one * flashSize;
         // The collider is removed so the flash never blocks raycasts or bumps into things.
-        Object.Destroy(flashSphere.GetComponent<Collider>());
+        Object.Destroy(flashObject.GetComponent<Collider>());
         Shader shader = flashTexture != null ? Shader.Find("Unlit/Transparent") : Shader.Find("Standard");
-        Material mat = flashMaterial = new Material(shader != null ? shader : Shader.Find("Standard"));
-        mat.color = new Color(1f, 0.84f, 0.42f, 0.92f);
-        if (flashTexture != null) mat.mainTexture = flashTexture;
-        else { mat.EnableKeyword("_EMISSION"); mat.SetColor("_EmissionColor", new Color(1f, 0.7f, 0.25f) * 4f); }
-        flashSphere.GetComponent<Renderer>().material = mat;
-        flashSphere.SetActive(false);
+        flashMaterial = new Material(shader != null ? shader : Shader.Find("Standard"));
+        flashMaterial.color = new Color(1f, 0.84f, 0.42f, 0.92f);
+        if (flashTexture != null) flashMaterial.mainTexture = flashTexture;
+        else { flashMaterial.EnableKeyword("_EMISSION"); flashMaterial.SetColor("_EmissionColor", new Color(1f, 0.7f, 0.25f) * 4f); }
+        flashObject.GetComponent<Renderer>().material = flashMaterial;
+        flashObject.SetActive(false);
     }
 
     public void Kick(float amount)
@@ -98,13 +98,13 @@ public sealed class SunstoneWeaponAnimator : MonoBehaviour
         // The flash lasts 45 ms, which is about 2–3 frames at 60 fps, and Update turns it off when
         // it runs out.
         flashTime = 0.045f;
-        if (flashSphere != null)
+        if (flashObject != null)
         {
-            flashSphere.transform.localRotation = Quaternion.Euler(0f, 0f, Random.Range(0f, 360f));
+            flashObject.transform.localRotation = Quaternion.Euler(0f, 0f, Random.Range(0f, 360f));
             // Varies the size set at creation by ±25%, so a sphere flash is 0.09–0.15 and a
             // textured one 0.255–0.425.
-            flashSphere.transform.localScale = Vector3.one * flashSize * Random.Range(0.75f, 1.25f);
-            SunstoneImpactFx.SpawnMuzzleSmoke(flashSphere.transform.position, flashSphere.transform.forward);
+            flashObject.transform.localScale = Vector3.one * flashSize * Random.Range(0.75f, 1.25f);
+            SunstoneImpactFx.SpawnMuzzleSmoke(flashObject.transform.position, flashObject.transform.forward);
         }
     }
 
@@ -190,6 +190,6 @@ public sealed class SunstoneWeaponAnimator : MonoBehaviour
         flashTime = Mathf.Max(0f, flashTime - dt);
         bool flashOn = flashTime > 0f;
         if (flashLight != null && flashLight.enabled != flashOn) flashLight.enabled = flashOn;
-        if (flashSphere != null && flashSphere.activeSelf != flashOn) flashSphere.SetActive(flashOn);
+        if (flashObject != null && flashObject.activeSelf != flashOn) flashObject.SetActive(flashOn);
     }
 }
