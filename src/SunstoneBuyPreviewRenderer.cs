@@ -5,8 +5,8 @@ using UnityEngine;
 public sealed class SunstoneBuyPreviewRenderer : MonoBehaviour
 {
     /// <summary>
-    /// Layer 31 is the top bit of the 32-bit layer mask, so it must stay in step with the
-    /// 0x80000000 culling masks on the preview camera and light.
+    /// Layer 31 is the top bit of the 32-bit layer mask; the preview camera and light cull to it
+    /// alone.
     /// </summary>
     private const int PreviewLayer = 31;
     private static SunstoneBuyPreviewRenderer instance;
@@ -71,7 +71,7 @@ public sealed class SunstoneBuyPreviewRenderer : MonoBehaviour
         cam.clearFlags = CameraClearFlags.SolidColor; cam.backgroundColor = new Color(0.03f, 0.035f, 0.04f, 0f);
         // Camera and light only see layer 31, so the match world is neither drawn nor lit by the
         // preview rig.
-        cam.cullingMask = unchecked((int)0x80000000); cam.fieldOfView = 23f; cam.nearClipPlane = 0.01f;
+        cam.cullingMask = 1 << PreviewLayer; cam.fieldOfView = 23f; cam.nearClipPlane = 0.01f;
         // The camera stays disabled and is rendered by hand in RenderPreview, only when a preview
         // is requested.
         cam.farClipPlane = 6f; cam.enabled = false;
@@ -85,7 +85,7 @@ public sealed class SunstoneBuyPreviewRenderer : MonoBehaviour
             var light = new GameObject("Key Light"); light.transform.SetParent(root.transform, false);
             light.transform.localRotation = Quaternion.Euler(36f, -34f, 0f);
             var l = light.AddComponent<Light>(); l.type = LightType.Directional; l.intensity = 2.2f;
-            l.color = new Color(1f, 0.92f, 0.82f); l.cullingMask = unchecked((int)0x80000000);
+            l.color = new Color(1f, 0.92f, 0.82f); l.cullingMask = 1 << PreviewLayer;
         }
 
         var model = BuildModel(weaponName, pivot.transform);
@@ -125,9 +125,9 @@ public sealed class SunstoneBuyPreviewRenderer : MonoBehaviour
     private static GameObject BuildFallbackRpg(Transform parent)
     {
         var root = new GameObject("RPG Preview"); root.transform.SetParent(parent, false);
-        var wood = MakeMaterial(new Color(0.29f, 0.34f, 0.23f), 0.12f, 0.34f);
+        var olive = MakeMaterial(new Color(0.29f, 0.34f, 0.23f), 0.12f, 0.34f);
         var dark = MakeMaterial(new Color(0.08f, 0.09f, 0.08f), 0.18f, 0.26f);
-        AddCylinder(root.transform, "Tube", new Vector3(0, 0, 0), .07f, 0.9f, wood);
+        AddCylinder(root.transform, "Tube", new Vector3(0, 0, 0), .07f, 0.9f, olive);
         AddCylinder(root.transform, "Warhead", new Vector3(0, 0, .52f), .11f, .18f, MakeMaterial(new Color(0.46f, .36f, .22f), .08f, .28f));
         AddBox(root.transform, "Rear", new Vector3(0, 0, -0.48f), new Vector3(.16f, .16f, .12f), dark);
         AddBox(root.transform, "Grip", new Vector3(0, -0.13f, -0.08f), new Vector3(.06f, .18f, .08f), dark);

@@ -761,12 +761,11 @@ public sealed class SunstoneDefuseMatch : MonoBehaviour
     private static Vector3 SpawnFor(SunstoneTeamId team, int index)
     {
         Vector3[] pool = team == SunstoneTeamId.Attackers ? AttackerSpawns : DefenderSpawns;
-        Vector3 point = pool[Mathf.Abs(index) % pool.Length] + UnityEngine.Random.insideUnitSphere.WithY(0f) * 0.45f;
-        RaycastHit hit;
+        Vector3 point = pool[Mathf.Abs(index) % pool.Length] + Random.insideUnitSphere.WithY(0f) * 0.45f;
         // Casts down from 8 units above across 25 units and ignores triggers, so the site spheres
         // never count as ground. The spawn then sits 0.16 above the hit. If nothing is hit, the
         // table height is kept.
-        if (Physics.Raycast(point + Vector3.up * 8f, Vector3.down, out hit, 25f, ~0, QueryTriggerInteraction.Ignore))
+        if (Physics.Raycast(point + Vector3.up * 8f, Vector3.down, out RaycastHit hit, 25f, ~0, QueryTriggerInteraction.Ignore))
         {
             point.y = hit.point.y + 0.16f;
         }
@@ -834,8 +833,7 @@ public sealed class SunstoneDefuseMatch : MonoBehaviour
             return;
         }
 
-        NavMeshHit hit;
-        if (NavMesh.SamplePosition(destination, out hit, 8f, ~0))
+        if (NavMesh.SamplePosition(destination, out NavMeshHit hit, 8f, ~0))
         {
             navAgent.isStopped = false;
             navAgent.SetDestination(hit.position);

@@ -267,7 +267,7 @@ public sealed class SunstoneMainMenu : MonoBehaviour
         float y = (Screen.height - panH) * 0.5f;
 
         // затемнение фона
-        GUI.DrawTexture(new Rect(0f, 0f, Screen.width, Screen.height), backTexDim());
+        GUI.DrawTexture(new Rect(0f, 0f, Screen.width, Screen.height), DimTexture());
 
         GUI.DrawTexture(new Rect(x, y, panW, panH), panelTex);
         GUI.DrawTexture(new Rect(x, y, panW, 4f * s), accentTex);
@@ -314,15 +314,15 @@ public sealed class SunstoneMainMenu : MonoBehaviour
     /// <summary>
     /// The dim overlay texture is created once and cached, not rebuilt every OnGUI call.
     /// </summary>
-    Texture2D backTexDim()
+    Texture2D DimTexture()
     {
-        if (_dim == null)
+        if (dimTexture == null)
         {
-            _dim = Solid(new Color(0f, 0f, 0f, 0.6f));
+            dimTexture = Solid(new Color(0f, 0f, 0f, 0.6f));
         }
-        return _dim;
+        return dimTexture;
     }
-    Texture2D _dim;
+    Texture2D dimTexture;
 
     void DrawSettingsPanel(float x, float y, float s)
     {
@@ -368,7 +368,7 @@ public sealed class SunstoneMainMenu : MonoBehaviour
         for (int i = 0; i < 3; i++)
         {
             bool active = quality == i;
-            if (GUI.Button(new Rect(ctrlX + i * 92f * s, rowY - 2f * s, 86f * s, 30f * s), qLabels[i], active ? buttonHoverStyle() : buttonStyle))
+            if (GUI.Button(new Rect(ctrlX + i * 92f * s, rowY - 2f * s, 86f * s, 30f * s), qLabels[i], active ? ButtonHoverStyle() : buttonStyle))
             {
                 quality = i;
                 // Graphics, difficulty and toggles apply at once for preview but are written to
@@ -386,7 +386,7 @@ public sealed class SunstoneMainMenu : MonoBehaviour
         for (int i = 0; i < 3; i++)
         {
             bool active = difficulty == i;
-            if (GUI.Button(new Rect(ctrlX + i * 92f * s, rowY - 2f * s, 86f * s, 30f * s), dLabels[i], active ? buttonHoverStyle() : buttonStyle))
+            if (GUI.Button(new Rect(ctrlX + i * 92f * s, rowY - 2f * s, 86f * s, 30f * s), dLabels[i], active ? ButtonHoverStyle() : buttonStyle))
             {
                 difficulty = i;
                 ApplySettings();
@@ -462,19 +462,19 @@ public sealed class SunstoneMainMenu : MonoBehaviour
         return GUI.Button(rect, GUIContent.none, GUIStyle.none);
     }
 
-    GUIStyle _hoverStyle;
+    GUIStyle hoverStyle;
     /// <summary>
     /// Built lazily from buttonStyle, so it must not be called before EnsureStyles has run. OnGUI
     /// guarantees this order.
     /// </summary>
-    GUIStyle buttonHoverStyle()
+    GUIStyle ButtonHoverStyle()
     {
-        if (_hoverStyle == null)
+        if (hoverStyle == null)
         {
-            _hoverStyle = new GUIStyle(buttonStyle);
-            _hoverStyle.normal.textColor = new Color(0.3f, 0.95f, 1f);
+            hoverStyle = new GUIStyle(buttonStyle);
+            hoverStyle.normal.textColor = new Color(0.3f, 0.95f, 1f);
         }
-        return _hoverStyle;
+        return hoverStyle;
     }
 
     void EnsureStyles()

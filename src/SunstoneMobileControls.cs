@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>
@@ -28,7 +29,7 @@ public sealed class SunstoneMobileControls : MonoBehaviour
     /// Maps fingerId to button id so that lifting a finger releases the same button it pressed,
     /// even after it slides off.
     /// </summary>
-    private readonly System.Collections.Generic.Dictionary<int, string> buttonFinger = new System.Collections.Generic.Dictionary<int, string>();
+    private readonly Dictionary<int, string> buttonFinger = new Dictionary<int, string>();
 
     // кнопки, которые остаются "залипшими" после тапа
     private bool crouchToggle;
@@ -38,7 +39,7 @@ public sealed class SunstoneMobileControls : MonoBehaviour
     private Vector2 lookPrev;
 
     // раскладка кнопок: id -> прямоугольник в UI-координатах (px от левого верха)
-    private readonly System.Collections.Generic.Dictionary<string, Rect> buttons = new System.Collections.Generic.Dictionary<string, Rect>();
+    private readonly Dictionary<string, Rect> buttons = new Dictionary<string, Rect>();
 
     // текстуры/стиль для отрисовки
     private Texture2D padBase, padKnob, btnBg, btnBgActive;
