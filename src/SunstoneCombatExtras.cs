@@ -172,9 +172,9 @@ public sealed class SunstoneMelee : MonoBehaviour
             target.ApplyDamage(damage, hit.point, hit.normal, gameObject);
             SunstoneAudio.Play2D("hit", 0.6f);
             string weaponName = pendingIsKnife ? "Нож" : pendingIsKick ? "Удар ногой" : "Кулаки";
-            CircleAccount.Service.AddWeaponXp(weaponName, 2);
+            CircleAccount.Service.AddWeaponXp(weaponName, SunstoneProgression.WeaponXpPerHit);
             if (wasAlive && !target.IsAlive)
-                CircleAccount.Service.AddWeaponXp(weaponName, 60);
+                CircleAccount.Service.AddWeaponXp(weaponName, SunstoneProgression.WeaponXpPerKill);
             if (pendingIsKick)
             {
                 // The vertical part is dropped so a kick never lifts or sinks the target.
@@ -481,9 +481,9 @@ public sealed class SunstoneProjectile : MonoBehaviour
                     target.ApplyDamage(amount, point, normal, owner);
                     if (!string.IsNullOrEmpty(sourceWeaponName))
                     {
-                        CircleAccount.Service.AddWeaponXp(sourceWeaponName, 2);
+                        CircleAccount.Service.AddWeaponXp(sourceWeaponName, SunstoneProgression.WeaponXpPerHit);
                         if (wasAlive && !target.IsAlive)
-                            CircleAccount.Service.AddWeaponXp(sourceWeaponName, 60);
+                            CircleAccount.Service.AddWeaponXp(sourceWeaponName, SunstoneProgression.WeaponXpPerKill);
                     }
                 }
                 continue;

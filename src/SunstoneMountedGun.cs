@@ -96,7 +96,7 @@ public sealed class SunstoneMountedGun : SunstoneVehicleSeat
                 if (wasAlive && !target.IsAlive)
                 {
                     // За убийство из станкового пулемёта — опыт оружию.
-                    CircleAccount.Service.AddWeaponXp("Стационарный пулемёт", 60);
+                    CircleAccount.Service.AddWeaponXp("Стационарный пулемёт", SunstoneProgression.WeaponXpPerKill);
                 }
             }
             else

@@ -243,7 +243,7 @@ public sealed class SunstoneWeapon : MonoBehaviour
                 netReceiver.ReceiveHit(profile.damage, false, hit.point);
                 matchManager?.RegisterHit(null, false);
                 SunstoneAudio.Play2D("hit", 0.55f, 1f);
-                CircleAccount.Service.AddWeaponXp(profile.weaponName, 2);
+                CircleAccount.Service.AddWeaponXp(profile.weaponName, SunstoneProgression.WeaponXpPerHit);
                 SpawnImpact(hit.point, hit.normal, hit.collider);
                 SpawnTracer(muzzle != null ? muzzle.position : origin, targetPoint);
                 Fired?.Invoke(muzzle != null ? muzzle.position : origin, targetPoint);
@@ -272,9 +272,9 @@ public sealed class SunstoneWeapon : MonoBehaviour
                 matchManager?.RegisterHit(target, crit);
                 target.ApplyDamage(computedDamage, hit.point, hit.normal, gameObject);
                 SunstoneAudio.Play2D(crit ? "headshot" : "hit", 0.55f, 1f);
-                CircleAccount.Service.AddWeaponXp(profile.weaponName, 2);
+                CircleAccount.Service.AddWeaponXp(profile.weaponName, SunstoneProgression.WeaponXpPerHit);
                 if (wasAlive && !target.IsAlive)
-                    CircleAccount.Service.AddWeaponXp(profile.weaponName, crit ? 90 : 60);
+                    CircleAccount.Service.AddWeaponXp(profile.weaponName, crit ? SunstoneProgression.WeaponXpPerHeadshotKill : SunstoneProgression.WeaponXpPerKill);
                 SpawnImpact(hit.point, hit.normal, hit.collider);
             }
             else
