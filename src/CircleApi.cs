@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Text;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -140,7 +141,7 @@ public sealed class CircleApiAccountService : ICircleAccountService
         local.SubmitDailyScore(score);
         // The day is taken from local time, and the same string is used for the post and the
         // leaderboard fetch.
-        string day = System.DateTime.Now.ToString("yyyy-MM-dd");
+        string day = DateTime.Now.ToString("yyyy-MM-dd");
         runner.Post("/v1/scores",
             $"{{\"userId\":\"{Escape(EffectiveUserId)}\",\"playerName\":\"{Escape(DisplayName)}\",\"score\":{score},\"day\":\"{day}\"}}");
         runner.FetchLeaderboard(day);
@@ -176,7 +177,7 @@ public sealed class CircleApiAccountService : ICircleAccountService
     /// empty string.
     /// </summary>
     private static string Escape(string value) =>
-        System.Text.RegularExpressions.Regex.Replace((value ?? "").Replace("\\", "\\\\").Replace("\"", "\\\""),
+        Regex.Replace((value ?? "").Replace("\\", "\\\\").Replace("\"", "\\\""),
             "[\\x00-\\x1f]", match => "\\u" + ((int)match.Value[0]).ToString("x4"));
 }
 
@@ -527,10 +528,10 @@ public static class SunstoneProgression
     /// <summary>Круги за матч: победа, соло-победы раунда, убийства.</summary>
     public static int MatchCircleReward(bool won, int kills, int roundWins)
     {
-        // The base is 25 for a win and MaxWeaponLevel (10) otherwise. A win with 3 kills and 2
-        // round wins gives 25 + 6 + 10 = 41. The result is kept between 5 and 100.
+        // The base is 25 for a win and 10 otherwise. A win with 3 kills and 2 round wins gives
+        // 25 + 6 + 10 = 41. The result is kept between 5 and 100.
         return Mathf.Clamp(
-            (won ? 25 : MaxWeaponLevel) + kills * 2 + roundWins * 5,
+            (won ? 25 : 10) + kills * 2 + roundWins * 5,
             5,
             100);
     }
@@ -540,7 +541,7 @@ public static class SunstoneProgression
     {
         // Integer division truncates. A score of 800, 4 kills and a win give 100 + 60 + 120 = 280,
         // and the result is never below 10.
-        return Mathf.Max(MaxWeaponLevel, score / 8 + kills * 15 + (won ? 120 : 40));
+        return Mathf.Max(10, score / 8 + kills * 15 + (won ? 120 : 40));
     }
 }
 
@@ -562,8 +563,8 @@ public static class SunstoneMatchInventory
 
     /// <summary>Круги, заплаченные за покупку транспорта в текущем раунде
     /// (ключ — имя техники).</summary>
-    public static readonly System.Collections.Generic.Dictionary<string, int>
-        VehiclePaidRound = new System.Collections.Generic.Dictionary<string, int>();
+    public static readonly Dictionary<string, int>
+        VehiclePaidRound = new Dictionary<string, int>();
 
     public static void ResetMatch()
     {

@@ -31,5 +31,5 @@ public interface ICircleAccountService
     List<CircleLeaderboardEntry> GetDailyTop(int count);
     void AddFriend(string name);
     void Save();
-    event System.Action Changed;
+    event Action Changed;
 }

@@ -92,8 +92,7 @@ public sealed class SunstoneChat : MonoBehaviour
             // About 40% of sent messages schedule one canned bot reply after 1.2 to 3 seconds.
             if (!suppressBotReplies && Random.value < 0.4f)
             {
-                // Invoke finds the method by name, so renaming BotReply breaks replies silently.
-                Invoke("BotReply", Random.Range(1.2f, 3f));
+                Invoke(nameof(BotReply), Random.Range(1.2f, 3f));
             }
         }
         CloseInput();
@@ -109,9 +108,9 @@ public sealed class SunstoneChat : MonoBehaviour
         inputOpen = false;
         // After match end or during buy phase another menu owns the cursor, so closing chat leaves
         // it unlocked.
-        bool buyOpen = rounds != null && rounds.MatchFinished;
+        bool matchOver = rounds != null && rounds.MatchFinished;
         bool buyPhaseOpen = rounds != null && rounds.BuyAllowed;
-        if (!buyOpen && !buyPhaseOpen)
+        if (!matchOver && !buyPhaseOpen)
         {
             SunstoneGameState.UiOpen = false;
             SunstonePlayerController.LockCursor(true);
