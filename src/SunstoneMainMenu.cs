@@ -52,7 +52,7 @@ public sealed class SunstoneMainMenu : MonoBehaviour
         volume = PlayerPrefs.GetFloat("ss_vol", 1f);
         fov = PlayerPrefs.GetFloat("ss_fov", 74f);
         quality = PlayerPrefs.GetInt("ss_quality", 1);
-        difficulty = PlayerPrefs.GetInt("Sunstone.Difficulty", 1);
+        difficulty = PlayerPrefs.GetInt(SunstoneDifficulty.PrefKey, 1);
         fullscreen = PlayerPrefs.GetInt("ss_fullscreen", 1) == 1;
         // With no saved value, touch mode defaults to on for mobile platforms and off elsewhere.
         touchMode = PlayerPrefs.GetInt("ss_touch", Application.isMobilePlatform ? 1 : 0) == 1;
@@ -66,7 +66,7 @@ public sealed class SunstoneMainMenu : MonoBehaviour
         PlayerPrefs.SetInt("ss_quality", quality);
         // Difficulty is stored clamped to 0..2; ApplySettings clamps again before casting to the
         // mode enum, so an out-of-range stored value still maps to a valid mode.
-        PlayerPrefs.SetInt("Sunstone.Difficulty", Mathf.Clamp(difficulty, 0, 2));
+        PlayerPrefs.SetInt(SunstoneDifficulty.PrefKey, Mathf.Clamp(difficulty, 0, 2));
         PlayerPrefs.SetInt("ss_fullscreen", fullscreen ? 1 : 0);
         PlayerPrefs.SetInt("ss_touch", touchMode ? 1 : 0);
         PlayerPrefs.Save();
