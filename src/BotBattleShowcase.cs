@@ -139,14 +139,14 @@ public sealed class SunstoneBotBattleShowcase : MonoBehaviour
         {
             // The search point is 42% of the way toward the enemy, scattered 1.5 to 4.5 units
             // flat, so hidden bots advance in steps instead of beelining.
-            Vector3 searchLane = Vector3.Lerp(bot.transform.position, enemy.transform.position, 0.42f) + Vector3Extensions.WithY(UnityEngine.Random.insideUnitSphere, 0f) * UnityEngine.Random.Range(1.5f, 4.5f);
+            Vector3 searchLane = Vector3.Lerp(bot.transform.position, enemy.transform.position, 0.42f) + UnityEngine.Random.insideUnitSphere.WithY(0f) * UnityEngine.Random.Range(1.5f, 4.5f);
             MoveToward(bot, searchLane, 9f);
             bot.nextThink = Time.time + UnityEngine.Random.Range(0.75f, 1.45f);
         }
         Vector3 velocity = bot.agent.velocity;
         // While searching, the bot faces its movement direction once it moves faster than about
         // 0.22 units per second.
-        if (Vector3Extensions.WithY(velocity, 0f).sqrMagnitude > 0.05f) FaceToward(bot, bot.transform.position + velocity, 3.5f);
+        if (velocity.WithY(0f).sqrMagnitude > 0.05f) FaceToward(bot, bot.transform.position + velocity, 3.5f);
     }
 
     private BattleBot FindBestEnemy(BattleBot bot, out bool visible)
@@ -159,7 +159,7 @@ public sealed class SunstoneBotBattleShowcase : MonoBehaviour
         foreach (BattleBot candidate in bots)
         {
             if (candidate == bot || candidate.team == bot.team || candidate.damageable == null || !candidate.damageable.IsAlive) continue;
-            float sqr = Vector3Extensions.WithY(candidate.transform.position - bot.transform.position, 0f).sqrMagnitude;
+            float sqr = (candidate.transform.position - bot.transform.position).WithY(0f).sqrMagnitude;
             if (sqr < nearestSqr) { nearestSqr = sqr; nearest = candidate; }
             // Visibility is only tested within 52 units, which skips raycasts for far bots. A
             // visible enemy is preferred over a nearer hidden one.
@@ -215,12 +215,12 @@ public sealed class SunstoneBotBattleShowcase : MonoBehaviour
 
     private Vector3 PickCombatGoal(BattleBot bot, BattleBot enemy)
     {
-        Vector3 fromEnemy = Vector3Extensions.WithY(bot.transform.position - enemy.transform.position, 0f);
+        Vector3 fromEnemy = (bot.transform.position - enemy.transform.position).WithY(0f);
         // This avoids normalizing a near-zero vector when two bots overlap.
         if (fromEnemy.sqrMagnitude < 0.01f) fromEnemy = bot.transform.right;
         fromEnemy.Normalize();
         Vector3 sideways = Vector3.Cross(Vector3.up, fromEnemy) * (UnityEngine.Random.value < 0.5f ? -1f : 1f);
-        float distance = Vector3.Distance(Vector3Extensions.WithY(bot.transform.position, 0f), Vector3Extensions.WithY(enemy.transform.position, 0f));
+        float distance = Vector3.Distance(bot.transform.position.WithY(0f), enemy.transform.position.WithY(0f));
         // Closer than 7 units the bot steps away from the enemy. Farther out it closes in by 0.5
         // to 2.5 units. In both cases it also strafes 2.2 to 5.5 units to a random side.
         return bot.transform.position + sideways * UnityEngine.Random.Range(2.2f, 5.5f) + (distance < 7f ? fromEnemy * UnityEngine.Random.Range(2.5f, 4.8f) : -fromEnemy * UnityEngine.Random.Range(0.5f, 2.5f));
@@ -232,8 +232,7 @@ public sealed class SunstoneBotBattleShowcase : MonoBehaviour
         // a new destination is set.
         if (!bot.agent.isOnNavMesh)
         {
-            NavMeshHit rescue;
-            NavMesh.SamplePosition(bot.transform.position, out rescue, 15f, NavMesh.AllAreas);
+            NavMesh.SamplePosition(bot.transform.position, out NavMeshHit rescue, 15f, NavMesh.AllAreas);
             bot.agent.Warp(rescue.position);
         }
         // If no mesh lies within sampleRadius of the desired point, the previous goal and path are
@@ -254,11 +253,11 @@ public sealed class SunstoneBotBattleShowcase : MonoBehaviour
         // Bots alternate teams by index, so index / 2 gives each bot its slot within its team's
         // seven lanes. For example, index 5 is team 1, lane 2. A radius of 0.65 jitters bots that
         // share a lane.
-        Vector3 seed = lanes[(index / 2) % lanes.Length] + Vector3Extensions.WithY(UnityEngine.Random.insideUnitSphere, 0f) * 0.65f;
-        if (NavMesh.SamplePosition(seed, out NavMeshHit hit, 12f, NavMesh.AllAreas))
+        Vector3 spawnPoint = lanes[(index / 2) % lanes.Length] + UnityEngine.Random.insideUnitSphere.WithY(0f) * 0.65f;
+        if (NavMesh.SamplePosition(spawnPoint, out NavMeshHit hit, 12f, NavMesh.AllAreas))
         {
             bot.agent.Warp(hit.position);
-            bot.transform.rotation = Quaternion.LookRotation(Vector3Extensions.WithY(TeamRally(1 - bot.team) - hit.position, 0f).normalized, Vector3.up);
+            bot.transform.rotation = Quaternion.LookRotation((TeamRally(1 - bot.team) - hit.position).WithY(0f).normalized, Vector3.up);
         }
     }
 
@@ -290,7 +289,7 @@ public sealed class SunstoneBotBattleShowcase : MonoBehaviour
             BattleBot enemy = FindBestEnemy(candidate, out bool visible);
             // Score is flat speed, plus 5 for seeing an enemy, plus up to 0.5 random to break
             // ties.
-            float score = (candidate.agent != null ? Vector3Extensions.WithY(candidate.agent.velocity, 0f).magnitude : 0f) + (visible ? 5f : 0f) + UnityEngine.Random.Range(0f, 0.5f);
+            float score = (candidate.agent != null ? candidate.agent.velocity.WithY(0f).magnitude : 0f) + (visible ? 5f : 0f) + UnityEngine.Random.Range(0f, 0.5f);
             // A closeness bonus of up to 2 points falls off linearly to zero at 32 units. At 16
             // units it adds 1.
             if (enemy != null) score += Mathf.Clamp01(1f - Vector3.Distance(candidate.transform.position, enemy.transform.position) / 32f) * 2f;
@@ -313,7 +312,7 @@ public sealed class SunstoneBotBattleShowcase : MonoBehaviour
 
     private static void FaceToward(BattleBot bot, Vector3 worldPoint, float speed)
     {
-        Vector3 direction = Vector3Extensions.WithY(worldPoint - bot.transform.position, 0f);
+        Vector3 direction = (worldPoint - bot.transform.position).WithY(0f);
         if (direction.sqrMagnitude < 0.001f) return;
         Quaternion target = Quaternion.LookRotation(direction.normalized, Vector3.up);
         bot.transform.rotation = Quaternion.Slerp(bot.transform.rotation, target, Time.deltaTime * speed);
@@ -325,7 +324,7 @@ public sealed class SunstoneBotBattleShowcase : MonoBehaviour
         // While a path is still pending, remainingDistance is not reliable, so the flat distance
         // to the stored goal is used instead.
         if (bot.agent.hasPath && !bot.agent.pathPending) return bot.agent.remainingDistance <= radius;
-        return Vector3Extensions.WithY(bot.transform.position - bot.goal, 0f).sqrMagnitude <= radius * radius;
+        return (bot.transform.position - bot.goal).WithY(0f).sqrMagnitude <= radius * radius;
     }
 
     private static Vector3 ApplyConeSpread(Vector3 direction, float degrees)

@@ -334,8 +334,7 @@ public sealed class SunstoneBotAgent : MonoBehaviour
     {
         if (!csStyleEnabled) return false;
         combatant = combatant != null ? combatant : GetComponent<SunstoneCombatant>();
-        SunstoneBotTacticalOrder order;
-        if (!SunstoneBotTactics.TryGetOrder(this, combatant, seed, transform.position, seesTarget, remembersTarget, out order)) return false;
+        if (!SunstoneBotTactics.TryGetOrder(this, combatant, seed, transform.position, seesTarget, remembersTarget, out SunstoneBotTacticalOrder order)) return false;
         ExecuteTacticalOrder(order);
         return true;
     }
@@ -489,18 +488,18 @@ public sealed class SunstoneBotAgent : MonoBehaviour
             string name = candidate.name.ToLowerInvariant();
             if (!ContainsCoverName(name)) continue;
             Bounds bounds = candidate.bounds;
-            Vector3 edge = Vector3Extensions.WithY(bounds.center, transform.position.y);
+            Vector3 edge = bounds.center.WithY(transform.position.y);
             Vector3 away = edge - threatPosition;
-            Vector3 flatAway = Vector3Extensions.WithY(away, 0f);
+            Vector3 flatAway = away.WithY(0f);
             if (flatAway.sqrMagnitude < 0.01f) continue;
             flatAway.Normalize();
             // The point is set 1.1 to 2.2 units past the cover's center, on the side away from the
             // threat, scaled by the cover's size.
             Vector3 candidatePoint = edge + flatAway * Mathf.Clamp(bounds.extents.magnitude * 0.45f + 0.9f, 1.1f, 2.2f);
             if (!NavMesh.SamplePosition(candidatePoint, out NavMeshHit hit, 3f, NavMesh.AllAreas)) continue;
-            float botDistance = Vector3.Distance(Vector3Extensions.WithY(transform.position, 0f), Vector3Extensions.WithY(hit.position, 0f));
+            float botDistance = Vector3.Distance(transform.position.WithY(0f), hit.position.WithY(0f));
             if (botDistance < 1.2f || botDistance > 11.5f) continue;
-            float threatDistance = Vector3.Distance(Vector3Extensions.WithY(threatPosition, 0f), Vector3Extensions.WithY(edge, 0f));
+            float threatDistance = Vector3.Distance(threatPosition.WithY(0f), edge.WithY(0f));
             // The score favors cover far from the threat and close to the bot; the 0 to 1.3 random
             // part breaks ties between bots.
             float score = threatDistance - botDistance * 0.42f + Random.Range(0f, 1.3f);
@@ -556,8 +555,8 @@ public sealed class SunstoneBotAgent : MonoBehaviour
 
     Vector3 TacticalSpread(Vector3 referenceDirection, float strength)
     {
-        Vector3 flat = Vector3Extensions.WithY(referenceDirection, 0f);
-        if (flat.sqrMagnitude < 0.01f) flat = Vector3Extensions.WithY(transform.forward, 0f);
+        Vector3 flat = referenceDirection.WithY(0f);
+        if (flat.sqrMagnitude < 0.01f) flat = transform.forward.WithY(0f);
         if (flat.sqrMagnitude < 0.01f) flat = Vector3.forward;
         Vector3 side = Vector3.Cross(Vector3.up, flat.normalized);
         float sign = (seed & 1) == 0 ? 1f : -1f;
@@ -579,7 +578,7 @@ public sealed class SunstoneBotAgent : MonoBehaviour
             if (c == null || c.transform.IsChildOf(transform)) continue;
             DamageableTarget other = c.GetComponentInParent<DamageableTarget>();
             if (other == null || other.gameObject == gameObject) continue;
-            Vector3 away = Vector3Extensions.WithY(transform.position - other.transform.position, 0f);
+            Vector3 away = (transform.position - other.transform.position).WithY(0f);
             float distance = away.magnitude;
             if (distance < 0.05f || distance > 2.05f) continue;
             // The push grows as the gap shrinks below 2.05. At 1.05 apart, for example, it adds 1
@@ -732,7 +731,7 @@ public sealed class SunstoneBotAgent : MonoBehaviour
 
     void UpdateTacticalPose(bool seesTarget, Transform combatTarget)
     {
-        Vector3 velocity = agent != null ? Vector3Extensions.WithY(agent.velocity, 0f) : Vector3.zero;
+        Vector3 velocity = agent != null ? agent.velocity.WithY(0f) : Vector3.zero;
         float speed = velocity.magnitude;
         StrafeAmount = speed > 0.05f ? Mathf.Clamp(Vector3.Dot(transform.right, velocity.normalized), -1f, 1f) : 0f;
 
@@ -851,7 +850,7 @@ public sealed class SunstoneBotAgent : MonoBehaviour
 
     void UpdateVirtualInput(bool firing)
     {
-        Vector3 velocity = agent != null ? Vector3Extensions.WithY(agent.velocity, 0f) : Vector3.zero;
+        Vector3 velocity = agent != null ? agent.velocity.WithY(0f) : Vector3.zero;
         // Below 0.05 units per second, movement counts as none, so axes stay zero and no direction
         // jitters.
         Vector3 local = velocity.sqrMagnitude > 0.0025f
@@ -876,7 +875,7 @@ public sealed class SunstoneBotAgent : MonoBehaviour
 
     static float DistanceFlat(Vector3 a, Vector3 b)
     {
-        return Vector3.Distance(Vector3Extensions.WithY(a, 0f), Vector3Extensions.WithY(b, 0f));
+        return Vector3.Distance(a.WithY(0f), b.WithY(0f));
     }
 
     static Vector3 Flat(Vector3 value)

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.AI;
 
 /// <summary>
 /// Keeps bots active, visible and on the ground after spawns/respawns/cover swaps.
@@ -277,13 +278,13 @@ public static class SunstoneBotTactics
         SunstoneDefuseMatch match = SunstoneDefuseMatch.Instance;
         // With no match present, the seed's low bit picks site A or B.
         Vector3 site = match != null ? match.CurrentAttackSite : (seed & 1) == 0 ? SiteA : SiteB;
-        bool plantedCTCheck = match != null && match.BombIsPlanted;
+        bool bombPlanted = match != null && match.BombIsPlanted;
         bool carrier = match != null && match.IsBombCarrier(combatant);
         bool defender = combatant.team == SunstoneTeamId.Defenders;
 
         if (TryGetThreatMemory(combatant.team, position, bot.tacticalMemoryRange, out Vector3 memoryPosition, out bool heardContact))
         {
-            if (plantedCTCheck && defender)
+            if (bombPlanted && defender)
             {
                 // Once the bomb is planted, defenders who recall a threat head for the bomb while
                 // facing that threat.
@@ -292,10 +293,10 @@ public static class SunstoneBotTactics
                 return true;
             }
             // A bot counts as close when it is within 24 m of a hard contact or 16 m of a noise.
-            bool humanIsClose = Vector3.Distance(position.WithY(0f), memoryPosition.WithY(0f)) < (heardContact ? 24f : 16f);
+            bool threatIsClose = Vector3.Distance(position.WithY(0f), memoryPosition.WithY(0f)) < (heardContact ? 24f : 16f);
             // Only a bomb carrier far from the threat ignores the memory and keeps going with the
             // plant.
-            if (defender || humanIsClose || !carrier)
+            if (defender || threatIsClose || !carrier)
             {
                 order = BuildDirectOrder(memoryPosition + Jitter(seed + 31, heardContact ? 1.2f : 2.4f), memoryPosition,
                     bot.investigateSpeed, 1.05f, 0.4f, heardContact, true,
@@ -305,7 +306,7 @@ public static class SunstoneBotTactics
             }
         }
 
-        if (plantedCTCheck)
+        if (bombPlanted)
         {
             Vector3 bomb = match != null ? match.DroppedBombPosition : site;
             if (combatant.team == SunstoneTeamId.Attackers)
@@ -552,7 +553,7 @@ public sealed class SunstoneBotMotionAnimator : MonoBehaviour
     public float stepFrequency = 7.2f;
 
     private DamageableTarget target;
-    private UnityEngine.AI.NavMeshAgent agent;
+    private NavMeshAgent agent;
     private SunstoneBotAgent tacticalAgent;
     private Transform visualRoot;
     private Quaternion baseLocalRotation = Quaternion.identity;
@@ -566,7 +567,7 @@ public sealed class SunstoneBotMotionAnimator : MonoBehaviour
     private void Awake()
     {
         target = GetComponent<DamageableTarget>();
-        agent = GetComponent<UnityEngine.AI.NavMeshAgent>();
+        agent = GetComponent<NavMeshAgent>();
         tacticalAgent = GetComponent<SunstoneBotAgent>();
         // The name hash gives each bot a fixed phase offset of 0–17 radians so bots don't step in
         // unison. Because int.MinValue makes Mathf.Abs return a negative value, the modulo is

@@ -226,7 +226,7 @@ public sealed class SunstoneEnemyShooter : MonoBehaviour
         if (allCombatants == null || allCombatants.Length == 0)
             return null;
 
-        SunstoneTeamId attackerTeam = selfCombatant != null ? selfCombatant.team : SunstoneTeamId.Neutral;
+        SunstoneTeamId ownTeam = selfCombatant != null ? selfCombatant.team : SunstoneTeamId.Neutral;
         SunstoneCombatant best = null;
         float bestDistance = float.MaxValue;
         Vector3 origin = transform.position;
@@ -234,11 +234,11 @@ public sealed class SunstoneEnemyShooter : MonoBehaviour
         {
             if (candidate == null || candidate == selfCombatant || !candidate.IsAlive)
                 continue;
-            // Attackers with a team skip their own team and also neutrals; a neutral attacker may
+            // A shooter with a team skips its own team and also neutrals; a neutral shooter may
             // target anyone but itself.
-            if (attackerTeam != SunstoneTeamId.Neutral && candidate.team == attackerTeam)
+            if (ownTeam != SunstoneTeamId.Neutral && candidate.team == ownTeam)
                 continue;
-            if (candidate.team == SunstoneTeamId.Neutral && attackerTeam != SunstoneTeamId.Neutral)
+            if (candidate.team == SunstoneTeamId.Neutral && ownTeam != SunstoneTeamId.Neutral)
                 continue;
 
             // Squared distance is enough for finding the nearest one and avoids a square root per
@@ -358,10 +358,9 @@ public sealed class SunstoneEnemyShooter : MonoBehaviour
     void FireAtPlayer(Vector3 origin, Vector3 direction, float spread)
     {
         direction = ApplyConeSpread(direction, spread);
-        Vector3 start = origin;
-        Vector3 end = start + direction * range;
+        Vector3 end = origin + direction * range;
 
-        RaycastHit[] hits = Physics.RaycastAll(start, direction, range, ~0, QueryTriggerInteraction.Ignore);
+        RaycastHit[] hits = Physics.RaycastAll(origin, direction, range, ~0, QueryTriggerInteraction.Ignore);
         System.Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
         foreach (RaycastHit hit in hits)
         {
@@ -383,7 +382,7 @@ public sealed class SunstoneEnemyShooter : MonoBehaviour
             break;
         }
 
-        SpawnTracer(start, end);
+        SpawnTracer(origin, end);
     }
 
     float MovementSpreadMultiplier()

@@ -129,10 +129,9 @@ public sealed class SunstoneKamikazeRobotDrive : MonoBehaviour
         Vector3 target = transform.position + move;
 
         // Притяжение к земле: рэйкаст вниз.
-        RaycastHit downHit;
         // Casts from 1.5 units above the new position down 5 units, so ledges up to 1.5 high are
         // climbed. With no hit the height stays unchanged.
-        if (Physics.Raycast(target + Vector3.up * 1.5f, Vector3.down, out downHit, 5f, ~0, QueryTriggerInteraction.Ignore))
+        if (Physics.Raycast(target + Vector3.up * 1.5f, Vector3.down, out RaycastHit downHit, 5f, ~0, QueryTriggerInteraction.Ignore))
             target.y = downHit.point.y + 0.05f;
 
         // Стена впереди — не двигаемся.
@@ -241,8 +240,7 @@ public sealed class SunstoneEnemyKamikazeAI : MonoBehaviour
         Vector3 move = transform.forward * speed * Time.deltaTime;
         Vector3 target = transform.position + move;
 
-        RaycastHit downHit;
-        if (Physics.Raycast(target + Vector3.up * 1.5f, Vector3.down, out downHit, 5f, ~0, QueryTriggerInteraction.Ignore))
+        if (Physics.Raycast(target + Vector3.up * 1.5f, Vector3.down, out RaycastHit downHit, 5f, ~0, QueryTriggerInteraction.Ignore))
             target.y = downHit.point.y + 0.05f;
 
         // When blocked, the turn toward the player is undone and the robot turns 70 degrees a

@@ -114,7 +114,7 @@ public static class SunstoneLootDrop
 public sealed class SunstoneLootPickup : MonoBehaviour
 {
     public SunstoneLootKind kind;
-    public int amount=28;
+    public int amount = 28;
     private float spawnTime;
     private Vector3 restPosition;
     private Material material;
@@ -123,33 +123,48 @@ public sealed class SunstoneLootPickup : MonoBehaviour
     /// restPosition is captured in Awake, which AddComponent runs before Spawn's later lines, so it
     /// is the already-grounded position. The item's own material is kept so it goes with the item.
     /// </summary>
-    private void Awake() { spawnTime=Time.time; restPosition=transform.position; material=GetComponent<Renderer>().sharedMaterial; }
-    private void OnDestroy() { Destroy(material); }
+    private void Awake()
+    {
+        spawnTime = Time.time;
+        restPosition = transform.position;
+        material = GetComponent<Renderer>().sharedMaterial;
+    }
+
+    private void OnDestroy()
+    {
+        Destroy(material);
+    }
+
     private void Update()
     {
         // Position is reset every frame so the item stays fixed while it spins at 32 degrees per
         // second about world up.
-        transform.position=restPosition;
-        transform.Rotate(Vector3.up, Time.deltaTime*32f, Space.World);
+        transform.position = restPosition;
+        transform.Rotate(Vector3.up, Time.deltaTime * 32f, Space.World);
     }
 
     private void OnTriggerEnter(Collider other)
     {
-        SunstonePlayerHealth player=other.GetComponentInParent<SunstonePlayerHealth>();
+        SunstonePlayerHealth player = other.GetComponentInParent<SunstonePlayerHealth>();
         // The player takes priority. Living enemies can use up only Health and Armor; enemy armour
         // heals 55% of amount, 15 of the default 28.
-        if(player!=null&&player.IsAlive){ ApplyToPlayer(player); Consume(); return; }
-        DamageableTarget enemy=other.GetComponentInParent<DamageableTarget>();
-        if(enemy!=null&&enemy.IsAlive&&(kind==SunstoneLootKind.Health||kind==SunstoneLootKind.Armor))
+        if (player != null && player.IsAlive)
         {
-            enemy.Heal(kind==SunstoneLootKind.Health?amount:Mathf.RoundToInt(amount*0.55f));
+            ApplyToPlayer(player);
+            Consume();
+            return;
+        }
+        DamageableTarget enemy = other.GetComponentInParent<DamageableTarget>();
+        if (enemy != null && enemy.IsAlive && (kind == SunstoneLootKind.Health || kind == SunstoneLootKind.Armor))
+        {
+            enemy.Heal(kind == SunstoneLootKind.Health ? amount : Mathf.RoundToInt(amount * 0.55f));
             Consume();
         }
     }
 
     private void ApplyToPlayer(SunstonePlayerHealth player)
     {
-        switch(kind)
+        switch (kind)
         {
             case SunstoneLootKind.Health: player.Heal(amount); break;
             case SunstoneLootKind.Armor: player.AddArmor(amount); break;
@@ -158,10 +173,28 @@ public sealed class SunstoneLootPickup : MonoBehaviour
             case SunstoneLootKind.Weapon: player.GetComponentInChildren<SunstoneWeapon>()?.GiveDroppedWeapon(DroppedWeapon()); break;
         }
     }
-    private void Consume(){ SunstoneAudio.Play("pickup",transform.position,.72f,1f,.05f); Destroy(gameObject); }
+
+    private void Consume()
+    {
+        SunstoneAudio.Play("pickup", transform.position, .72f, 1f, .05f);
+        Destroy(gameObject);
+    }
+
     /// <summary>
     /// Each stat rolls its own coin, so name and stats vary independently, e.g. an SMG with 31
     /// damage and a 30-round magazine.
     /// </summary>
-    private static SunstoneWeaponProfile DroppedWeapon() => new SunstoneWeaponProfile{weaponName=Random.value<.5f?"Recovered Rifle":"Recovered SMG",damage=Random.value<.5f?31:21,magazineSize=Random.value<.5f?30:42,reserveAmmo=120,fireRate=Random.value<.5f?10.2f:14.2f,range=105,reloadTime=1.35f,recoilKick=.04f,spreadDegrees=.52f,cashPrice=0};
+    private static SunstoneWeaponProfile DroppedWeapon() => new SunstoneWeaponProfile
+    {
+        weaponName = Random.value < .5f ? "Recovered Rifle" : "Recovered SMG",
+        damage = Random.value < .5f ? 31 : 21,
+        magazineSize = Random.value < .5f ? 30 : 42,
+        reserveAmmo = 120,
+        fireRate = Random.value < .5f ? 10.2f : 14.2f,
+        range = 105,
+        reloadTime = 1.35f,
+        recoilKick = .04f,
+        spreadDegrees = .52f,
+        cashPrice = 0
+    };
 }

@@ -79,8 +79,7 @@ public sealed class SunstoneMountedGun : SunstoneVehicleSeat
             0f) * Vector3.forward;
 
         Vector3 tracerEnd = origin + dir * range;
-        RaycastHit hit;
-        if (Physics.Raycast(origin, dir, out hit, range, ~0, QueryTriggerInteraction.Ignore))
+        if (Physics.Raycast(origin, dir, out RaycastHit hit, range, ~0, QueryTriggerInteraction.Ignore))
         {
             tracerEnd = hit.point;
             DamageableTarget target = hit.collider.GetComponentInParent<DamageableTarget>();
@@ -88,12 +87,11 @@ public sealed class SunstoneMountedGun : SunstoneVehicleSeat
             // damage a barrel parented to it.
             if (target != null && target.IsAlive)
             {
-                bool wasAlive = target.IsAlive;
                 target.ApplyDamage(damage, hit.point, hit.normal, gameObject);
                 matchManager?.RegisterHit(target, false);
-                // wasAlive is always true here. XP is granted only when this hit makes the target
-                // die.
-                if (wasAlive && !target.IsAlive)
+                // The target was alive before this hit, so XP is granted only when this hit makes
+                // it die.
+                if (!target.IsAlive)
                 {
                     // За убийство из станкового пулемёта — опыт оружию.
                     CircleAccount.Service.AddWeaponXp("Стационарный пулемёт", SunstoneProgression.WeaponXpPerKill);

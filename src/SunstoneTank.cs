@@ -82,8 +82,7 @@ public sealed class SunstoneTank : SunstoneVehicleSeat
         Vector3 move = transform.forward * moveZ * moveSpeed * Time.deltaTime;
         Vector3 target = transform.position + move;
 
-        RaycastHit best;
-        if (TryFindGround(target, out best))
+        if (TryFindGround(target, out RaycastHit best))
         {
             float desired = best.point.y + groundOffset;
             float currentY = transform.position.y;
@@ -173,8 +172,7 @@ public sealed class SunstoneTank : SunstoneVehicleSeat
     /// </summary>
     private void ClampToGround(bool force)
     {
-        RaycastHit best;
-        if (!TryFindGround(transform.position, out best))
+        if (!TryFindGround(transform.position, out RaycastHit best))
             return;
 
         float desired = best.point.y + groundOffset;
@@ -300,8 +298,7 @@ public sealed class SunstoneTank : SunstoneVehicleSeat
         // With no hit, the tracer ends 120 units from the aim point, not from the fire origin 1.2
         // units ahead.
         Vector3 tracerEnd = aim.position + dir * 120f;
-        RaycastHit hit;
-        if (Physics.Raycast(origin, dir, out hit, 120f, ~0, QueryTriggerInteraction.Ignore))
+        if (Physics.Raycast(origin, dir, out RaycastHit hit, 120f, ~0, QueryTriggerInteraction.Ignore))
         {
             tracerEnd = hit.point;
             DamageableTarget target = hit.collider.GetComponentInParent<DamageableTarget>();

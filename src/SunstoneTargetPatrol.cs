@@ -323,8 +323,8 @@ public sealed class SunstoneTargetPatrol : MonoBehaviour
 
     private Vector3 PickDetourOrNext(Vector3 blockedDirection)
     {
-        Vector3 left = Vector3.Cross(Vector3.up, blockedDirection).normalized;
-        Vector3 side = left * (Random.value < 0.5f ? -1f : 1f);
+        Vector3 right = Vector3.Cross(Vector3.up, blockedDirection).normalized;
+        Vector3 side = right * (Random.value < 0.5f ? -1f : 1f);
         Vector3 detour = transform.position + side * Random.Range(1.4f, 3.2f) +
                          blockedDirection * Random.Range(0.6f, 1.4f);
         if (TryFindGround(detour, out RaycastHit ground))

@@ -10,7 +10,7 @@ public abstract class SunstoneVehicleSeat : MonoBehaviour
     public string vehicleName = "Техника";
     public float interactRadius = 3.2f;
     public int circleCostPerRound;
-    public UnityEngine.Camera vehicleCamera;    // 3-е лицо техники
+    public Camera vehicleCamera;    // 3-е лицо техники
     /// <summary>
     /// Prompt and notice state is static and shared by every seat, so one display can read it.
     /// </summary>
@@ -50,7 +50,7 @@ public abstract class SunstoneVehicleSeat : MonoBehaviour
     protected Transform player;
     protected SunstonePlayerController playerController;
     protected SunstoneWeapon playerWeapon;
-    protected UnityEngine.Camera playerCamera;
+    protected Camera playerCamera;
     protected SunstoneMatchManager matchManager;
     protected SunstoneRoundManager rounds;
     public bool Occupied { get { return Current == this; } }
@@ -133,8 +133,8 @@ public abstract class SunstoneVehicleSeat : MonoBehaviour
 
         if (Vector3.Distance(player.position, transform.position) <= interactRadius)
         {
-            string crashLabel = circleCostPerRound > 0 ? string.Format(" — {0} ◎/раунд", circleCostPerRound) : "";
-            SetPrompt("[F] " + vehicleName + crashLabel);
+            string costLabel = circleCostPerRound > 0 ? string.Format(" — {0} ◎/раунд", circleCostPerRound) : "";
+            SetPrompt("[F] " + vehicleName + costLabel);
 
             // The press that got the player out of another seat this frame boards nothing.
             if (SunstoneInput.GetKeyDown(KeyCode.F) && exitFrame != Time.frameCount)
@@ -160,10 +160,9 @@ public abstract class SunstoneVehicleSeat : MonoBehaviour
             // Payment is keyed by vehicle name, so seats that share a name share one payment per
             // round.
             string key = vehicleName;
-            int paid;
             // The cost is charged at most once per round index. Re-entering in the same round is
             // free.
-            if (!SunstoneMatchInventory.VehiclePaidRound.TryGetValue(key, out paid) || paid != rounds.RoundIndex)
+            if (!SunstoneMatchInventory.VehiclePaidRound.TryGetValue(key, out int paid) || paid != rounds.RoundIndex)
             {
                 if (!CircleAccount.Service.TrySpendCircles(circleCostPerRound, vehicleName))
                 {
