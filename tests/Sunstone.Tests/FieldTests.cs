@@ -36,7 +36,9 @@ public class FieldTests
             tracer = Game.FindAll<LineRenderer>().FirstOrDefault(l => l.name == "Enemy Tracer");
         }
         Material material = tracer.sharedMaterial;
-        EngineHost.Run(8f);
+        // Bot fire scatters, so the first hit can take a while.
+        for (int i = 0; i < 1800 && Player().Health == 100; i++) EngineHost.Step();
+        EngineHost.Run(0.5f);
         Assert.True(Player().Health < 100);
         Assert.True(Game.Shows("HP " + Player().Health.ToString("000")));
         // The tracer's own material went with it.
