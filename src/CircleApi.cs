@@ -563,8 +563,8 @@ public static class SunstoneMatchInventory
 
     /// <summary>Круги, заплаченные за покупку транспорта в текущем раунде
     /// (ключ — имя техники).</summary>
-    public static readonly Dictionary<string, int>
-        VehiclePaidRound = new Dictionary<string, int>();
+    public static readonly System.Collections.Generic.Dictionary<string, int>
+        VehiclePaidRound = new System.Collections.Generic.Dictionary<string, int>();
 
     public static void ResetMatch()
     {

@@ -160,9 +160,10 @@ public abstract class SunstoneVehicleSeat : MonoBehaviour
             // Payment is keyed by vehicle name, so seats that share a name share one payment per
             // round.
             string key = vehicleName;
+            int paid;
             // The cost is charged at most once per round index. Re-entering in the same round is
             // free.
-            if (!SunstoneMatchInventory.VehiclePaidRound.TryGetValue(key, out int paid) || paid != rounds.RoundIndex)
+            if (!SunstoneMatchInventory.VehiclePaidRound.TryGetValue(key, out paid) || paid != rounds.RoundIndex)
             {
                 if (!CircleAccount.Service.TrySpendCircles(circleCostPerRound, vehicleName))
                 {
