@@ -70,13 +70,9 @@ public sealed class SunstoneMountedGun : SunstoneVehicleSeat
     {
         Transform aim = muzzle != null ? muzzle : (pivotPitch != null ? pivotPitch : transform);
         Vector3 origin = aim.position;
-        Vector3 dir = aim.forward;
         // Random pitch and yaw offsets of up to spreadDegrees each, so the cone is square rather
-        // than round. They turn about the aim's own axes, whichever way the mount points.
-        dir = Quaternion.LookRotation(dir) * Quaternion.Euler(
-            Random.Range(-spreadDegrees, spreadDegrees),
-            Random.Range(-spreadDegrees, spreadDegrees),
-            0f) * Vector3.forward;
+        // than round.
+        Vector3 dir = SunstoneWeapon.ApplySpread(aim.forward, spreadDegrees);
 
         Vector3 tracerEnd = origin + dir * range;
         if (Physics.Raycast(origin, dir, out RaycastHit hit, range, ~0, QueryTriggerInteraction.Ignore))

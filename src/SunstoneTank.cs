@@ -289,11 +289,7 @@ public sealed class SunstoneTank : SunstoneVehicleSeat
     {
         Transform aim = AimReference;
         Vector3 origin = aim.position + aim.forward * 1.2f;
-        // The offsets turn about the aim's own axes, so the cone stays round whichever way it points.
-        Vector3 dir = Quaternion.LookRotation(aim.forward) * Quaternion.Euler(
-            Random.Range(-1.3f, 1.3f),
-            Random.Range(-1.3f, 1.3f),
-            0f) * Vector3.forward;
+        Vector3 dir = SunstoneWeapon.ApplySpread(aim.forward, 1.3f);
 
         // With no hit, the tracer ends 120 units from the aim point, not from the fire origin 1.2
         // units ahead.

@@ -104,8 +104,7 @@ public sealed class SunstoneWeapon : MonoBehaviour
         // index lands on the first or last slot.
         currentWeaponIndex = Mathf.Clamp(selectIndex, 0, loadout.Length - 1);
         // A reload already running stops, as on a weapon switch.
-        if (reloadRoutine != null) StopCoroutine(reloadRoutine);
-        IsReloading = false;
+        StopReload();
     }
 
     public void TryReload()
@@ -136,6 +135,12 @@ public sealed class SunstoneWeapon : MonoBehaviour
         newLoadout[0] = profile;
         // SetLoadout resets every slot's ammo to full, not just the new weapon's.
         SetLoadout(newLoadout, 0);
+    }
+
+    private void StopReload()
+    {
+        if (reloadRoutine != null) StopCoroutine(reloadRoutine);
+        IsReloading = false;
     }
 
     private IEnumerator ReloadRoutine()
@@ -316,8 +321,7 @@ public sealed class SunstoneWeapon : MonoBehaviour
         EnsureLoadout();
         if (index < 0 || index >= loadout.Length || index == currentWeaponIndex) return;
         currentWeaponIndex = index;
-        if (reloadRoutine != null) StopCoroutine(reloadRoutine);
-        IsReloading = false;
+        StopReload();
         // Switching adds a 0.16 s delay before the new weapon can fire.
         nextFireTime = Time.time + 0.16f;
     }
@@ -331,7 +335,8 @@ public sealed class SunstoneWeapon : MonoBehaviour
         if (fireCamera != null) fireCamera.fieldOfView = Mathf.Lerp(defaultFov, defaultFov - 14f, AimBlend);
     }
 
-    private static Vector3 ApplySpread(Vector3 direction, float spreadDegrees)
+    /// <summary>Also used by the mounted gun and the tank's machine gun.</summary>
+    public static Vector3 ApplySpread(Vector3 direction, float spreadDegrees)
     {
         if (spreadDegrees <= 0.001f) return direction;
         // Yaw and pitch are picked on their own, so the spread forms a square cone rather than a
